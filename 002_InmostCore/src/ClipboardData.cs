@@ -23,7 +23,7 @@ namespace Inmost.Core
                 {
                     return InsertionExit.Pasted;
                 }
-                return type() ? InsertionExit.Typed : InsertionExit.Untouched;
+                return type() ? InsertionExit.Typed : InsertionExit.Failed;
             }
             finally
             {

@@ -228,7 +228,7 @@ public sealed class EngineClient : IDisposable
         if (await ProbeAsync().ConfigureAwait(false))
         {
             // With no model file, whatever engine answers is accepted as it is.
-            if (model is null || string.Equals(Model, model, StringComparison.OrdinalIgnoreCase))
+            if (model is null || string.Equals(EngineCatalog.IdOf(Model), model, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }

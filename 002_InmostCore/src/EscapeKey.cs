@@ -23,7 +23,7 @@ public static class EscapeKey
             ? EscapeAction.Ignore
             : state switch
             {
-                DictationState.Idle => EscapeAction.Pause,
+                DictationState.Working => EscapeAction.Pause,
                 DictationState.Listening => EscapeAction.Pause,
                 DictationState.Paused => EscapeAction.Discard,
                 _ => EscapeAction.Ignore,
@@ -34,7 +34,7 @@ public static class EscapeKey
     /// being swallowed the instant there is nothing to cancel.
     /// </summary>
     public static bool Watches(DictationState state) =>
-        state is DictationState.Idle or DictationState.Listening or DictationState.Paused;
+        state is DictationState.Working or DictationState.Listening or DictationState.Paused;
 
     /// <summary>
     /// Whether a physical press is the cancel key: same virtual key, and exactly

@@ -1,7 +1,5 @@
 namespace Inmost.Core;
 
-public enum FeedbackKind { Bug, Idea, Praise }
-
 /// <summary>
 /// Logs may run to eight times the message cap: 64,000 against 8,000.
 /// </summary>

@@ -21,8 +21,8 @@ public static class ModelTable
             .Select(model => (Model: model, Facts: facts(model.Id)))
             .ToList();
 
-        // The Position key asks for the blended best-mix ranking, not a single column.
-        return order.Key == ModelSortKey.Position
+        // The BestMix key asks for the blended best-mix ranking, not a single column.
+        return order.Key == ModelSortKey.BestMix
             ? BestMix(rows)
             : ByColumn(rows, order);
     }

@@ -47,7 +47,7 @@ public static class RewriteModels
         // An engine that doesn't parse falls back to the rules row as well, so a missing or
         // misspelled engine never gives null here. It gives null only if the ledger has no rules
         // row.
-        if (!RewriteEngines.TryParse(engine, out var parsed) || parsed == RewriteEngine.RulesOnly)
+        if (!RewriteEngines.TryParse(engine, out var parsed) || parsed == RewriteEngine.Rules)
             return ById(RulesId);
 
         var wanted = (model ?? string.Empty).Trim();
