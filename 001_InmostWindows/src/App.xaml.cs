@@ -200,7 +200,7 @@ public partial class App : Application
         }
 
         var settings = Settings.Copy();
-        settings.Placement = BubblePlacements.Id(BubblePlacement.Freedom);
+        settings.Placement = BubblePlacements.Id(BubblePlacement.Custom);
         settings.BubbleOrigin = BubbleOrigins.Format(spot);
 
         if (!Apply(settings, out var failure))
@@ -327,7 +327,7 @@ public partial class App : Application
         // SIGNED IN    A dictation needs a live session with a plan.
         Dictation.Licensed = () =>
         {
-            var held = AccountSessionStore.Load();
+            var held = Host.AccountSessionStore.Load();
             return held is { } pair && pair.Session.IsLive(DateTimeOffset.Now)
                 && !string.IsNullOrWhiteSpace(pair.View?.Plan);
         };
@@ -341,7 +341,7 @@ public partial class App : Application
         // way the model can fail to answer leaves the take exactly as dictation wrote it.
         Dictation.Rewrite = async text =>
         {
-            if (Settings.ParsedRewriteEngine() != RewriteEngine.Model) return text;
+            if (Settings.ParsedRewriteEngine() != RewriteEngine.Local) return text;
             if (RewriteRow() is not { } model)
             {
                 if (StartupState.FirstTime(RewriteCatalog.Unnamed(Settings.RewriteModel)))
@@ -712,7 +712,7 @@ public partial class App : Application
         BuildStamp,
         Environment.OSVersion.Version.ToString(),
         RuntimeInformation.OSArchitecture.ToString(),
-        () => Log.Tail(),
+        () => Log.Tail(FeedbackLimits.MaxLogs),
         () => Dictation?.LastText ?? string.Empty);
 
     /// <summary>Sends one report through the process's pipe.</summary>
@@ -749,7 +749,7 @@ public partial class App : Application
         // load. Nothing blocks on it and a failure is only logged.
         _ = Task.Run(async () =>
         {
-            if (Settings.ParsedRewriteEngine() != RewriteEngine.Model) return;
+            if (Settings.ParsedRewriteEngine() != RewriteEngine.Local) return;
             if (RewriteRow() is not { } model)
             {
                 Log.Write($"rewrite: {RewriteCatalog.Unnamed(Settings.RewriteModel)}");
@@ -791,7 +791,7 @@ public partial class App : Application
         {
             try
             {
-                if (state == DictationState.Ready)
+                if (state == DictationState.Idle)
                 {
                     // HideUnlessNoted keeps the bubble open while a note is still showing.
                     _indicator?.HideUnlessNoted();
@@ -814,7 +814,7 @@ public partial class App : Application
 
                 if (state == DictationState.Listening) _indicator.ShowListening();
                 else if (state == DictationState.Paused) _indicator.ShowPaused();
-                else if (state == DictationState.PasteLimit) _indicator.ShowProblem(Dictation!.LastProblem);
+                else if (state == DictationState.Problem) _indicator.ShowProblem(Dictation!.LastProblem);
                 else _indicator.ShowWorking();
             }
             catch (Exception e)
@@ -842,14 +842,14 @@ public partial class App : Application
         var probe = new TakeHistory(probeFile, store.Cap);
         var start = DateTimeOffset.Now;
         for (var i = 1; i <= store.Cap + 1; i++)
-            probe.Keep($"probe take {i}", id: $"probe-{i}", at: start.AddSeconds(i), warn: _ => { });
+            probe.Keep($"probe take {i}", id: $"probe-{i}", at: start.AddSeconds(i), log: _ => { });
         var cap = probe.Load();
         var newestFirst = true;
         for (var i = 1; i < cap.Count; i++) if (cap[i].At >= cap[i - 1].At) newestFirst = false;
         Log.Write($"history-test: cap n={cap.Count} newest=\"{cap[0].Text}\" oldest=\"{cap[^1].Text}\" newest-first={newestFirst}");
 
         // REPEAT: the same take said again is one take, put at the top again.
-        probe.Keep("probe take 7 again", id: "probe-7", at: start, warn: _ => { });
+        probe.Keep("probe take 7 again", id: "probe-7", at: start, log: _ => { });
         var again = probe.Load();
         Log.Write($"history-test: repeat n={again.Count} head=\"{again[0].Text}\"");
 
@@ -866,33 +866,33 @@ public partial class App : Application
         File.WriteAllText(broken, "{ this is not a list of takes");
         var saved = File.ReadAllText(broken);
         var refused = !new TakeHistory(broken).Keep(
-            "a take that must not land", id: "probe-broken", at: start, warn: _ => { });
+            "a take that must not land", id: "probe-broken", at: start, log: _ => { });
         var intact = File.ReadAllText(broken) == saved;
         Log.Write($"history-test: corrupt refused={refused} intact={intact}");
 
         // The store switch decides what is written at all, so it is exercised through the
         // same call the take path makes.
         var forSwitch = new TakeHistory(store.Path + ".switch");
-        forSwitch.Keep("kept while on", id: "probe-on", at: start, warn: _ => { });
+        forSwitch.Keep("kept while on", id: "probe-on", at: start, log: _ => { });
         var beforeOff = File.Exists(forSwitch.Path) ? File.ReadAllBytes(forSwitch.Path) : Array.Empty<byte>();
         var keptWhenOff = !forSwitch.Keep(new Settings { StoreTranscripts = false },
-            "said while off", id: "probe-off", at: start, warn: _ => { });
+            "said while off", id: "probe-off", at: start, log: _ => { });
         var afterOff = File.Exists(forSwitch.Path) ? File.ReadAllBytes(forSwitch.Path) : Array.Empty<byte>();
         var keptWhenOn = forSwitch.Keep(new Settings { StoreTranscripts = true },
-            "said while on", id: "probe-second", at: start.AddMinutes(1), warn: _ => { });
+            "said while on", id: "probe-second", at: start.AddMinutes(1), log: _ => { });
         Log.Write($"history-test: store off kept={keptWhenOff} unchanged={beforeOff.SequenceEqual(afterOff)} " +
                   $"on={keptWhenOn} n={forSwitch.Load().Count}");
 
         // RETENTION: three takes seeded at known times, read back through the same call the
         // tab makes.
         var forDays = new TakeHistory(store.Path + ".window");
-        forDays.Keep("kept today", id: "window-1", at: start, warn: _ => { });
-        forDays.Keep("eight days ago", id: "window-2", at: start.AddDays(-8), warn: _ => { });
-        forDays.Keep("forty days ago", id: "window-3", at: start.AddDays(-40), warn: _ => { });
-        var beforePrune = forDays.Load(maxAgeDays: 0, now: null).Count;
-        var kept7 = forDays.Load(maxAgeDays: 7, now: start, warn: _ => { });
-        var fileAfter = forDays.Load(maxAgeDays: 0, now: null).Count;
-        var forever = forDays.Load(maxAgeDays: 0, now: start, warn: _ => { });
+        forDays.Keep("kept today", id: "window-1", at: start, log: _ => { });
+        forDays.Keep("eight days ago", id: "window-2", at: start.AddDays(-8), log: _ => { });
+        forDays.Keep("forty days ago", id: "window-3", at: start.AddDays(-40), log: _ => { });
+        var beforePrune = forDays.Load(retentionDays: 0, now: null).Count;
+        var kept7 = forDays.Load(retentionDays: 7, now: start, log: _ => { });
+        var fileAfter = forDays.Load(retentionDays: 0, now: null).Count;
+        var forever = forDays.Load(retentionDays: 0, now: start, log: _ => { });
         Log.Write($"history-test: retention days=7 before={beforePrune} kept={kept7.Count} " +
                   $"file-held={fileAfter} forever={forever.Count}");
 
@@ -1471,7 +1471,7 @@ public partial class App : Application
 
             var draggedOk = dragged.X == before.Item1 + travelX && dragged.Y == before.Item2 + travelY;
             var clampedOk = after.Item1 == clamped.X && after.Item2 == clamped.Y;
-            var storedOk = stored.ParsedPlacement() == BubblePlacement.Freedom && stored.ParsedOrigin() == clamped;
+            var storedOk = stored.ParsedPlacement() == BubblePlacement.Custom && stored.ParsedOrigin() == clamped;
             var followed = pill.DragMoves >= 2;
             var jitter = Math.Abs(travelX) + Math.Abs(travelY) < pill.ThresholdPixels;
             var click = travelX == 0 && travelY == 0;
@@ -1783,10 +1783,10 @@ public partial class App : Application
     /// it to reach Ready. A no-op once the take has ended on its own.</summary>
     private async Task EndProbeTakeAsync()
     {
-        if (Dictation!.State == DictationState.Ready) return;
+        if (Dictation!.State == DictationState.Idle) return;
         Dictation.Toggle();
-        for (var i = 0; i < 120 && Dictation.State != DictationState.Ready; i++) await Task.Delay(50);
-        if (Dictation.State != DictationState.Ready)
+        for (var i = 0; i < 120 && Dictation.State != DictationState.Idle; i++) await Task.Delay(50);
+        if (Dictation.State != DictationState.Idle)
             Log.Write("wake-test: the take the probe started did not end");
     }
 
@@ -2102,7 +2102,7 @@ public partial class App : Application
 
             // STYLE COLOURS   A theme switch has to reach the bar colours.
             var before = meter.BarColor(0);
-            Neon.Theme = Palette.CyberPunk;
+            Neon.Theme = Palette.Cyberpunk;
             pill.Reink();
             RepaintChrome();
             await Task.Delay(250);
@@ -2262,7 +2262,7 @@ public partial class App : Application
         {
             try
             {
-                Log.Write("capture restart: " + Host.AudioCapture.ProbeRestart());
+                Log.Write("capture restart: " + Host.AudioCapture.ProbeRestart(idleSeconds: 180, rounds: 3));
             }
             catch (Exception e)
             {
@@ -2285,7 +2285,7 @@ public partial class App : Application
         {
             try
             {
-                Log.Write("capture keepalive: " + Host.AudioCapture.ProbeKeepalive());
+                Log.Write("capture keepalive: " + Host.AudioCapture.ProbeKeepalive(idleSeconds: 180));
             }
             catch (Exception e)
             {

@@ -133,8 +133,8 @@ static class Kit
     /// </summary>
     public static double WordWidth(string word, CellVoice voice) => voice switch
     {
-        CellVoice.Status => PressWidth(word),
-        CellVoice.Chrome => LabelWidth(word, false),
+        CellVoice.Press => PressWidth(word),
+        CellVoice.Chip => LabelWidth(word, false),
         _ => LabelWidth(word, true),
     };
 
@@ -142,7 +142,7 @@ static class Kit
     /// A word in the voice the <i>grid</i> gives it. Prints what its cell already shows, which is what makes "Days 1-5" become an expander: the print and the control are the same sentence at different heights.
     /// </summary>
     public static TextBlock WordLabel(string word, Color color, CellVoice voice)
-        => Uppercase(word, color, Rank.Label, voice == CellVoice.Data);
+        => Uppercase(word, color, Rank.Label, voice == CellVoice.ChipBold);
 
     /// <summary>
     /// Whether the grid has promoted this row to the header band. The design height is the mark, so the dressing and the physics share one record instead of the grid keeping a second register that has to agree with it.

@@ -28,7 +28,7 @@ public sealed partial class MainPage
         // return, so every id named in the panel must come back from Rows.
         var figures = Inmost.Core.Diagnostics.Rows(version).ToDictionary(row => row.Id);
 
-        UIElement Figure(string id, string label) => Kit.Value(label, figures[id].Value);
+        UIElement Figure(string id, string label) => Kit.Row(label, figures[id].Value);
 
         Add(Kit.Panel("Diagnostics", Inmost.Core.Diagnostics.Summary(version), new UIElement[]
         {
@@ -60,7 +60,7 @@ public sealed partial class MainPage
             {
                 // The toggle writes first and rebuilds afterwards, so the rebuilt page re-reads
                 // the Run key and its headline and switch show the new state.
-                Host.LoginItem.SetEnabled(on);
+                LoginItemToggled(on);
                 BuildPage();
             }, "Adds Inmost to the Run key. No admin prompt."),
         }));
@@ -151,14 +151,14 @@ public sealed partial class MainPage
                 : rows.All(row => row.Outcome.IsPass) ? "ALL PASS" : "NOT CHECKED";
             var children = rows.Select(TroubleshootingRow).Cast<UIElement>().ToList();
             // The absent-grants row always comes after the permission checks in that panel.
-            if (group == Inmost.Core.TroubleshootingGroup.Permissions) children.Add(AbsentGrantsRow());
+            if (group == Inmost.Core.TroubleshootingGroup.Grants) children.Add(AbsentGrantsRow());
             Add(Kit.Panel(Inmost.Core.Troubleshooting.Title(group), headline, children.ToArray()));
         }
 
         Add(Kit.Panel("Microphone", string.Empty, new UIElement[]
         {
             Kit.Row("Recording from", Host.AudioCapture.DeviceName(),
-                help: "Change it in Windows Settings › System › Sound."),
+                hint: "Change it in Windows Settings › System › Sound."),
         }));
     }
 
@@ -169,7 +169,7 @@ public sealed partial class MainPage
     /// </summary>
     private static Microsoft.UI.Xaml.FrameworkElement AbsentGrantsRow() =>
         Kit.Row("The Mac's three grants",
-            Kit.Uppercase("NOT ON WINDOWS", Neon.Value, Kit.Rank.Label, plusOnHover: false),
+            Kit.Uppercase("NOT ON WINDOWS", Neon.Value, Kit.Rank.Label),
             "Windows has no secure event input, accessibility or input monitoring grant, so "
             + "there are no rows for them here. One grant decides the microphone, and typing "
             + "into another app is a keystroke rather than a permission.");
@@ -191,19 +191,19 @@ public sealed partial class MainPage
     /// </summary>
     private Microsoft.UI.Xaml.FrameworkElement TroubleshootingSetupRow(Inmost.Core.SetupStep step)
     {
-        // Any state other than Ready or Attention draws in the neutral value colour.
+        // Any state other than Ok or Missing draws in the neutral value colour.
         var ink = step.State switch
         {
-            Inmost.Core.SetupStepState.Ready => Neon.Cyan,
-            Inmost.Core.SetupStepState.Attention => Neon.Signal,
+            Inmost.Core.SetupStepState.Ok => Neon.Cyan,
+            Inmost.Core.SetupStepState.Missing => Neon.Signal,
             _ => Neon.Value,
         };
         // A step with a fix always shows the button, and its value and colour are then not drawn
         // at all.
         FrameworkElement control = step.Fix is { } fix
             ? SmallButton(FixTitle(fix), () => RunFix(fix))
-            : Kit.Uppercase(step.Value, ink, Kit.Rank.Label, plusOnHover: false);
-        return Kit.Row(step.Title, control, help: step.Help);
+            : Kit.Uppercase(step.Value, ink, Kit.Rank.Label);
+        return Kit.Row(step.Title, control, hint: step.Help);
     }
 
     /// <summary>
@@ -222,8 +222,8 @@ public sealed partial class MainPage
         // As with setup steps, an action hides the outcome detail and its colour.
         FrameworkElement control = check.Action is { } fix
             ? SmallButton(FixTitle(fix), () => RunFix(fix))
-            : Kit.Uppercase(check.Outcome.Detail, ink, Kit.Rank.Label, plusOnHover: false);
-        return Kit.Row(check.Title, control, help: check.Help);
+            : Kit.Uppercase(check.Outcome.Detail, ink, Kit.Rank.Label);
+        return Kit.Row(check.Title, control, hint: check.Help);
     }
 
     /// <summary>
@@ -232,9 +232,9 @@ public sealed partial class MainPage
     /// </summary>
     private static string FixTitle(Inmost.Core.TroubleshootingFix fix) => fix switch
     {
-        Inmost.Core.TroubleshootingFix.OpenPrivacySettings => "OPEN PRIVACY SETTINGS",
-        Inmost.Core.TroubleshootingFix.OpenModels => "OPEN MODELS",
-        Inmost.Core.TroubleshootingFix.OpenShortcuts => "OPEN SHORTCUTS",
+        Inmost.Core.TroubleshootingFix.MicrophoneSettings => "OPEN PRIVACY SETTINGS",
+        Inmost.Core.TroubleshootingFix.ModelsPage => "OPEN MODELS",
+        Inmost.Core.TroubleshootingFix.ShortcutsPage => "OPEN SHORTCUTS",
         _ => "OPEN THE LOG",
     };
 
@@ -246,13 +246,13 @@ public sealed partial class MainPage
         Inmost.Core.Log.Write($"troubleshooting: press={fix}");
         switch (fix)
         {
-            case Inmost.Core.TroubleshootingFix.OpenPrivacySettings:
+            case Inmost.Core.TroubleshootingFix.MicrophoneSettings:
                 Host.MicPermission.OpenSettings();
                 break;
-            case Inmost.Core.TroubleshootingFix.OpenModels:
+            case Inmost.Core.TroubleshootingFix.ModelsPage:
                 OpenPage("models");
                 break;
-            case Inmost.Core.TroubleshootingFix.OpenShortcuts:
+            case Inmost.Core.TroubleshootingFix.ShortcutsPage:
                 Select("shortcuts");
                 break;
             // The advanced page holds the log panel, so this is where the default label OPEN THE
@@ -430,14 +430,14 @@ public sealed partial class MainPage
     /// <summary>
     /// A solid brush's alpha over 255, to two decimals; 0 for any other brush.
     /// </summary>
-    internal static double Opacity(Microsoft.UI.Xaml.Media.Brush brush) =>
+    internal static double Alpha(Microsoft.UI.Xaml.Media.Brush? brush) =>
         brush is Microsoft.UI.Xaml.Media.SolidColorBrush solid
             ? Math.Round(solid.Color.A / 255d, 2) : 0d;
 
     /// <summary>
     /// The number in a cell that ends in ×, or null when the cell isn't one.
     /// </summary>
-    internal static double? CellPixels(string cell) =>
+    internal static double? ParseSpeed(string cell) =>
         cell.EndsWith("×", StringComparison.Ordinal)
             && double.TryParse(cell.TrimEnd('×'), System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var pixels)

@@ -127,7 +127,7 @@ public sealed partial class MainPage : Page
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Stretch
         };
-        Kit.Press(button, transparent: true, selected: active);
+        Kit.Press(button, quiet: true, active: active);
         button.Click += (_, _) => clicked();
         AutomationProperties.SetName(button, text);
         return button;
@@ -360,11 +360,11 @@ public sealed partial class MainPage : Page
                 ConstrainPage();
             }
             ((UIElement)PageScroll).UpdateLayout();
-            kp(section.Id);
+            LogDrawnPanels(section.Id);
         }
         OpenFeedback();
         ((UIElement)PageScroll).UpdateLayout();
-        kp(FeedbackSection);
+        LogDrawnPanels(FeedbackSection);
         // Back only acts if a sub-page is open. Without one, it returns without redrawing.
         Back();
         Select("dictation");
@@ -375,7 +375,7 @@ public sealed partial class MainPage : Page
     // logging the row each time and the read counts.
     private void PermissionsWalk()
     {
-        GrantState reading = GrantState.Granted;
+        GrantState reading = GrantState.Allowed;
         int reads = 0;
         // The lambda captures `reading`, so each later assignment changes what the page's next
         // read returns without swapping the reader.
@@ -385,7 +385,7 @@ public sealed partial class MainPage : Page
             Select("permissions");
             BuildPage();
             ((UIElement)PageScroll).UpdateLayout();
-            string before = PermissionRow();
+            string before = ShownGrantLabel();
             // Reads made while drawing are left out, so press-reads counts only the reads the two
             // CHECK presses cause.
             int baseline = reads;
@@ -393,14 +393,14 @@ public sealed partial class MainPage : Page
             Button? first = FindButton(PageHost, "CHECK");
             bool check = first is not null && Press(first);
             ((UIElement)PageScroll).UpdateLayout();
-            string after = PermissionRow();
-            reading = GrantState.Denied;
+            string after = ShownGrantLabel();
+            reading = GrantState.Blocked;
             // The button is looked up again because the first press can redraw the page and leave
             // the earlier button detached.
             Button? second = FindButton(PageHost, "CHECK");
             bool again = second is not null && Press(second);
             ((UIElement)PageScroll).UpdateLayout();
-            string third = PermissionRow();
+            string third = ShownGrantLabel();
             Log.Write($"window: permissions before=\"{before}\" check=\"{check}\" after=\"{after}\" " +
                 $"again=\"{again}\" third=\"{third}\" reads={reads} press-reads={reads - baseline}");
         }

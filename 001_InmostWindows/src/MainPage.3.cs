@@ -13,7 +13,7 @@ namespace Inmost_Windows;
 public sealed partial class MainPage : Page
 {
     private static bool IsIconGlyph(TextBlock text) => text.FontFamily?.Source == "Segoe MDL2 Assets";
-    private static string ButtonLabel(Button button) => button.Content as string ?? string.Empty;
+    private static string ButtonLabel(Button button) => button.Content as string ?? (button.Content as TextBlock)?.Text ?? string.Empty;
     private static string ItemText(object item) => item?.ToString() ?? string.Empty;
     private static bool IsClearHistory(Button button) => button.Content as string == "CLEAR HISTORY";
     private static string TextOf(TextBlock text) => text.Text ?? string.Empty;
@@ -82,7 +82,7 @@ public sealed partial class MainPage : Page
     {
         // Voiced words are measured as cyan word labels and plain words as press labels, matching
         // how each is drawn. A supplied press label is measured as it is.
-        TextBlock label = pair.Voice != CellVoice.None ? Kit.WordLabel(pair.Word, Neon.Cyan, pair.Voice) : pressText ?? Kit.PressLabel(pair.Word);
+        TextBlock label = pair.Voice != CellVoice.Press ? Kit.WordLabel(pair.Word, Neon.Cyan, pair.Voice) : pressText ?? Kit.PressLabel(pair.Word);
         return (pair.Word, pair.Voice, LaidOutWidth(label, pair.Word));
     }
 
@@ -92,7 +92,7 @@ public sealed partial class MainPage : Page
     /// A step with a fix must show the fix title as its action. Any other step must show its value.
     /// </summary>
     private static bool SameAction(((string Title, string Action, bool) Drawn, SetupStep Step) pair) => pair.Drawn.Action == (pair.Step.Fix is TroubleshootingFix fix ? FixTitle(fix) : pair.Step.Value);
-    private static bool IsFailed(SetupStep step) => step.State == SetupStepState.Failed;
+    private static bool IsFailed(SetupStep step) => step.State == SetupStepState.Missing;
     private static string StepId(SetupStep step) => step.Id;
 
     private void ChooseStyle(int chosen)

@@ -54,7 +54,7 @@ namespace Inmost_Windows
             var filled = buttons.Count(button => button.Background as SolidColorBrush is { Color.A: not 0 });
             // THE PRIMARY BUTTON IS THE FIRST ONE CARRYING ITS OWN NON-TRANSPARENT ACCENT FILL;
             // WHEN THERE IS NONE, LIT AND HOVER ARE READ FROM NULL.
-            var primary = buttons.FirstOrDefault(button => button.Resources["AccentButtonBackground"] is SolidColorBrush { Color.A: not 0 });
+            var primary = buttons.FirstOrDefault(button => button.Resources.ContainsKey("AccentButtonBackground") && button.Resources["AccentButtonBackground"] is SolidColorBrush { Color.A: not 0 });
             var lit = Alpha(primary?.Background);
             var hover = primary is not null && primary.Resources.ContainsKey("ButtonBackgroundPointerOver")
                 ? Alpha(primary.Resources["ButtonBackgroundPointerOver"] as SolidColorBrush)

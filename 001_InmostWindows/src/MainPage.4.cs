@@ -156,7 +156,7 @@ public sealed partial class MainPage : Page
         }
     }
 
-    async Task<bool> SetupRepeatTestAsync()
+    public async Task<bool> SetupRepeatProbeAsync()
     {
         string settingsPath = InmostPaths.SettingsFile;
         // Settings, models and Run keys are captured before the panel is shown so the test can
@@ -172,10 +172,10 @@ public sealed partial class MainPage : Page
 
         SetupRepeat.Result? result = _setupRepeat;
         List<DrawnPanel> panels = Panels(PageHost);
-        DrawnPanel? setupPanel = panels.FirstOrDefault(it => string.Equals(it.Title, $"Set up the listener again".ToUpperInvariant(), StringComparison.OrdinalIgnoreCase));
+        DrawnPanel? setupPanel = panels.FirstOrDefault(IsSetupPanel);
         string firstGroup = Troubleshooting.Title(Troubleshooting.Groups[0]).ToUpperInvariant();
         int firstGroupAt = panels.FindIndex(panel => panel.Title == firstGroup);
-        int setupAt = panels.FindIndex(it => string.Equals(it.Title, $"Set up the listener again".ToUpperInvariant(), StringComparison.OrdinalIgnoreCase));
+        int setupAt = panels.FindIndex(IsSetupPanel);
         // False when either panel is absent, not only when the order is wrong.
         bool first = setupAt >= 0 && firstGroupAt >= 0 && setupAt < firstGroupAt;
         string summary = setupPanel?.Summary ?? string.Empty;
@@ -183,17 +183,17 @@ public sealed partial class MainPage : Page
         string note = setupPanel?.Note ?? string.Empty;
         IReadOnlyList<SetupStep> steps = result?.Steps ?? Array.Empty<SetupStep>();
         IReadOnlyList<(string Label, string Value, bool Failed)> rows = setupPanel?.Rows ?? Array.Empty<(string, string, bool)>();
-        bool rowsPresent = rows.Count == steps.Count && rows.Zip(steps).All(it => string.Equals(it.First.Label, it.Second.Name, StringComparison.Ordinal));
-        bool detailsPresent = rows.Count == steps.Count && rows.Zip(steps).All(it => string.Equals(it.First.Value, it.Second.Detail, StringComparison.Ordinal));
+        bool rowsPresent = rows.Count == steps.Count && rows.Zip(steps).All(SameTitle);
+        bool detailsPresent = rows.Count == steps.Count && rows.Zip(steps).All(SameAction);
         // Zip stops at the shorter list, so this holds no count check; the two checks above supply
         // it.
-        bool pressesPresent = rows.Zip(steps).All(it => it.First.Failed == (it.Second.Outcome is Outcome.Problem or Outcome.Missing));
+        bool pressesPresent = rows.Zip(steps).All(it => it.First.Failed == (it.Second.Fix is not null));
         // -1 stands for no result, apart from a real zero.
         int missing = result?.Missing.Count ?? -1;
-        int unknown = result is not null ? result.Steps.Count(it => it.Outcome is Outcome.Absent) : -1;
+        int unknown = result is not null ? result.Steps.Count(it => it.State == SetupStepState.Unknown) : -1;
         // Duplicate ids shrink the distinct count, so this fails if any id repeats or the set size
         // differs from StepIds.
-        bool uniqueIds = result is not null && result.Steps.Select(it => it.Id).Distinct().Count() == SetupRepeat.StepIds.Length;
+        bool uniqueIds = result is not null && result.Steps.Select(StepId).Distinct().Count() == SetupRepeat.StepIds.Length;
 
         byte[] settingsAfter = File.Exists(settingsPath) ? File.ReadAllBytes(settingsPath) : Array.Empty<byte>();
         // A settings file that did not exist before must still not exist, so creating one counts

@@ -24,7 +24,7 @@ public sealed partial class MainPage : Page
         RewriteModel? model = RewriteCatalog.Resolve(settings.RewriteModel);
         // With the engine off, only the words file can act on a transcript, and the rows are built
         // knowing that.
-        bool rulesOnly = chosen == RewriteEngine.Off;
+        bool rulesOnly = chosen == RewriteEngine.Rules;
 
         // The whole form lives under one header. A "Rewrite model" heading and then
         // "Transcript cleanup" as a heading two pixels away still reads as one block
@@ -40,7 +40,7 @@ public sealed partial class MainPage : Page
         }
         // This note appears only when the model is on, set to the rewrite engine, and the stored
         // name is not blank yet resolves to nothing in the catalog. A blank name adds no note.
-        if (!rulesOnly && chosen == RewriteEngine.Llm
+        if (!rulesOnly && chosen == RewriteEngine.Local
             && model == null && !string.IsNullOrWhiteSpace(settings.RewriteModel))
         {
             rows.Add(Kit.Note(RewriteCatalog.Unnamed(settings.RewriteModel)));
@@ -54,7 +54,7 @@ public sealed partial class MainPage : Page
             AutomationProperties.SetAutomationId(rulesNote, RulesOnlyNoteId);
             rows.Add(rulesNote);
         }
-        if (chosen == RewriteEngine.Llm)
+        if (chosen == RewriteEngine.Local)
         {
             RewriteStyle style = settings.ParsedRewriteStyle();
             Grid styleRow = Kit.Choice(
@@ -62,17 +62,7 @@ public sealed partial class MainPage : Page
                 RewriteStyle.All.Select(one => one.Label).ToArray(),
                 RewriteStyle.All.Select(one => one.Example).ToArray(),
                 RewriteStyle.All.ToList().IndexOf(style),
-                chosen_ =>
-                {
-                    Update(settings =>
-                    {
-                        // Inside this lambda `settings` is the draft handed over by Update and
-                        // hides the page's local of the same name. The log label on the next line
-                        // sits outside the lambda, so it is worked out from the page's snapshot,
-                        // not from the draft.
-                        settings.RewriteStyle = RewriteStyle.Apply(RewriteStyle.All[chosen_], settings);
-                    }, "style=" + RewriteStyle.Apply(RewriteStyle.All[chosen_], settings).ToWireLabel());
-                },
+                ChooseStyle,
                 string.Empty,
                 string.Empty);
             AutomationProperties.SetAutomationId(styleRow, StyleRowId);
@@ -169,8 +159,8 @@ public sealed partial class MainPage : Page
         said.Visibility = _ruleProblem.Length > 0
             ? Visibility.Visible
             : Visibility.Collapsed;
-        heard.KeyDown += (sender, args) => AddKeyDown(args, heard, writes, said);
-        writes.KeyDown += (sender, args) => AddKeyDown(args, heard, writes, said);
+        heard.KeyDown += (sender, args) => OnEnter(args, () => AddRule(heard, writes, said));
+        writes.KeyDown += (sender, args) => OnEnter(args, () => AddRule(heard, writes, said));
         StackPanel line = new()
         {
             Orientation = Orientation.Horizontal,
@@ -179,7 +169,7 @@ public sealed partial class MainPage : Page
         };
         line.Children.Add(heard);
         line.Children.Add(writes);
-        line.Children.Add(SmallButton("ADD", () => OnAddRule(heard, writes, said)));
+        line.Children.Add(SmallButton("ADD", () => AddRule(heard, writes, said)));
         // These go in at positions 0 and 1 after the findings are listed, so the add row and its
         // problem text always lead the panel, ahead of any findings.
         noteRows.Insert(0, Kit.Row("Add a rule", line));
@@ -192,7 +182,7 @@ public sealed partial class MainPage : Page
 
         // The "On this PC" panel is only for the rewrite engine. Every other engine returns here
         // after the rules panel.
-        if (chosen != RewriteEngine.Llm)
+        if (chosen != RewriteEngine.Local)
         {
             return;
         }
@@ -489,8 +479,8 @@ public sealed partial class MainPage : Page
         };
         // An edit is handled both when focus leaves the box and on a key press. _chordProblem is a
         // field, so its message is still there after the page is rebuilt.
-        chordBox.LostFocus += (sender, args) => OnChordLostFocus(chordBox);
-        chordBox.KeyDown += (sender, args) => OnChordKeyDown(chordBox, args);
+        chordBox.LostFocus += (sender, args) => ApplyChord(chordBox);
+        chordBox.KeyDown += (sender, args) => OnEnter(args, () => ApplyChord(chordBox));
 
         List<UIElement> dictationRows =
         [
@@ -513,8 +503,8 @@ public sealed partial class MainPage : Page
             FontSize = Kit.Pixels(Kit.Rank.Body),
             HorizontalAlignment = HorizontalAlignment.Right,
         };
-        cancelBox.LostFocus += (sender, args) => OnCancelLostFocus(cancelBox);
-        cancelBox.KeyDown += (sender, args) => OnCancelKeyDown(cancelBox, args);
+        cancelBox.LostFocus += (sender, args) => ApplyCancelKey(cancelBox);
+        cancelBox.KeyDown += (sender, args) => OnEnter(args, () => ApplyCancelKey(cancelBox));
 
         List<UIElement> cancelRows =
         [
@@ -537,8 +527,8 @@ public sealed partial class MainPage : Page
             FontSize = Kit.Pixels(Kit.Rank.Body),
             HorizontalAlignment = HorizontalAlignment.Right,
         };
-        pasteBox.LostFocus += (sender, args) => OnPasteLostFocus(pasteBox);
-        pasteBox.KeyDown += (sender, args) => OnPasteKeyDown(pasteBox, args);
+        pasteBox.LostFocus += (sender, args) => ApplyPasteChord(pasteBox);
+        pasteBox.KeyDown += (sender, args) => OnEnter(args, () => ApplyPasteChord(pasteBox));
 
         List<UIElement> pasteRows =
         [
@@ -564,8 +554,8 @@ public sealed partial class MainPage : Page
             FontSize = Kit.Pixels(Kit.Rank.Body),
             HorizontalAlignment = HorizontalAlignment.Right,
         };
-        feedbackBox.LostFocus += (sender, args) => OnFeedbackLostFocus(feedbackBox);
-        feedbackBox.KeyDown += (sender, args) => OnFeedbackKeyDown(feedbackBox, args);
+        feedbackBox.LostFocus += (sender, args) => FeedbackChordAccepted(feedbackBox);
+        feedbackBox.KeyDown += (sender, args) => FeedbackChordKeyDown(feedbackBox, args);
 
         List<UIElement> feedbackRows =
         [

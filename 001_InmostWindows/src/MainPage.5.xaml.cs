@@ -137,53 +137,6 @@ public sealed partial class MainPage : Page
         string Size,
         string Status);
 
-    /// <summary>One figure-plus-label reading, for the two panels below the grid.</summary>
-    private readonly partial struct RowReading : IEquatable<RowReading>
-    {
-        /// <summary>
-        /// Returning true tells the generated ToString that members were written.
-        /// </summary>
-        private bool PrintMembers(StringBuilder builder)
-        {
-            builder.Append("Label = ");
-            builder.Append(Label);
-            builder.Append(", Line = ");
-            builder.Append(Line);
-            return true;
-        }
-
-        /// <summary>
-        /// Defined through == so the two operators can never disagree.
-        /// </summary>
-        public static bool operator !=(RowReading left, RowReading right) => !(left == right);
-
-        public static bool operator ==(RowReading left, RowReading right) => left.Equals(right);
-
-        /// <summary>
-        /// Hashes the same two fields Equals compares; change them together or equal readings may
-        /// hash apart.
-        /// </summary>
-        public override int GetHashCode() =>
-            EqualityComparer<string>.Default.GetHashCode(ys) * -1521134295
-            + EqualityComparer<string>.Default.GetHashCode(yt);
-
-        public override bool Equals(object obj) => obj is RowReading other && Equals(other);
-
-        public bool Equals(RowReading other) =>
-            EqualityComparer<string>.Default.Equals(ys, other.ys)
-            && EqualityComparer<string>.Default.Equals(yt, other.yt);
-
-        /// <summary>
-        /// The order Label, Line fixes how positional patterns and tuple assignment unpack a
-        /// reading.
-        /// </summary>
-        public void Deconstruct(out string Label, out string Line)
-        {
-            Label = this.Label;
-            Line = this.Line;
-        }
-    }
-
     /// <summary>One bundled model's panel, drawn.</summary>
     private sealed record DrawnPanel(
         string Title,

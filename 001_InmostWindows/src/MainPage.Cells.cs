@@ -89,8 +89,8 @@ public sealed partial class MainPage
                 ? " (" + string.Join(", ", drawn.Where(model => model.Lines != 1 || model.Note.Length == 0).Select(model => model.Name)) + ")"
                 : string.Empty));
 
-        var missing = drawn.Where(model => ModelDownload.IsMissing(model.Status)).ToList();
-        var offering = missing.Where(model => ModelDownload.OffersDownload(model.Status)).ToList();
+        var missing = drawn.Where(IsModelMissing).ToList();
+        var offering = missing.Where(OffersDownload).ToList();
         Log.Write($"models-test: downloads={offering.Count} missing={missing.Count}"
             + (missing.Count > 0 ? " (" + string.Join(", ", missing.Select(model => model.Name)) + ")" : string.Empty));
         foreach (var row in missing)
@@ -281,5 +281,99 @@ public sealed partial class MainPage
             block.Text = text;
             element.Measure(unbounded);
         }
+    }
+
+    /// <summary>
+    /// The head row's right edges for columns 1 to 5, as many as it draws, so a missing head
+    /// shows as a short array rather than as an edge at zero.
+    /// </summary>
+    private double[] HeadRights()
+    {
+        if (GridRows(PageHost).FirstOrDefault(IsModelHeadRow) is not { } heads)
+            return [];
+        return Enumerable.Range(1, 5)
+            .Select(column => heads.Children.OfType<FrameworkElement>().FirstOrDefault(child => InColumn(child, column)))
+            .OfType<FrameworkElement>()
+            .Select(RightEdge)
+            .ToArray();
+    }
+
+    /// <summary>Where an element ends on the page, so cells and heads compare in one frame.</summary>
+    private double RightEdge(FrameworkElement element) => Place(element, PageHost).X + element.ActualWidth;
+
+    /// <summary>Every text a cell draws, in tree order; a cell that is itself a text gives its own.</summary>
+    private static IEnumerable<string> CellTexts(FrameworkElement cell) =>
+        (cell is TextBlock block ? new[] { block } : Texts(cell)).Select(TextOf);
+
+    /// <summary>
+    /// The text a status press draws its word in. A press not yet laid out has none, so a press
+    /// label of its word stands in, measured as the kit measures every pressed word.
+    /// </summary>
+    private static TextBlock CellBlock(Button press) => Texts(press).FirstOrDefault() ?? Kit.PressLabel(ButtonLabel(press));
+
+    /// <summary>
+    /// Each head's single-line width against the width its column gives it, judged as the rail
+    /// is. Half a pixel is allowed: columns are laid out to whole device pixels.
+    /// </summary>
+    private (bool, string, string) HeadingsFit()
+    {
+        if (GridRows(PageHost).FirstOrDefault(IsModelHeadRow) is not { } heads)
+            return Fit.Judge([], 0.5);
+        return Fit.Judge(heads.Children.OfType<FrameworkElement>()
+            .Select(head => FitEntry(head, heads, Grid.GetColumn(head))), 0.5);
+    }
+
+    /// <summary>Every figure of every model row, accuracy to languages, against its column.</summary>
+    private (bool, string, string) FiguresFit() =>
+        Fit.Judge(GridRows(PageHost).Where(IsModelRow)
+            .SelectMany(row => row.Children.OfType<FrameworkElement>()
+                .Where(cell => Grid.GetColumn(cell) is >= 1 and <= 4)
+                .Select(cell => FitEntry(cell, row, Grid.GetColumn(cell)))), 0.5);
+
+    /// <summary>
+    /// One cell's reading: its first text, the width it asks for on one line, and its column's
+    /// laid-out width.
+    /// </summary>
+    private static Fit.Entry FitEntry(FrameworkElement cell, Grid row, int column)
+    {
+        string word = CellTexts(cell).FirstOrDefault(IsWritten) ?? string.Empty;
+        cell.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+        return new Fit.Entry($"{column}:{word}", word, cell.DesiredSize.Width, row.ColumnDefinitions[column].ActualWidth);
+    }
+
+    /// <summary>
+    /// The drawn table against the page: its columns as laid out, with the name column asking
+    /// for its widest name. The panel's edge and padding come off both sides of the page.
+    /// </summary>
+    private (bool, double, double, double) DrawnTableFit(double page)
+    {
+        if (GridRows(PageHost).FirstOrDefault(IsModelHeadRow) is not { } heads)
+            return TableFit.Judge([], 0, 0, page, double.NaN);
+        double nameWanted = GridRows(PageHost).Where(IsModelRow)
+            .SelectMany(row => row.Children.OfType<FrameworkElement>().Where(cell => InColumn(cell, 0)))
+            .Select(cell => FitEntry(cell, heads, 0).Wanted)
+            .DefaultIfEmpty(double.NaN)
+            .Max();
+        return TableFit.Judge(heads.ColumnDefinitions.Select(column => column.ActualWidth),
+            heads.ColumnSpacing, heads.Padding.Left + heads.Padding.Right,
+            page - 2 * Place(heads, PageHost).X, nameWanted);
+    }
+
+    /// <summary>
+    /// Opens a row's details as tapping it does, and reads the words the details panel shows
+    /// under its title; closing gives nothing back.
+    /// </summary>
+    private string OpenModelDetails(string name, bool close)
+    {
+        string id = EngineCatalog.All.Where(model => model.Name == name).Select(model => model.Id).FirstOrDefault() ?? string.Empty;
+        _modelDetails = close ? string.Empty : id;
+        Log.Write($"window: model details {(_modelDetails.Length == 0 ? "closed" : _modelDetails)}");
+        BuildPage();
+        PageScroll.UpdateLayout();
+        if (_modelDetails.Length == 0)
+            return string.Empty;
+        Border? panel = Descendants(PageHost).OfType<Border>().FirstOrDefault(border =>
+            border.Child is StackPanel stack && string.Equals(Texts(stack).FirstOrDefault()?.Text, name, StringComparison.OrdinalIgnoreCase));
+        return panel == null ? string.Empty : string.Join(" ", Texts(panel).Skip(1).Select(TextOf).Where(IsWritten));
     }
 }

@@ -17,7 +17,7 @@ using WinRT;
 
 namespace Inmost_Windows;
 
-public sealed partial class MainPage : Page, global::Microsoft.UI.Xaml.Markup.IComponentConnector
+public sealed partial class MainPage : Page
 {
     /// <summary>
     /// Reads back every five-column grid under the page that is not a head row, one record per row.
@@ -185,7 +185,7 @@ public sealed partial class MainPage : Page, global::Microsoft.UI.Xaml.Markup.IC
     }
 
     private static FrameworkElement StatusCell(string word, Color color, Action? pressed)
-        => ModelDownload.VoiceOf(word) is var voice && voice != CellVoice.Ordinary ? Kit.WordLabel(word, color, voice) : SmallButton(word, pressed ?? new Action(() => { }));
+        => ModelDownload.VoiceOf(word) is var voice && voice != CellVoice.Press ? Kit.WordLabel(word, color, voice) : SmallButton(word, pressed ?? new Action(() => { }));
 
     // One table for the headings and every model, so the columns line up.
     private static Grid TableGrid(double? height = null)
@@ -211,7 +211,7 @@ public sealed partial class MainPage : Page, global::Microsoft.UI.Xaml.Markup.IC
     private Grid TableHeads()
     {
         Grid heads = TableGrid(height: 24);
-        Place(heads, HeadingButton("Model", ModelSortKey.Name, HorizontalAlignment.Left), 0, HorizontalAlignment.Left);
+        Place(heads, HeadingButton("Model", ModelSortKey.BestMix, HorizontalAlignment.Left), 0, HorizontalAlignment.Left);
         Place(heads, HeadingButton("Accuracy", ModelSortKey.Accuracy), 1, HorizontalAlignment.Right);
         Place(heads, HeadingButton("Speed", ModelSortKey.Speed), 2, HorizontalAlignment.Right);
         Place(heads, HeadingButton("Size", ModelSortKey.Size), 3, HorizontalAlignment.Right);
@@ -235,7 +235,7 @@ public sealed partial class MainPage : Page, global::Microsoft.UI.Xaml.Markup.IC
         bool active = _modelOrder.Key == key;
         // The name heading reads BEST MIX while it sets the order. The other headings add ↓ or ↑
         // only while active.
-        string caption = key == ModelSortKey.Name
+        string caption = key == ModelSortKey.BestMix
             ? active ? "BEST MIX" : "MODEL"
             : TitleFor(key) + (active ? _modelOrder.Descending ? " ↓" : " ↑" : string.Empty);
         Button button = new()
@@ -247,13 +247,13 @@ public sealed partial class MainPage : Page, global::Microsoft.UI.Xaml.Markup.IC
             VerticalAlignment = VerticalAlignment.Center,
             MinWidth = 0,
         };
-        Kit.Press(button, lit: true, primary: false);
-        ToolTipService.SetToolTip(button, key == ModelSortKey.Name ? "Best first: accuracy counts most, speed next" : $"Sort by {TitleFor(key).ToLowerInvariant()}");
+        Kit.Press(button, quiet: true);
+        ToolTipService.SetToolTip(button, key == ModelSortKey.BestMix ? "Best first: accuracy counts most, speed next" : $"Sort by {TitleFor(key).ToLowerInvariant()}");
         button.Click += (_, _) =>
         {
             // Pressing the name heading always restores the default order. Other headings go
             // through Pressed.
-            _modelOrder = key == ModelSortKey.Name ? new ModelOrder(ModelSortKey.Name) : _modelOrder.Pressed(key);
+            _modelOrder = key == ModelSortKey.BestMix ? new ModelOrder(ModelSortKey.BestMix, ModelOrder.DefaultDescending(ModelSortKey.BestMix)) : _modelOrder.Pressed(key);
             Log.Write($"window: models sorted {_modelOrder.Caption}");
             BuildPage();
         };
@@ -313,9 +313,9 @@ public sealed partial class MainPage : Page, global::Microsoft.UI.Xaml.Markup.IC
         ModelStatus.Reading reading = ModelStatus.Of(model.Id, onDisk, downloading.Phase, downloading.Fraction, serving, picked, takeOpen);
         FrameworkElement statusCell = reading.Kind switch
         {
-            ModelStatus.Kind.Startable => StatusCell(reading.Word, Neon.Cyan, pressed: () => StartDownload(model)),
-            ModelStatus.Kind.Writing => StatusCell(reading.Word, Neon.Cyan, null),
-            ModelStatus.Kind.Unreadable => StatusCell(reading.Word, Neon.Violet, null),
+            ModelStatus.Kind.Download => StatusCell(reading.Word, Neon.Cyan, pressed: () => StartDownload(model)),
+            ModelStatus.Kind.Active => StatusCell(reading.Word, Neon.Cyan, null),
+            ModelStatus.Kind.Waiting => StatusCell(reading.Word, Neon.Violet, null),
             _ => StatusCell(reading.Word, Neon.Cyan, pressed: () => Pick(model)),
         };
         // A fixed-width slot, so labels and buttons end on the same edge. A button is stretched to

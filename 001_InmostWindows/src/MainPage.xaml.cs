@@ -30,7 +30,7 @@ public sealed partial class MainPage : Page
     bool _askedLanguages;
 
     const int ListedRules = 6;
-    RewriteSortKey _rewriteOrder = RewriteSortKey.ByPrefix;
+    RewriteSortKey _rewriteOrder = RewriteSortKey.Score;
 
     // The rules-only caption, and the AutomationProperties ids the tour
     // finds its rewrite rows by.
@@ -70,7 +70,7 @@ public sealed partial class MainPage : Page
     ModelOrder _modelOrder = ModelOrder.Default;
     string _modelDetails = string.Empty;
 
-    bool _rewriteDescending = RewriteModels.DefaultDescending(RewriteSortKey.ByPrefix);
+    bool _rewriteDescending = RewriteModels.DefaultDescending(RewriteSortKey.Score);
 
     public MainPage()
     {
@@ -160,7 +160,7 @@ public sealed partial class MainPage : Page
         string engineBefore = App.Settings.RewriteEngineId;
         try
         {
-            foreach (RewriteEngine engine in new[] { RewriteEngine.Rules, RewriteEngine.Model })
+            foreach (RewriteEngine engine in new[] { RewriteEngine.Rules, RewriteEngine.Local })
             {
                 App.Settings.RewriteEngineId = RewriteEngines.ToId(engine);
                 Select("rewrite");
@@ -191,7 +191,7 @@ public sealed partial class MainPage : Page
         string engineBefore = App.Settings.RewriteEngineId;
         try
         {
-            foreach (RewriteEngine engine in new[] { RewriteEngine.Model, RewriteEngine.Rules })
+            foreach (RewriteEngine engine in new[] { RewriteEngine.Local, RewriteEngine.Rules })
             {
                 App.Settings.RewriteEngineId = RewriteEngines.ToId(engine);
                 Select("rewrite");
@@ -224,7 +224,7 @@ public sealed partial class MainPage : Page
                     $"catalog={labels.SequenceEqual(catalog)}");
             }
 
-            App.Settings.RewriteEngineId = RewriteEngines.ToId(RewriteEngine.Model);
+            App.Settings.RewriteEngineId = RewriteEngines.ToId(RewriteEngine.Local);
             Select("rewrite");
             BuildPage();
             ConstrainPage();

@@ -30,12 +30,7 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Inmost.Build;
-using Inmost.Account;
 using Inmost.Core;
-using Inmost.Host;
-using Inmost.Vision;
-using Inmost.Voice;
 using WinRT;
 using static Inmost_Windows.Kit;
 using Windows.ApplicationModel.DataTransfer;
@@ -52,13 +47,8 @@ using Windows.Web.Http;
 using Windows.Web.Http.Headers;
 using Windows.Web;
 using WinRT.Interop;
-using Inmost.Edge;
-using Inmost.Speak;
 using Windows.Media.Playback;
-using InmostAccount = Inmost.Account.Account;
 using Process = System.Diagnostics.Process;
-using Scheduler = Inmost.Release.Scheduler;
-using Updater = Inmost.Release.Updater;
 
 
 namespace Inmost_Windows;
@@ -136,12 +126,12 @@ internal sealed class ModelDownloads
         lock (_sync)
         {
             // Refused while any download holds the slot, or while this id's row still reads
-            // Running.
-            if (_running is not null || (_rows.TryGetValue(id, out DownloadRow current) && current.Phase == DownloadPhase.Running))
+            // Downloading.
+            if (_running is not null || (_rows.TryGetValue(id, out DownloadRow current) && current.Phase == DownloadPhase.Downloading))
                 return false;
             _running = id;
             // The fraction stays null until the fetcher reports its first share.
-            _rows[id] = new DownloadRow(DownloadPhase.Running, null, string.Empty);
+            _rows[id] = new DownloadRow(DownloadPhase.Downloading, null, string.Empty);
         }
         return true;
     }
@@ -149,7 +139,7 @@ internal sealed class ModelDownloads
     private void Progress(string id, double? share)
     {
         lock (_sync)
-            _rows[id] = new DownloadRow(DownloadPhase.Running, share, string.Empty);
+            _rows[id] = new DownloadRow(DownloadPhase.Downloading, share, string.Empty);
         // Raised outside the lock so handlers never run while it is held.
         Changed?.Invoke();
     }
@@ -165,7 +155,7 @@ internal sealed class ModelDownloads
             {
                 long bytes = await fetch(fetcher).ConfigureAwait(false);
                 lock (_sync)
-                    _rows[id] = new DownloadRow(DownloadPhase.Applied, null, string.Empty);
+                    _rows[id] = new DownloadRow(DownloadPhase.Done, null, string.Empty);
                 Log.Write("download: done " + id + " bytes=" + bytes + " at " + destination());
             }
             catch (Exception failed)

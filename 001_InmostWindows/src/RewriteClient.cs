@@ -50,12 +50,12 @@ internal static class RewriteClient
         var judged = RewriteClean.Judge(reply, RewriteClean.PromptText(text), chosen.Guard);
         LastNote = judged.Outcome switch
         {
-            RewriteClean.Outcome.Rewrote => $"rewrote {text.Length} chars into {judged.Text.Length}",
+            RewriteClean.Outcome.Text => $"rewrote {text.Length} chars into {judged.Text.Length}",
             RewriteClean.Outcome.Empty => "the model answered with nothing",
             _ => "refused (" + judged.Refusal?.Kind + ")",
         };
         // Empty and refused outcomes, like transport failures, return the dictated text untouched.
-        return judged.Outcome == RewriteClean.Outcome.Rewrote ? judged.Text : text;
+        return judged.Outcome == RewriteClean.Outcome.Text ? judged.Text : text;
     }
 
     // One physical exchange. Null means it failed; the reason is in LastNote.

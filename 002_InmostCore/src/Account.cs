@@ -98,7 +98,7 @@ public static class Accounts
                 id = view.Id,
                 identities = view.Identities.Select(identity => new
                 {
-                    email = identity.Email ?? identity.Provider,
+                    email = identity.Email,
                     provider = identity.Provider,
                     email_address = identity.Email,
                 }),

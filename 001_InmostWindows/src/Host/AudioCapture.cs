@@ -949,3 +949,12 @@ internal sealed class AudioCapture
     private static string Describe(NAudio.Wave.WaveFormat format)
         => $"{format.SampleRate} Hz {format.Channels} ch {format.BitsPerSample}-bit {format.Encoding}";
 }
+
+/// <summary>
+/// One take's audio. Error is empty when Ok; a failed take may still carry the audio collected
+/// so far, and VoicedBatches counts its tenths of a second whose peak passed 0.01.
+/// </summary>
+internal sealed record CaptureResult(bool Ok, string Error, byte[]? Wav, double Seconds, int VoicedBatches, float Peak)
+{
+    public static CaptureResult Failed(string error) => new(false, error, null, 0, 0, 0);
+}

@@ -136,7 +136,7 @@ internal sealed class DictationController
             // The engine is still finishing the take the Escape paused. Resuming underneath would re-open
             // the microphone and splice the audio in behind the text the pill is about to insert, so the
             // chord waits out that one moment and lands in that state.
-            if (_flow.Hold == PauseHold.Waiting)
+            if (_flow.Hold == PauseHold.Engine)
             {
                 Log.Write("dictation: the engine is still finishing the paused take, so the chord waits for it");
                 return;
@@ -148,7 +148,7 @@ internal sealed class DictationController
 
         if (_flow.TryStop())
         {
-            FinishAsync(insert: true);
+            _ = FinishAsync(insert: true);
             return;
         }
 
@@ -422,7 +422,7 @@ internal sealed class DictationController
     {
         // While the engine is still finishing the take the pill is in no state to pause, so this only
         // marks the text the engine already produced as held.
-        if (_flow.Current == DictationState.Decoding)
+        if (_flow.Current == DictationState.Working)
         {
             if (!_flow.TryPauseDecoding())
             {
@@ -481,7 +481,7 @@ internal sealed class DictationController
 
         // The pill says why the take ended here. A take that is no longer paused, because the hotkey has
         // already started a new one, is left alone.
-        if (!ResumeRefusal.Refuse(microphoneOpened: false, _flow.Current))
+        if (!ResumeRefusal.Refuse(opened: false, _flow.Current))
         {
             return;
         }
@@ -502,7 +502,7 @@ internal sealed class DictationController
         // Any other verdict reports the pill as free to close without touching the take.
         switch (PillClose.Decide(_flow.Current, _testTake))
         {
-            case PillClose.Action.Abandon:
+            case PillClose.Action.EndTake:
                 var from = _flow.Current;
                 _autoStop?.Cancel();
                 _autoStop = null;
@@ -512,7 +512,7 @@ internal sealed class DictationController
                 _flow.Idle();
                 Log.Write($"dictation: abandoned on the pill's close from {from}, nothing inserted");
                 return true;
-            case PillClose.Action.Refuse:
+            case PillClose.Action.KeepPill:
                 Log.Write($"dictation: the pill's close was refused, the engine owns the take ({_flow.Current}), so the pill stays");
                 return false;
             default:
@@ -731,7 +731,7 @@ internal sealed class DictationController
         LastProblem = sentence;
         if (DictationProblems.AlsoNotifies(sentence))
         {
-            _tray.Notify("Inmost could not type there", sentence, isError: true);
+            _tray.Notify("Inmost could not type there", sentence, warning: true);
         }
 
         var trace = TraceFor(take);

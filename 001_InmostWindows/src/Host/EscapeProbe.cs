@@ -24,7 +24,7 @@ internal static class EscapeProbe
 
     public static async Task<int> RunAsync(
         DictationController dictation,
-        DispatcherQueue? dispatcher,
+        Microsoft.UI.Dispatching.DispatcherQueue? dispatcher,
         Chord chord,
         bool chordIsOurs,
         Func<bool> closePill)

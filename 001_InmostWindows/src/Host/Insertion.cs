@@ -88,7 +88,7 @@ internal static class Insertion
                     IsDown(NativeMethods.VK_MENU),
                     IsDown(NativeMethods.VK_SHIFT)),
                 waited);
-            if (gate != PasteGate.WaitAndAsk) return gate;
+            if (gate != PasteGate.Wait) return gate;
             Thread.Sleep(20);
             waited += 20;
         }
@@ -117,7 +117,7 @@ internal static class Insertion
     {
         // A held Shift or Alt would turn Ctrl+V into some other chord, so any still down are
         // released first.
-        if (WaitForModifierRelease() == PasteGate.SendAnyway)
+        if (WaitForModifierRelease() == PasteGate.ReleaseFirst)
         {
             var releases = new List<NativeMethods.INPUT>(3);
             if (IsDown(NativeMethods.VK_CONTROL)) releases.Add(Key(NativeMethods.VK_CONTROL, down: false));
@@ -205,10 +205,10 @@ internal static class Insertion
     {
         var modifiers = new List<int>(4);
         if (chord.Modifiers.HasFlag(ChordModifiers.Control)) modifiers.Add(NativeMethods.VK_CONTROL);
-        if (chord.Modifiers.HasFlag(ChordModifiers.Option)) modifiers.Add(NativeMethods.VK_MENU);
+        if (chord.Modifiers.HasFlag(ChordModifiers.Alt)) modifiers.Add(NativeMethods.VK_MENU);
         if (chord.Modifiers.HasFlag(ChordModifiers.Shift)) modifiers.Add(NativeMethods.VK_SHIFT);
         // Command is sent as the left Windows key.
-        if (chord.Modifiers.HasFlag(ChordModifiers.Command)) modifiers.Add(NativeMethods.VK_LWIN);
+        if (chord.Modifiers.HasFlag(ChordModifiers.Win)) modifiers.Add(NativeMethods.VK_LWIN);
 
         var inputs = new List<NativeMethods.INPUT>();
         foreach (var modifier in modifiers) inputs.Add(Key(modifier, down: true));

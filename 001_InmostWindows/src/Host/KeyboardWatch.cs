@@ -133,7 +133,7 @@ internal sealed class KeyboardWatch : IDisposable
         if (IsDown(NativeMethods.VkMenu)) held |= ChordModifiers.Alt;
         if (IsDown(NativeMethods.VkShift)) held |= ChordModifiers.Shift;
         if (IsDown(NativeMethods.VkLWin) || IsDown(NativeMethods.VkRWin))
-            held |= ChordModifiers.Meta;
+            held |= ChordModifiers.Win;
         return EscapeKey.IsTheKey(pressed, chord, held);
     }
 

@@ -41,8 +41,8 @@ internal static class LoginItem
             // configured.
             return key.GetValue(OwnedValueName) is string value
                     && value.Contains(ValueName, StringComparison.OrdinalIgnoreCase)
-                ? LoginReading.Enabled
-                : LoginReading.NotConfigured;
+                ? LoginReading.On
+                : LoginReading.Off;
         }
         catch (Exception fault)
         {
@@ -52,7 +52,7 @@ internal static class LoginItem
         }
     }
 
-    public static bool IsEnabled() => Read() == LoginReading.Enabled;
+    public static bool IsEnabled() => Read() == LoginReading.On;
 
     /// Writes or removes the item and returns what is now true of it. A
     /// failure leaves the key as it was, and the caller is told nothing was

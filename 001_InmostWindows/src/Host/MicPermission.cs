@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using Inmost.Core;
 
 namespace Inmost_Windows.Host;
@@ -28,15 +27,6 @@ internal static class MicPermission
     private const int RegSz = 1;
     private const string ConsentStoreRoot =
         @"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone";
-
-    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "RegOpenKeyExW")]
-    private static extern int RegOpenKeyExW(nint key, string subKey, int options, int desired, out nint result);
-
-    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "RegQueryValueExW")]
-    private static extern int RegQueryValueExW(nint key, string name, nint reserved, out int type, byte[]? data, ref int size);
-
-    [DllImport("advapi32.dll", SetLastError = true, EntryPoint = "RegCloseKey")]
-    private static extern int RegCloseKey(nint key);
 
     /// The current state of the consent. The answer at the root of the store is
     /// read before the app's own answer because it refuses every app.
@@ -135,9 +125,9 @@ internal static class MicPermission
 
     public static string Label(MicConsent consent) => consent switch
     {
-        MicConsent.Granted => MicGrant.Label(GrantState.Granted),
-        MicConsent.Denied => MicGrant.Label(GrantState.Denied),
-        MicConsent.NotAsked => MicGrant.Label(GrantState.NotAsked),
+        MicConsent.Granted => MicGrant.Label(GrantState.Allowed),
+        MicConsent.Denied => MicGrant.Label(GrantState.Blocked),
+        MicConsent.NotAsked => MicGrant.Label(GrantState.NotUsed),
         _ => MicGrant.Label(GrantState.Unknown),
     };
 
@@ -173,7 +163,7 @@ internal static class MicPermission
     private static string? ReadValue(string subKey)
     {
         // Every nonzero status, not-found included, reads as "no answer".
-        if (RegOpenKeyExW(new nint(HkeyCurrentUser), subKey, 0, KeyRead, out var key)
+        if (NativeMethods.RegOpenKeyExW(new nint(HkeyCurrentUser), subKey, 0, KeyRead, out var key)
             != 0)
         {
             return null;
@@ -182,7 +172,7 @@ internal static class MicPermission
         {
             var byteLength = 0;
             // With a null buffer, the first call reports only the type and the size in bytes.
-            if (RegQueryValueExW(key, "Value", nint.Zero, out var type, null, ref byteLength)
+            if (NativeMethods.RegQueryValueExW(key, "Value", nint.Zero, out var type, null, ref byteLength)
                 != 0)
             {
                 return null;
@@ -193,7 +183,7 @@ internal static class MicPermission
 
             var buffer = new byte[byteLength];
             // The second call fills the buffer and sets byteLength to the count actually written.
-            if (RegQueryValueExW(key, "Value", nint.Zero, out _, buffer, ref byteLength) != 0)
+            if (NativeMethods.RegQueryValueExW(key, "Value", nint.Zero, out _, buffer, ref byteLength) != 0)
                 return null;
             return System.Text.Encoding.Unicode
                 .GetString(buffer, 0, Math.Max(0, byteLength - sizeof(char)))
@@ -203,7 +193,7 @@ internal static class MicPermission
         {
             // The handle is closed on every path once the open has succeeded, including the early
             // returns.
-            RegCloseKey(key);
+            NativeMethods.RegCloseKey(key);
         }
     }
 }

@@ -196,11 +196,11 @@ namespace Inmost_Windows.Host
             {
                 switch (TrayClick.Decide(TrayClick.Code(lParam.ToInt64())))
                 {
-                    case TrayAction.OpenSettings:
+                    case TrayAction.Open:
                         Log.Write($"tray: {TrayClick.Describe(TrayClick.Code(lParam.ToInt64()))}");
                         SettingsRequested?.Invoke();
                         return IntPtr.Zero;
-                    case TrayAction.ShowMenu:
+                    case TrayAction.Menu:
                         ShowMenu();
                         return IntPtr.Zero;
                 }
