@@ -121,7 +121,7 @@ public sealed partial class MainPage
             new Inmost.Core.Troubleshooting.TroubleshootingInputs(
                 Grant(Host.MicPermission.Read()), App.Tray.HotkeyRegistered, App.Tray.Chord,
                 App.Tray.FeedbackHotkeyRegistered, App.Tray.FeedbackChord,
-                App.Engine.Ready, App.Engine.Model, App.Engine.LastError,
+                App.Engine.Ready, Inmost.Core.EngineCatalog.IdOf(App.Engine.Model), App.Engine.LastError,
                 Inmost.Core.EngineCatalog.Installed(), App.Settings.Model,
                 Inmost.Core.TakeTiming.Read(Inmost.Core.InmostPaths.TakeTimingFile)));
         Inmost.Core.Log.Write($"troubleshooting: read rows={checks.Length} " +
@@ -179,7 +179,7 @@ public sealed partial class MainPage
     /// </summary>
     private static Inmost.Core.SetupRepeat.Facts SetupRepeatFacts() => new(
         Inmost.Core.EngineHost.Located() != null,
-        App.Engine.Ready, App.Engine.Model,
+        App.Engine.Ready, Inmost.Core.EngineCatalog.IdOf(App.Engine.Model),
         Inmost.Core.ModelFolderReading.Read(Inmost.Core.InmostPaths.ModelsDir),
         App.Settings.Model,
         Grant(Host.MicPermission.Read()),

@@ -254,9 +254,9 @@ namespace Inmost.Core
                 return true;
             }
 
-            // The F test is case-sensitive and the rest goes through int.TryParse. So "F05" reads
-            // as F5 and is written back as "F5", but "f5" is not read as a function key.
-            if (name.StartsWith('F') &&
+            // The F test ignores case and the rest goes through int.TryParse. So "f05" reads as F5
+            // and is written back as "F5".
+            if (name.StartsWith("F", StringComparison.OrdinalIgnoreCase) &&
                 int.TryParse(name[1..], out var function) &&
                 function is >= 1 and <= 24)
             {

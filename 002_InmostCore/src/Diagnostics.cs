@@ -38,12 +38,11 @@ public static class Diagnostics
         var history = Path.Combine(root, "history.json");
         var kept = new TakeHistory(history, 20).Load();
         var log = Path.Combine(logs, "inmost.log");
-        // The model count takes only .gguf names, while the model byte total sums every file in
-        // the models folder, whatever its extension.
         return new DiagnosticsNumbers(
             recordings.Length, recordings.Sum(Size),
             kept.Count, File.Exists(history) ? new FileInfo(history).Length : 0,
-            model.Count(path => path.EndsWith(".gguf", StringComparison.OrdinalIgnoreCase)),
+            model.Count(path => path.EndsWith(".gguf", StringComparison.OrdinalIgnoreCase)
+                                || path.EndsWith(".bin", StringComparison.OrdinalIgnoreCase)),
             model.Sum(Size),
             File.Exists(log) ? new FileInfo(log).Length : 0,
             version, build, lastTake);

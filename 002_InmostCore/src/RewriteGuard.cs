@@ -35,7 +35,7 @@ public static class RewriteGuard
 
         // Dropped and Added leave these two to the guard: a negation that appears or disappears
         // turns the sentence around, and a promise nobody made commits the speaker.
-        if (said.Negations != take.Negations)
+        if (said.Negations != take.Negations || PrefixNegates(said.Words, take.Words) || PrefixNegates(take.Words, said.Words))
             return new Refusal("negation", "A negation appears or disappears in the answer.");
         if (said.Promises > take.Promises)
             return new Refusal("promise", "The answer makes a promise the speaker did not make.");
@@ -60,6 +60,16 @@ public static class RewriteGuard
         return RewriteFacts.Folded(answer.Words).Count(word => !take.Numbers.Contains(word) &&
             !said.Any(spoken => RewriteFacts.SameWord(spoken, word) || RewriteFacts.Respelling(spoken, word)));
     }
+
+    /// <summary>
+    /// Whether one text says a word of the other with a negating prefix put before it, a word the
+    /// other never says itself: "clear" turned "unclear", or, read the other way, "unclear" turned
+    /// "clear". The negation count sees neither, since the prefix sits inside the word.
+    /// </summary>
+    private static bool PrefixNegates(IReadOnlyList<string> words, IReadOnlyList<string> other) =>
+        words.Any(word => !other.Contains(word) && RewriteGuardVocabulary.NegatingPrefixes.Any(prefix =>
+            word.Length > prefix.Length && word.StartsWith(prefix, StringComparison.Ordinal) &&
+            other.Contains(word[prefix.Length..])));
 
     /// <summary>
     /// The word counts each class allows. A take shorter than ShortTextAllowance words is measured

@@ -8,6 +8,7 @@ public class ChordTests
     [Theory]
     [InlineData("alt+CONTROL+space", "Ctrl+Alt+Space")]
     [InlineData(" windows + shift + F5 ", "Win+Shift+F5")]
+    [InlineData("ctrl+alt+f5", "Ctrl+Alt+F5")]
     public void ChordReadsInAnyOrderAndCase(string text, string display)
     {
         Assert.True(Chord.TryParse(text, out var chord));

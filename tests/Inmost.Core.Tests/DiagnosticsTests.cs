@@ -5,7 +5,7 @@ namespace Inmost.Core.Tests;
 
 public class DiagnosticsTests
 {
-    /// <summary>Job 19 as AdvancedPage reads the data folder: recordings, kept takes, models, the log and the last take, on the ids the panel asks for.</summary>
+    /// <summary>Job 19 as AdvancedPage reads the data folder: recordings, kept takes, speech and rewrite models, the log and the last take, on the ids the panel asks for.</summary>
     [Fact]
     public void DataFolderIsCounted()
     {
@@ -15,11 +15,12 @@ public class DiagnosticsTests
         File.WriteAllBytes(Path.Combine(root, "logs", "take-20250101-000000.wav"), new byte[2048]);
         File.WriteAllBytes(Path.Combine(root, "logs", "inmost.log"), new byte[300]);
         File.WriteAllBytes(Path.Combine(root, "models", "qwen.gguf"), new byte[3 << 20]);
+        File.WriteAllBytes(Path.Combine(root, "models", "ggml-base.en.bin"), new byte[1 << 20]);
         new TakeHistory(Path.Combine(root, TakeHistory.FileName)).Keep("hello", "1", DateTimeOffset.Now, _ => { });
         var timing = new TakeTiming { Outcome = TakeTiming.Inserted, Stages = [new("press", 0), new("paste", 412)] };
         var numbers = Diagnostics.Read(root, "1.2.0", "abc123", timing);
         Assert.Equal(
-            ["recordings=1 · 2 KB", "kept=1 · 1 KB", "models=1 · 3 MB", "log=1 KB", "last-take=0.41 s, inserted", "version=1.2.0", "build=abc123"],
+            ["recordings=1 · 2 KB", "kept=1 · 1 KB", "models=2 · 4 MB", "log=1 KB", "last-take=0.41 s, inserted", "version=1.2.0", "build=abc123"],
             Diagnostics.Rows(numbers).Select(row => $"{row.Id}={row.Value}"));
         Assert.Equal("1 KEPT", Diagnostics.Summary(numbers));
     }

@@ -31,6 +31,16 @@ public class RewriteGuardTests
         Assert.Equal(kind, judged.Refusal?.Kind);
     }
 
+    /// <summary>A negation made or unmade by a prefix, under every class, as RewriteClient judges an answer.</summary>
+    [Theory]
+    [InlineData("The plan is unclear.", "the plan is clear")]
+    [InlineData("The plan is clear.", "the plan is unclear")]
+    public void RefusesANegatingPrefix(string raw, string take)
+    {
+        foreach (var guard in Enum.GetValues<RewriteGuardClass>())
+            Assert.Equal("negation", RewriteClean.Judge(raw, RewriteClean.PromptText(take), guard).Refusal?.Kind);
+    }
+
     [Theory]
     [InlineData("um, you know, testing", "testing")]
     [InlineData("Yeah, run the tests", "Yeah, run the tests")]

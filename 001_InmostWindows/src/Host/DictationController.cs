@@ -985,15 +985,16 @@ internal sealed class DictationController
     }
 
     /// <summary>
-    /// Each save overwrites the same file. A write failure is only logged and never fails the take.
+    /// Each take is kept as its own take-*.wav in logs, where Diagnostics counts the recordings.
+    /// A write failure is only logged and never fails the take.
     /// </summary>
     static void Save(byte[] wav)
     {
-        // Only the most recent dictation is kept.
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(InmostPaths.TakeFile(DateTime.UtcNow))!);
-            File.WriteAllBytes(Path.Combine(InmostPaths.Root, "takes", "last.wav"), wav);
+            var file = InmostPaths.TakeFile(DateTime.UtcNow);
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllBytes(file, wav);
         }
         catch (Exception ex)
         {
