@@ -24,6 +24,20 @@ public class AccountsTests
             account.Identities.Select(identity => (identity.Provider, identity.Email)));
     }
 
+    /// <summary>Job 15 as GoogleSignIn reads the fragment its landing page posts back: a finished
+    /// sign-in is a session in the state the PC minted, a refused one says why.</summary>
+    [Fact]
+    public void GoogleHandbackReadsASessionOrARefusal()
+    {
+        var signedIn = AccountHandback.Read("#" + "token=t-1&expires_at=2026-12-31T08%3A00%3A00Z&state=s-1");
+        Assert.Equal(new AccountHandback("t-1", "2026-12-31T08:00:00Z", "s-1", null), signedIn);
+        Assert.True(signedIn.IsSession);
+
+        var refused = AccountHandback.Read("#" + "error=access_denied&state=s-1");
+        Assert.Equal((false, true, "s-1"), (refused.IsSession, refused.IsRefusal, refused.State));
+        Assert.Equal("Google was not signed in, so the PC is not signed in either.", refused.Sentence);
+    }
+
     [Theory]
     [InlineData(null, AccountRefusal.None)]
     [InlineData("expired", AccountRefusal.SignedOut)]

@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Inmost.Core.Tests;
 
+[Collection(InmostRoot.Name)]
 public class ClipboardPasteTests
 {
     const uint Text = 13;
@@ -68,6 +69,7 @@ public class ClipboardPasteTests
     [InlineData(true, true, 1)]
     public void RestorePutsBackWhatTheClipboardTakes(bool opens, bool opened, int put)
     {
+        using var root = new InmostRoot();
         var snapshot = new ClipboardSnapshot();
         snapshot.Take(Text, [1]);
         snapshot.Take(2, [2]);

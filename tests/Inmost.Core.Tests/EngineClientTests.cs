@@ -7,6 +7,7 @@ using Xunit;
 namespace Inmost.Core.Tests;
 
 /// <summary>EngineClient against a loopback engine the test starts, speaking the engine contract.</summary>
+[Collection(InmostRoot.Name)]
 public class EngineClientTests
 {
     /// <summary>Answers each request on a free loopback port with the handler's status and body.</summary>
@@ -50,6 +51,7 @@ public class EngineClientTests
     [Fact]
     public async Task TranscribesThroughTheContract()
     {
+        using var root = new InmostRoot();
         using var engine = new Engine((path, body, type) => path switch
         {
             EngineContract.Health => (200, """{"model":"ggml-tiny.en.bin"}"""),
@@ -69,6 +71,7 @@ public class EngineClientTests
     [Fact]
     public async Task AsksLanguagesOnceAndKeepsThem()
     {
+        using var root = new InmostRoot();
         using var engine = new Engine((_, _, _) => (200, """["en","de",""]"""));
         using var client = new EngineClient(engine.Url);
 
@@ -83,6 +86,7 @@ public class EngineClientTests
     [Fact]
     public async Task RefusedOrBrokenRepliesFailQuietly()
     {
+        using var root = new InmostRoot();
         var health = """{"model":"ggml-tiny.en.bin"}""";
         using var engine = new Engine((path, _, _) => path switch
         {

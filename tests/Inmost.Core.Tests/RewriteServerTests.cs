@@ -7,6 +7,7 @@ using Xunit;
 namespace Inmost.Core.Tests;
 
 /// <summary>RewriteServer with a test model, asked in the shape the app's RewriteClient and RewriteHost use.</summary>
+[Collection(InmostRoot.Name)]
 public class RewriteServerTests
 {
     /// <summary>Answers with the take upper-cased and remembers what it was asked.</summary>
@@ -45,6 +46,7 @@ public class RewriteServerTests
     [Fact]
     public async Task AnswersTheAppsRequest()
     {
+        using var root = new InmostRoot();
         var model = new Upper();
         using var server = new RewriteServer(model, 0, Token);
         server.Start();
@@ -61,6 +63,7 @@ public class RewriteServerTests
     [Fact]
     public async Task RefusesWithoutTheTokenOrATake()
     {
+        using var root = new InmostRoot();
         var model = new Upper();
         using var server = new RewriteServer(model, 0, Token);
         server.Start();
@@ -78,6 +81,7 @@ public class RewriteServerTests
     [Fact]
     public async Task HealthReadsAsReady()
     {
+        using var root = new InmostRoot();
         var model = new Upper();
         using var server = new RewriteServer(model, 0, Token);
         server.Start();
@@ -91,6 +95,7 @@ public class RewriteServerTests
     [Fact]
     public async Task QuitEndsItWithoutTheToken()
     {
+        using var root = new InmostRoot();
         using var server = new RewriteServer(new Upper(), 0, Token);
         server.Start();
 

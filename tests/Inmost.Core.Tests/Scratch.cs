@@ -11,8 +11,10 @@ public static class Scratch
 
 /// <summary>
 /// Points INMOST_ROOT at a fresh folder for one test, for the Core calls that find their files
-/// through InmostPaths as the app does. The variable is the process's, so every test that sets
-/// it belongs to this collection, which runs alone.
+/// through InmostPaths as the app does, and Log at that folder's log, since Log reads its path once.
+/// The variable is the process's, so every test that sets it belongs to this collection, which
+/// runs alone. Log is left on the scratch path, so a line a server writes late never reaches the
+/// user's own log.
 /// </summary>
 [CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class InmostRoot : IDisposable
@@ -21,7 +23,11 @@ public sealed class InmostRoot : IDisposable
 
     private readonly string? _was = Environment.GetEnvironmentVariable(InmostPaths.RootVariable);
 
-    public InmostRoot() => Environment.SetEnvironmentVariable(InmostPaths.RootVariable, Scratch.Dir());
+    public InmostRoot()
+    {
+        Environment.SetEnvironmentVariable(InmostPaths.RootVariable, Scratch.Dir());
+        Log.FilePath = InmostPaths.LogFile;
+    }
 
     public void Dispose()
     {

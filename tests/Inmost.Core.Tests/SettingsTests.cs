@@ -3,6 +3,7 @@ using Xunit;
 
 namespace Inmost.Core.Tests;
 
+[Collection(InmostRoot.Name)]
 public sealed class SettingsTests : IDisposable
 {
     readonly string _folder = Path.Combine(Path.GetTempPath(), "inmost-" + Guid.NewGuid());
@@ -33,6 +34,7 @@ public sealed class SettingsTests : IDisposable
     [InlineData("{ \"chord\": \"Banana\", \"dropFillers\": false }", false)]
     public void DamagedFileCostsOnlyWhatCannotBeRead(string text, bool dropFillers)
     {
+        using var root = new InmostRoot();
         Directory.CreateDirectory(_folder);
         File.WriteAllText(SettingsFile, text);
         var settings = Settings.Load(SettingsFile);

@@ -3,6 +3,7 @@ using Xunit;
 
 namespace Inmost.Core.Tests;
 
+[Collection(InmostRoot.Name)]
 public class WordsStoreTests
 {
     private const string OneRule = """{"format":"inmost.words","version":1,"fixes":[{"heard":"teh","replace":"the"}]}""";
@@ -13,6 +14,7 @@ public class WordsStoreTests
     [Fact]
     public void AddedRuleRewritesTheNextTake()
     {
+        using var root = new InmostRoot();
         var store = new WordsStore(WordsFile());
         Assert.Equal("teh cat", RewriteSpelling.Apply(store.Current(), "teh cat"));
         Assert.True(store.AddRule(" teh ", "the", out var error));
@@ -29,6 +31,7 @@ public class WordsStoreTests
     [InlineData("""{"format":"other"}""", "teh", "the", "file-refused")]
     public void RuleIsRefused(string? file, string heard, string replace, string code)
     {
+        using var root = new InmostRoot();
         var path = WordsFile();
         if (file is not null) File.WriteAllText(path, file);
         Assert.False(new WordsStore(path).AddRule(heard, replace, out var error));
