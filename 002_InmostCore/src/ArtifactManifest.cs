@@ -96,7 +96,7 @@ public static class ArtifactManifest
             string actual = Hash(path);
             if (!string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase))
                 problems.Add(
-                    $"{relative} is {actual[..12]} but the build wrote {expected[..12]}");
+                    $"{relative} is {actual[..12]} but the build wrote {expected[..Math.Min(12, expected.Length)]}");
         }
         // The second pass catches files the build never wrote, which the first pass cannot see.
         foreach (string file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))

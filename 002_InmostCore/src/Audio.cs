@@ -123,7 +123,7 @@ public static class WavFile
 			int body = p + 8;
 			// A negative or overlong size, as in a truncated file, is cut to the bytes that
 			// remain, so a cut-off data chunk still decodes what exists.
-			if(size < 0 || body + size > wav.Length) size = Math.Max(0, wav.Length - body);
+			if(size < 0 || size > wav.Length - body) size = Math.Max(0, wav.Length - body);
 
 			if("fmt "u8.SequenceEqual(id) && size >= 16) {
 				tag = I16(wav[body..]);

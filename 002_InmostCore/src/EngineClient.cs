@@ -524,6 +524,9 @@ public sealed class EngineClient : IDisposable
         // fresh.
         _child = null;
         Ready = false;
+        // The next engine may serve another model, so its languages are asked afresh.
+        Languages = [];
+        LanguagesProblem = "not asked yet";
         if (child is null)
         {
             return;
@@ -556,6 +559,10 @@ public sealed class EngineClient : IDisposable
         {
             // _child is already null, so a failed stop never blocks the next start.
             Log.Write($"engine: stop failed ({error.GetType().Name})");
+        }
+        finally
+        {
+            child.Dispose();
         }
     }
 

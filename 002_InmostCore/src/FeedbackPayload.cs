@@ -93,7 +93,8 @@ public sealed class FeedbackPayload
     /// <summary>
     /// UTC, to the whole second, with a trailing Z.
     /// </summary>
-    public static string Stamp(DateTimeOffset when) => when.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+    public static string Stamp(DateTimeOffset when) =>
+        when.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
 
     public static FeedbackPayload? FromJson(string text)
     {

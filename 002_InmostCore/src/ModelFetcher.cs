@@ -128,6 +128,7 @@ public sealed class ModelFetcher : IDisposable
         var info = new FileInfo(path);
         var length = info.Length;
         var written = info.LastWriteTimeUtc.Ticks;
+        bool? known = null;
         // Verdicts is static, shared by every fetcher and thread. The lock is taken around each
         // touch and never held across the await.
         lock (Verdicts)
@@ -135,13 +136,15 @@ public sealed class ModelFetcher : IDisposable
             if (Verdicts.TryGetValue(path, out var remembered) &&
                 remembered.length == length && remembered.written == written)
             {
-                return remembered.intact ? null : "the file on disk is not the file its row names, so it was removed";
+                if (remembered.intact) { return null; }
+                // A remembered mismatch is still on disk, so its delete is tried again below.
+                known = false;
             }
         }
 
         // The hash runs on the thread pool. The token can only keep it from starting, because
         // HashOf is given no token. Hex digests match in either case.
-        var intact = (await Task.Run(() => Download.HashOf(path), cancel).ConfigureAwait(false))
+        var intact = known ?? (await Task.Run(() => Download.HashOf(path), cancel).ConfigureAwait(false))
             .Equals(wanted, StringComparison.OrdinalIgnoreCase);
         lock (Verdicts)
         {

@@ -136,7 +136,7 @@ public static class Multipart
         var boundary = contentType[(boundaryIndex + "boundary=".Length)..].Trim().Trim('"');
         var end = boundary.IndexOf(';');
         if (end >= 0)
-            boundary = boundary[..end].Trim();
+            boundary = boundary[..end].Trim().Trim('"');
 
         if (boundary.Length == 0)
             return false;

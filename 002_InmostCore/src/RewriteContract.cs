@@ -181,7 +181,9 @@ public static class RewriteContract
 
             return (system, user);
         }
-        catch (JsonException)
+        // A role or content that is not a string, such as content sent as an array of parts,
+        // throws InvalidOperationException from GetString and reads as no text too.
+        catch (Exception error) when (error is JsonException or InvalidOperationException)
         {
             return (string.Empty, string.Empty);
         }

@@ -158,8 +158,9 @@ public static class RewriteFacts
         RewriteGuardVocabulary.SpelledNumberValues.TryGetValue(token, out var spelled) ? spelled :
         RewriteGuardVocabulary.OrdinalValues.GetValueOrDefault(token);
 
-    /// <summary>Whether the take says the name, as written or respelt.</summary>
-    private static bool IsSaid(string name, Facts take) => take.Words.Any(word => word == name ||
+    /// <summary>Whether the take says the name, as written or respelt. The take's words are folded
+    /// as names are, so "anna's" says "anna".</summary>
+    private static bool IsSaid(string name, Facts take) => Folded(take.Words).Any(word => word == name ||
         Respelling(name, word));
 
     /// <summary>

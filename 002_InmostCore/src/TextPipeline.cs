@@ -102,7 +102,7 @@ public static class TextPipeline
     }
 
     /// <summary>
-    /// Capitalises the first word of the text and every standalone "i" (also "i'm", "i'll" …).
+    /// Capitalises the first word of the text and every standalone "i" (also "i'm", "i'll", "i," …).
     /// </summary>
     public static string Capitalise(string text)
     {
@@ -113,7 +113,7 @@ public static class TextPipeline
             var word = words[index];
             if (word.Length is 0) continue;
             if (index is 0) words[index] = char.ToUpperInvariant(word[0]) + word[1..];
-            else if (word[0] is 'i' && (word.Length is 1 || word[1] is '\''))
+            else if (word[0] is 'i' && (word.Length is 1 || word[1] is '\'' || (word.Length is 2 && char.IsPunctuation(word[1]))))
                 words[index] = "I" + word[1..];
         }
         return string.Join(' ', words);

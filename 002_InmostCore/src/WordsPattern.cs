@@ -486,7 +486,22 @@ internal static class WordsPattern {
                         operandStart = -1;
                         continue;
                     default:
-                        output.Append('\\').Append(kind);
+                        // A multi-character escape (\p{L}, \x41, \u0041, \12) is copied whole, so a
+                        // quantifier after it applies to all of it.
+                        int last = position;
+                        if (kind is 'p' or 'P' or 'x' && last + 1 < pattern.Length && pattern[last + 1] == '{') {
+                            last = Math.Max(last, pattern.IndexOf('}', last + 1));
+                        } else if (kind is 'x' or 'u') {
+                            while (last - position < (kind == 'x' ? 2 : 4) && last + 1 < pattern.Length && Uri.IsHexDigit(pattern[last + 1])) {
+                                last++;
+                            }
+                        } else if (char.IsAsciiDigit(kind)) {
+                            while (last + 1 < pattern.Length && char.IsAsciiDigit(pattern[last + 1])) {
+                                last++;
+                            }
+                        }
+                        output.Append('\\').Append(pattern, position, last - position + 1);
+                        position = last;
                         break;
                 }
                 // An escape inside a class is only part of the class, never an operand.

@@ -29,13 +29,14 @@ public class ArtifactManifestTests
     /// <summary>A changed file, a missing one, an extra one and a manifest that lists nothing each fail the check with their own line.</summary>
     [Theory]
     [InlineData("changed", "Inmost.exe is ")]
+    [InlineData("short", "Inmost.exe is ")]
     [InlineData("missing", "engine/Inmost.Asr.exe is listed but not in the install")]
     [InlineData("extra", "extra.dll is in the install but not in the build's manifest")]
     [InlineData("empty", "the manifest lists no files")]
     public void TamperedInstallFails(string change, string problem)
     {
         var install = Install();
-        var text = change == "empty" ? "\n" : ArtifactManifest.Text(install);
+        var text = change switch { "empty" => "\n", "short" => "abc  Inmost.exe\n", _ => ArtifactManifest.Text(install) };
         if (change == "changed") File.AppendAllText(Path.Combine(install, "Inmost.exe"), "!");
         if (change == "missing") File.Delete(Path.Combine(install, "engine", "Inmost.Asr.exe"));
         if (change == "extra") File.WriteAllText(Path.Combine(install, "extra.dll"), "x");

@@ -68,6 +68,14 @@ public class EngineClientTests
         Assert.Equal(new Transcription($"en {Take.Length}", "ggml-tiny.en.bin", 1.0, 0.25), heard);
     }
 
+    /// <summary>The engine side reads an upload whose quoted boundary has another parameter after it.</summary>
+    [Fact]
+    public void QuotedBoundaryBeforeAnotherParameterReadsTheFields()
+    {
+        var body = Encoding.ASCII.GetBytes("--b1\r\nContent-Disposition: form-data; name=\"language\"\r\n\r\nde\r\n--b1--\r\n");
+        Assert.Equal("de", Multipart.ExtractField(body, "multipart/form-data; boundary=\"b1\"; charset=utf-8", "language"));
+    }
+
     [Fact]
     public async Task AsksLanguagesOnceAndKeepsThem()
     {
@@ -81,6 +89,11 @@ public class EngineClientTests
         Assert.Equal(["en", "de"], first.Select(language => language.Code));
         Assert.Same(first, second);
         Assert.Equal(1, engine.Requests);
+
+        // A stopped engine may come back serving another model, so its languages are asked again.
+        client.Stop();
+        await client.AskLanguagesAsync();
+        Assert.Equal(2, engine.Requests);
     }
 
     [Fact]

@@ -71,7 +71,11 @@ public class FeedbackPipeTests
     public void ComposeCapsAndLeavesOut()
     {
         var draft = new FeedbackDraft { Message = new string('m', 9000), Email = " me@example.org ", ReplyToMe = true, IncludeSystemInfo = false, IncludeTranscript = true };
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        // A Buddhist calendar must not reach the stamp the relay reads.
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
         var payload = FeedbackPayload.Compose(draft, Machine with { LogTail = () => "start" + new string('x', 64_000) }, "id", new DateTimeOffset(2025, 1, 2, 3, 4, 5, TimeSpan.FromHours(2)));
+        System.Globalization.CultureInfo.CurrentCulture = culture;
         Assert.Equal((8000, 64_000, false, "me@example.org", "last take", "2025-01-02T01:04:05Z"),
             (payload.MessageChars, payload.LogChars, payload.Logs!.StartsWith('s'), payload.Email, payload.Transcript, payload.CreatedAt));
         Assert.DoesNotContain("app_version", payload.ToJson());

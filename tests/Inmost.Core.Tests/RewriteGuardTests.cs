@@ -9,6 +9,7 @@ public class RewriteGuardTests
     [InlineData("So we need the report by Friday. Anna has it.", "um so we need the the report by friday. Anna has it", RewriteGuardClass.SameWords)]
     [InlineData("Go with Anna.", "um i think uh we should probably like you know go with Anna", RewriteGuardClass.FewerWords)]
     [InlineData("We must resolve this matter promptly.", "we gotta fix this thing soon", RewriteGuardClass.Reword)]
+    [InlineData("We should use the draft from Anna.", "we should use Anna's draft", RewriteGuardClass.Reword)]
     public void AcceptsAFaithfulTidy(string raw, string original, RewriteGuardClass guard)
     {
         var judged = RewriteClean.Judge(raw, original, guard);

@@ -75,6 +75,8 @@ public class RewriteServerTests
             (await SendAsync(server, HttpMethod.Post, RewriteContract.Completions, payload, Token + "x")).Status);
         Assert.Equal(HttpStatusCode.BadRequest,
             (await SendAsync(server, HttpMethod.Post, RewriteContract.Completions, RewriteClean.Payload("", ""), Token)).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await SendAsync(server, HttpMethod.Post, RewriteContract.Completions,
+            """{"messages":[{"role":"user","content":[{"type":"text","text":"hi"}]}]}""", Token)).Status);
         Assert.Equal(string.Empty, model.User);
     }
 

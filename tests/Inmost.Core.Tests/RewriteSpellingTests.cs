@@ -10,6 +10,7 @@ public class RewriteSpellingTests
     [InlineData("""[{"heard":"don't","replace":"do not"}]""", "I don’t know", "I do not know")]
     [InlineData("""[{"heard":"(\\d+) percent","replace":"$1%","match":"regex"}]""", "up 50 percent", "up 50%")]
     [InlineData("""[{"heard":"a","replace":"b"},{"heard":"b","replace":"c"}]""", "a b", "c c")]
+    [InlineData("""[{"heard":"\\p{Lu}++ team","replace":"the team","match":"regex"}]""", "ask QA team", "ask the team")]
     public void RulesApplyToATake(string fixes, string take, string expected)
     {
         var document = RewriteSpelling.Read($$"""{"format":"inmost.words","version":1,"fixes":{{fixes}}}""", out var error);

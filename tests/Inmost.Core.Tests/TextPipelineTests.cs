@@ -27,6 +27,7 @@ public class TextPipelineTests
     [Theory]
     [InlineData("wait semi colon go", "Wait; go.")]
     [InlineData("sure i'm in", "Sure I'm in.")]
+    [InlineData("yes i comma for one", "Yes I, for one.")]
     [InlineData("one new paragraph two", "One.\n\nTwo.")]
     public void RulesMeetInTheirOrder(string heard, string typed) => Assert.Equal(typed, TextPipeline.Spoken(heard));
 

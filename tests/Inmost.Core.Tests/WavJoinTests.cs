@@ -17,6 +17,15 @@ public class WavJoinTests
         Assert.Equal(3 / 32768f, joined.Samples[2]);
     }
 
+    /// <summary>A data chunk whose size is near the largest int is cut to the bytes there are, as for a cut-off file.</summary>
+    [Fact]
+    public void OverlongChunkSizeReadsWhatIsThere()
+    {
+        var wav = WavFile.FromPcm16(new byte[] { 1, 0, 2, 0 }, 16000, 1);
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(wav.AsSpan(40), int.MaxValue - 4);
+        Assert.Equal(2, WavFile.Parse(wav).Frames);
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
