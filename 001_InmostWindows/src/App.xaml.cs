@@ -1019,7 +1019,7 @@ public partial class App : Application
     /// </summary>
     private void RunRewriteHostCheck()
     {
-        var done = new ManualResetEventSlim();
+        // The check runs off the UI thread, which stays free, and Shutdown is posted back to it.
         _ = Task.Run(async () =>
         {
             var code = 0;
@@ -1105,11 +1105,9 @@ public partial class App : Application
             }
             finally
             {
-                done.Set();
-                Shutdown(code);
+                OnUi(() => Shutdown(code));
             }
         });
-        done.Wait(TimeSpan.FromSeconds(120));
     }
 
     /// <summary>Opens the window and asks it to check its rewrite model list.</summary>
@@ -2100,9 +2098,10 @@ public partial class App : Application
                       $"mid={meter.BarColor(14)} last={meter.BarColor(27)} " +
                       $"slotColors={ProbeText.Colors(first)}");
 
-            // STYLE COLOURS   A theme switch has to reach the bar colours.
+            // STYLE COLOURS   A theme switch has to reach the bar colours: the probe starts on
+            // cyberpunk, so it switches to another.
             var before = meter.BarColor(0);
-            Neon.Theme = Palette.Cyberpunk;
+            Neon.Theme = Palette.Midnight;
             pill.Reink();
             RepaintChrome();
             await Task.Delay(250);

@@ -195,6 +195,9 @@ namespace Inmost_Windows
 
         public void ShowPaused()
         {
+            // As in ShowListening: an earlier note's pending dwell must not hide this face.
+            _noteGeneration++;
+            _noteUntil = default;
             SetState(PillFace.Paused);
             // Two upper-cased lines: "PAUSED", then the label.
             Hint.Text = $"{"Paused".ToUpperInvariant()}\n{PausePrompt.Label(_settings().CancelKey, _chord()).ToUpperInvariant()}";
@@ -252,7 +255,7 @@ namespace Inmost_Windows
         private void DwellThenHide()
         {
             // Each call claims a new generation. Any earlier dwell, and any hide that
-            // ShowListening or HideForNow made stale, then finds a mismatch and does nothing.
+            // a face or HideForNow made stale, then finds a mismatch and does nothing.
             int generation = ++_noteGeneration;
             // The wait is always the full dwell, not just the time left, so the hide comes at or
             // after _noteUntil. The continuation runs on the thread pool and returns to the UI
@@ -271,6 +274,9 @@ namespace Inmost_Windows
 
         public void ShowWorking()
         {
+            // As in ShowListening: an earlier note's pending dwell must not hide this face.
+            _noteGeneration++;
+            _noteUntil = default;
             SetState(PillFace.Working);
             Hint.Text = "Transcribing…";
             Hint.CharacterSpacing = 0;
@@ -282,6 +288,9 @@ namespace Inmost_Windows
 
         public void ShowProblem(string message)
         {
+            // As in ShowListening: an earlier note's pending dwell must not hide the problem.
+            _noteGeneration++;
+            _noteUntil = default;
             SetState(PillFace.Problem);
             Hint.Text = message;
             Hint.CharacterSpacing = 0;
@@ -374,7 +383,8 @@ namespace Inmost_Windows
 
         private void ShowPill()
         {
-            AppWindow.Show();
+            // Shown without activating, so the app the user dictates into keeps the focus.
+            AppWindow.Show(false);
 
             // The frame is set up again each time the pill is shown, and each
             // step is logged.

@@ -86,16 +86,19 @@ public sealed partial class MainPage : Page
             _query = SearchBox.Text ?? string.Empty;
             BuildPage();
         };
-        App.Downloads.Changed += () => Defer(BuildPage);
+        Action downloadsChanged = () => Defer(BuildPage);
         Log.Write("window: settings page constructed");
         Loaded += (_, _) =>
         {
             Log.Write("window: settings page loaded");
+            // The event is the app's and outlives a closed window, so the page holds it only while loaded.
+            App.Downloads.Changed += downloadsChanged;
             Kit.PaintControls();
             ConstrainPage();
             Refresh();
             LogRailFit();
         };
+        Unloaded += (_, _) => App.Downloads.Changed -= downloadsChanged;
         // Refits the page whenever the scroller's size changes, as on window resize.
         PageScroll.SizeChanged += (_, _) => ConstrainPage();
     }

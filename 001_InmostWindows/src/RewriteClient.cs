@@ -98,6 +98,8 @@ internal static class RewriteClient
     public static async Task<(bool Ok, string Note)> ProbeAsync(
         int port, string token = "", TimeSpan? timeout = null)
     {
+        // As in CleanAsync: an out-of-range port would throw from the address, not fail the probe.
+        if (port is < 1 or > 65535) return (false, "port is not a port");
         var url = $"http://127.0.0.1:{port}/v1/chat/completions";
         // Started before the send, so the reported ms covers connect, prompt processing and
         // generation together.

@@ -102,6 +102,8 @@ internal static class RewriteHost
         for (var attempt = 0; attempt < 2; attempt++)
         {
             Launch(path);
+            // Nothing started and nothing answers: Launch has said why, and there is nothing to wait for.
+            if (!Live()) break;
             var health = await WaitForModelAsync(wanted, timeout).ConfigureAwait(false);
             if (health is not null)
             {
@@ -112,9 +114,10 @@ internal static class RewriteHost
                 LoadedNote(health.Value);
                 return true;
             }
-            if (LastError.Length == 0) break;
+            // A host still loading at the deadline is left to load, so the caller can wait.
+            if (LastError.Length == 0 || LastError == StillLoading) break;
 
-            // Only our own running child is stopped and tried once more.
+            // Only our own running child serving another file is stopped and tried once more.
             if (_child is null or { HasExited: true }) break;
             Stop();
         }
@@ -280,7 +283,10 @@ internal static class RewriteHost
                 try { if (!process.WaitForExit(2000)) process.Kill(entireProcessTree: true); }
                 catch (Exception) { }
             }
+            // The Process object holds a handle and the redirected pipes, so it is released too.
+            var ended = _child;
             _child = null;
+            ended?.Dispose();
         }
         // State is cleared even when a host this process did not start still answers on the port.
         _ready = false;

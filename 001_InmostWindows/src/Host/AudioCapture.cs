@@ -264,7 +264,7 @@ internal sealed class AudioCapture
         var report = new List<string>();
         using var enumerator = new MMDeviceEnumerator();
         using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia);
-        var client = device.AudioClient;
+        using var client = device.AudioClient;
         var watch = Stopwatch.StartNew();
         // The buffer length matches BuildWire so the timings compare with real takes. No event
         // callback is used, since nothing is read.
@@ -566,9 +566,9 @@ internal sealed class AudioCapture
         }
         finally
         {
-            // The client is stopped on every exit. After an idle close the wire is left unbroken
-            // for the next session to reuse; on any other exit DeviceStoppedSignal is set.
-            var held = session.Wire;
+            // The client is stopped on every exit, by Close after an idle close. Then the wire is
+            // left unbroken for the next session to reuse; on any other exit DeviceStoppedSignal is set.
+            var held = warmWire ? null : session.Wire;
             if (held is not null)
             {
                 // Started is cleared before Stop, so packets still signalled are released rather
@@ -582,9 +582,14 @@ internal sealed class AudioCapture
                 if (ReferenceEquals(_session, session)) _session = null;
 
                 // Takes that were queued but never run are failed here, so no StopAsync waits on
-                // them for ever.
+                // them for ever. Each is ended as RunTake ends a take, so _take is cleared and
+                // the next start is not refused.
                 while (session.Pending.TryDequeue(out var orphan))
+                {
+                    orphan.Ended = true;
+                    if (ReferenceEquals(_take, orphan) && orphan.Collected) _take = null;
                     orphan.Completion.TrySetResult(CaptureResult.Failed("the microphone closed"));
+                }
             }
             // Ready is set again so a StartAsync still waiting wakes up, sees Closed and refuses.
             session.Ready.Set();
@@ -621,6 +626,13 @@ internal sealed class AudioCapture
             // they chose it.
             if (session.Starting > 0 || session.Current is not null || !session.Pending.IsEmpty) return false;
             session.Closed = true;
+            // The shared client is stopped before _session is cleared, under the same lock, so a
+            // session started after this one never has its client stopped by this one's exit.
+            if (session.Wire is { } held)
+            {
+                held.Started = false;
+                try { held.Client?.Stop(); } catch { }
+            }
             if (ReferenceEquals(_session, session)) _session = null;
             return true;
         }
@@ -773,12 +785,15 @@ internal sealed class AudioCapture
     private Wire? BuildWire()
     {
         Wire wire;
+        MMDevice? device = null;
+        AudioClient? client = null;
+        AutoResetEvent? signal = null;
         try
         {
-            var device = DefaultInput() ?? throw new InvalidOperationException("there is no default input");
-            var client = device.AudioClient;
+            device = DefaultInput() ?? throw new InvalidOperationException("there is no default input");
+            client = device.AudioClient;
             var mix = client.MixFormat;
-            var signal = new AutoResetEvent(false);
+            signal = new AutoResetEvent(false);
             client.Initialize(AudioClientShareMode.Shared, AudioClientStreamFlags.EventCallback,
                 client.DefaultDevicePeriod * 4, 0, mix, Guid.Empty);
             // With EventCallback the handle has to be set before Start; without it WASAPI refuses
@@ -799,6 +814,10 @@ internal sealed class AudioCapture
         catch (Exception ex)
         {
             Log.Write($"capture: the microphone could not be built ({ex.GetType().Name}: {ex.Message})");
+            // What was made before the failure is released, as BreakWire releases a wire.
+            try { client?.Dispose(); } catch { }
+            try { device?.Dispose(); } catch { }
+            signal?.Dispose();
             return null;
         }
 

@@ -153,7 +153,12 @@ public static class GoogleSignIn
             // the overall deadline leaves.
             using var request = CancellationTokenSource.CreateLinkedTokenSource(giveUp.Token);
             request.CancelAfter(TimeSpan.FromSeconds(10));
-            var read = await ReadRequestAsync(exchange, request.Token);
+            (string Method, string Target, string Body)? read;
+            // A connection that sends nothing in its 10 seconds, as a browser's preconnect does,
+            // or that resets mid-request is dropped, and the wait goes on.
+            try { read = await ReadRequestAsync(exchange, request.Token); }
+            catch (Exception error) when (error is OperationCanceledException or IOException or SocketException)
+            { continue; }
             // An empty connection or a request line with no target is dropped without an answer.
             if (read is null) continue;
             var path = PathOf(read.Value.Target);

@@ -47,8 +47,9 @@ internal static class Insertion
         // Puts the transcript on the clipboard, keeping what was there so it
         // can be put back after the paste.
         var armed = Clipboard.TryTake(out var previous, text);
-        // This is read right away, before the next Win32 call replaces the last error.
-        var clipboardError = Marshal.GetLastWin32Error();
+        // The writer keeps the failing call's own error; the thread's last error is by now that of
+        // later cleanup calls.
+        var clipboardError = Clipboard.Writer.LastError;
         if (!armed)
         {
             Log.Write($"insert: clipboard refused chars={text.Length} "
@@ -312,7 +313,7 @@ internal static class Insertion
             Log.Write(outcome.Opened ? report : report + " opened=False");
         }
 
-        private static readonly IClipboardWriter Writer = new NativeClipboard();
+        internal static readonly IClipboardWriter Writer = new NativeClipboard();
 
         /// <summary>
         /// Reads every format on the clipboard. Null when the clipboard could

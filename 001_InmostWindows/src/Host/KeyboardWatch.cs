@@ -79,7 +79,10 @@ internal sealed class KeyboardWatch : IDisposable
                 var down = message is NativeMethods.WmKeyDown or NativeMethods.WmSysKeyDown;
                 var up = message is NativeMethods.WmKeyUp or NativeMethods.WmSysKeyUp;
                 var chord = _cancel();
-                if ((down || up) && IsTheCancelKey(Marshal.PtrToStructure<NativeMethods.KBDLLHOOKSTRUCT>(lParam).vkCode, chord))
+                var pressed = Marshal.PtrToStructure<NativeMethods.KBDLLHOOKSTRUCT>(lParam).vkCode;
+                // After a swallowed down only the key itself counts, since its modifier may be let
+                // go first: its repeats and its up are matched by key alone.
+                if ((down || up) && (_swallowed ? pressed == chord.VirtualKey : IsTheCancelKey(pressed, chord)))
                 {
                     if (down)
                     {

@@ -57,8 +57,8 @@ namespace Inmost_Windows.Host
                 _offer = UpdateManifest.Offer(manifest, _current);
                 Log.Write($"update: current={_current} published={manifest?.LatestVersion ?? "none"} " +
                     $"answer={answer} offer={_offer?.Version ?? "none"}");
-                // Changed runs on this update thread and only when there is an offer.
-                if (_offer != null) Changed?.Invoke();
+                // Changed runs only when there is an offer, and through Post, on the host's thread.
+                if (_offer != null && Changed is { } changed) Post(changed);
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException)
             {
