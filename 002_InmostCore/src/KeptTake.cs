@@ -8,7 +8,7 @@ using System.Text.Json.Serialization;
 
 namespace Inmost.Core;
 
-/// <summary>One kept take, in the owner's words (RF-OWNER-23): what was dictated, and
+/// <summary>One kept take, in the owner's words: what was dictated, and
 /// when, so the previous twenty can be scanned and pasted back without dictating
 /// again. It is what was said, in the history file beside the settings it belongs
 /// to; nothing sends it anywhere.</summary>
@@ -16,7 +16,7 @@ public sealed record KeptTake(string Id, DateTimeOffset At, string Text)
 {
     /// <summary>How long ago the take was dictated, in the words the owner gave for
     /// the list: "Just now", then minutes, then hours, then "Yesterday", then days,
-    /// then the date (RF-OWNER-23.1).</summary>
+    /// then the date.</summary>
     public string When(DateTimeOffset now)
     {
         // A take stamped later than now gives a negative span and reads "Just now".
@@ -39,16 +39,16 @@ public sealed record KeptTake(string Id, DateTimeOffset At, string Text)
     }
 }
 
-/// <summary>The kept takes on the Advanced tab (RF-OWNER-23): the twenty most recent,
+/// <summary>The kept takes on the Advanced tab: the twenty most recent,
 /// newest first. The list lives in the history file beside the settings it belongs
 /// to, nothing leaves this PC, and the oldest drops out when a new take arrives.
-/// Clear empties the file (RF-OWNER-23.7).</summary>
+/// Clear empties the file.</summary>
 public sealed class TakeHistory
 {
-    /// <summary>The file name inside the per-user settings folder (RF-OWNER-23.7).</summary>
+    /// <summary>The file name inside the per-user settings folder.</summary>
     public const string FileName = "history.json";
 
-    /// <summary>How many takes are kept (RF-OWNER-23.1): twenty, newest first.</summary>
+    /// <summary>How many takes are kept: twenty, newest first.</summary>
     public const int Kept = 20;
 
     private readonly int _cap;
@@ -67,7 +67,7 @@ public sealed class TakeHistory
     public int Cap => _cap;
 
     /// <summary>The kept takes, newest first, trimmed to the cap and to
-    /// <paramref name="retentionDays"/> when it is set (RF-OWNER-23.1), in one read.
+    /// <paramref name="retentionDays"/> when it is set, in one read.
     /// A missing, empty, or damaged file is read as no takes, and a list with takes
     /// older than the retention window is written back without them, so the file on
     /// disk keeps only what the surface shows.</summary>
@@ -122,8 +122,8 @@ public sealed class TakeHistory
         }
     }
 
-    /// <summary>Add a take as the newest, dropping the oldest past the cap
-    /// (RF-OWNER-23.1). Nothing is kept when the text is empty or the file cannot
+    /// <summary>Add a take as the newest, dropping the oldest past the cap.
+    /// Nothing is kept when the text is empty or the file cannot
     /// be read: a take is never added to a list that was never read.</summary>
     public bool Keep(string text, string id, DateTimeOffset at, Action<string>? log = null)
     {
@@ -158,7 +158,7 @@ public sealed class TakeHistory
     }
 
     /// <summary>Write the list: a temp file then an atomic replace, so a crash
-    /// mid-write never leaves a half-written list (RF-OWNER-23.7).</summary>
+    /// mid-write never leaves a half-written list.</summary>
     private bool Write(IReadOnlyList<KeptTake> takes, Action<string>? log)
     {
         log ??= Log.Write;
@@ -181,8 +181,7 @@ public sealed class TakeHistory
         }
     }
 
-    /// <summary>Keep a take, unless the person turned Save transcripts off
-    /// (RF-OWNER-23.7).</summary>
+    /// <summary>Keep a take, unless the person turned Save transcripts off.</summary>
     public bool Keep(Settings settings, string text, string id, DateTimeOffset at, Action<string>? log = null)
     {
         // With Save transcripts off, nothing is written and takes already kept stay as they are.
@@ -191,7 +190,7 @@ public sealed class TakeHistory
         return false;
     }
 
-    /// <summary>Remove every kept take (RF-OWNER-23.7): the file goes when it exists.
+    /// <summary>Remove every kept take: the file goes when it exists.
     /// A file that cannot be removed leaves the list where it was, and is said so.</summary>
     public bool Remove(Action<string>? log = null)
     {
@@ -209,7 +208,7 @@ public sealed class TakeHistory
         }
     }
 
-    /// <summary>The group title the surface and the tests read (RF-OWNER-23.1):
+    /// <summary>The group title the surface and the tests read:
     /// "Nothing kept" for an empty list, else how many takes are kept.</summary>
     public static string Title(IReadOnlyList<KeptTake> takes) => takes.Count == 0 ? "Nothing kept" : $"{takes.Count} kept";
 

@@ -7,21 +7,21 @@ using System.Text.Json.Serialization;
 
 namespace Inmost.Core;
 
-/// <summary>How long a take may stay on the microphone before it stops itself
-/// (RF-OWNER-10.3): the longest auto-stop choice the owner can make, plus a margin,
+/// <summary>How long a take may stay on the microphone before it stops itself:
+/// the longest auto-stop choice the owner can make, plus a margin,
 /// so the cap is reached only when auto-stop and a push to stop have both been
 /// ignored.</summary>
 public static class TakeLimit
 {
-    /// <summary>The minutes added above the longest auto-stop choice (RF-OWNER-10.3).</summary>
+    /// <summary>The minutes added above the longest auto-stop choice.</summary>
     public const int MarginMinutes = 2;
 
-    /// <summary>The longest auto-stop choice the owner can make is thirty minutes
-    /// (RF-OWNER-8.3); the cap is that plus the margin.</summary>
+    /// <summary>The longest auto-stop choice the owner can make is thirty minutes;
+    /// the cap is that plus the margin.</summary>
     public const int DefaultMinutes = 30;
 
     /// <summary>The cap as the detector counts it, in seconds, worked out from the
-    /// longest auto-stop choice a product will list (RF-OWNER-10.3): a product with a
+    /// longest auto-stop choice a product will list: a product with a
     /// longer one raises the cap with it.</summary>
     public static int Seconds(IReadOnlyCollection<int> autoStopChoices)
     {
@@ -37,29 +37,29 @@ public static class TakeLimit
         return (longest + MarginMinutes) * 60;
     }
 
-    /// <summary>What the seconds mean now (RF-OWNER-10.3): the time the take has been
+    /// <summary>What the seconds mean now: the time the take has been
     /// on the microphone has reached the cap.</summary>
     public static TakeEnd Decide(TimeSpan elapsed, TimeSpan cap) => elapsed >= cap ? TakeEnd.Stop : TakeEnd.Continue;
 }
 
 /// <summary>A named point a take passed, with the milliseconds from the take key
-/// going down (RF-WRY-8.1). The name says what happened, never what was said.</summary>
+/// going down. The name says what happened, never what was said.</summary>
 public sealed record TakeStage(
     [property: JsonPropertyName("name")] string Name,
     [property: JsonPropertyName("at")] long AtMs);
 
-/// <summary>How one take went, as the log line the owner pastes back reads it
-/// (RF-WRY-8). A stage report: 
+/// <summary>How one take went, as the log line the owner pastes back reads it.
+/// A stage report: 
 /// <see cref="Outcome"/> is <see cref="Inserted"/> when the window took the text, else
 /// <see cref="Failed"/>, and <see cref="Detail"/> names the stage or finding that
 /// stopped it. The numbers are when each stage was reached, in the order the take
 /// ran, so a take that stopped early lists fewer of them.</summary>
 public sealed class TakeTiming
 {
-    /// <summary>The take reached the text box (RF-WRY-8.2).</summary>
+    /// <summary>The take reached the text box.</summary>
     public const string Inserted = "inserted";
 
-    /// <summary>The take stopped before that (RF-WRY-8.2).</summary>
+    /// <summary>The take stopped before that.</summary>
     public const string Failed = "failed";
 
     /// <summary>The take key was pressed and the microphone was asked for.</summary>
@@ -96,7 +96,7 @@ public sealed class TakeTiming
     public const string PasteStage = "paste";
 
     /// <summary>The order a take's stages happen in, which is the order the log writes them
-    /// in, whatever order they were reached (RF-WRY-8.3).</summary>
+    /// in, whatever order they were reached.</summary>
     public static readonly IReadOnlyList<string> Order =
     [
         PressStage, CaptureStage, FirstBufferStage, ReleaseStage, StopStage,
@@ -133,7 +133,7 @@ public sealed class TakeTiming
     /// <summary>
     /// When each stage was reached. Milliseconds measured with a monotonic clock, from
     /// the moment the take key went down, in the order the stages happened and never out
-    /// of date by a clock being adjusted (RF-WRY-8.1).
+    /// of date by a clock being adjusted.
     /// </summary>
     [JsonPropertyName("stages")]
     public IReadOnlyList<TakeStage> Stages { get; init; } = [];
@@ -144,7 +144,7 @@ public sealed class TakeTiming
     [JsonPropertyName("notes")]
     public IReadOnlyList<string> Notes { get; init; } = [];
 
-    /// <summary>Whether the take reached the text box (RF-WRY-8.2).</summary>
+    /// <summary>Whether the take reached the text box.</summary>
     [JsonIgnore]
     public bool DidInsert => Outcome == Inserted;
 
@@ -154,7 +154,7 @@ public sealed class TakeTiming
     public long TotalMs => Stages.Count == 0 ? 0 : Stages.Max(stage => stage.AtMs);
 
     /// <summary>The recorded moment of the named stage, or null when the take never reached
-    /// it (RF-WRY-8).</summary>
+    /// it.</summary>
     public TakeStage? Stage(string name) => Stages.FirstOrDefault(stage => stage.Name == name);
 
     /// <summary>Every stage and its millisecond, the readable view of <see cref="ToJson"/>.</summary>
@@ -183,11 +183,11 @@ public sealed class TakeTiming
     }
 
     /// <summary>The take's stages as one JSON object, with indentation, so a support report
-    /// carries them and the tests read them back (RF-WRY-8.3).</summary>
+    /// carries them and the tests read them back.</summary>
     public string ToJson() => JsonSerializer.Serialize(this, Json);
 
     /// <summary>The last take's stages off disk, or no record when there is none, or the
-    /// file will not be read (RF-OWNER-8).</summary>
+    /// file will not be read.</summary>
     public static TakeTiming? Read(string path, Action<string>? log = null)
     {
         log ??= Log.Write;
@@ -204,7 +204,7 @@ public sealed class TakeTiming
         }
     }
 
-    /// <summary>Keep the take's stages where the next process can read them (RF-OWNER-8).
+    /// <summary>Keep the take's stages where the next process can read them.
     /// A failure is said and the take's own answer is unchanged, because a diagnostic
     /// file is not the text box.</summary>
     public void Save(string path, Action<string>? log = null)
@@ -212,7 +212,7 @@ public sealed class TakeTiming
         log ??= Log.Write;
         try
         {
-            var directory = System.IO.Path.GetDirectoryName(path);
+            var directory = Path.GetDirectoryName(path);
             if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
             File.WriteAllText(path, ToJson());
         }
@@ -224,7 +224,7 @@ public sealed class TakeTiming
     }
 }
 
-/// <summary>Where one take's stages are being recorded (RF-WRY-8). A 
+/// <summary>Where one take's stages are being recorded. A 
 /// clock of its own rather than the instant, so a test runs a take under a moving
 /// clock and a real one reads the monotonic tick count.</summary>
 public sealed class TakeTrace
@@ -252,7 +252,7 @@ public sealed class TakeTrace
     /// <summary>A trace on the system's monotonic millisecond clock, from the press.</summary>
     public static TakeTrace Start(int take) => new(() => Environment.TickCount64, take);
 
-    /// <summary>The stages stamped so far, in the order the take passed them (RF-WRY-8.1).</summary>
+    /// <summary>The stages stamped so far, in the order the take passed them.</summary>
     public IReadOnlyList<TakeStage> Stages
     {
         get
@@ -273,7 +273,7 @@ public sealed class TakeTrace
     }
 
     /// <summary>Stamp a stage the first time it is reported, with the milliseconds since the
-    /// press (RF-WRY-8.1). A repeat keeps the first time, since the first is when the take
+    /// press. A repeat keeps the first time, since the first is when the take
     /// got there, and a stage does not move backwards if the clock does.</summary>
     public void Mark(string name)
     {
@@ -291,8 +291,8 @@ public sealed class TakeTrace
         }
     }
 
-    /// <summary>A named observation, read with the stages when the outcome is told
-    /// (RF-WRY-8.1). Nothing spoken and no name typed goes here.</summary>
+    /// <summary>A named observation, read with the stages when the outcome is told.
+    /// Nothing spoken and no name typed goes here.</summary>
     public void Note(string note)
     {
         if (string.IsNullOrWhiteSpace(note)) return;
@@ -301,7 +301,7 @@ public sealed class TakeTrace
     }
 
     /// <summary>The first taker of the right to count a take's outcome, so a take that both
-    /// inserted and says how it went is counted once (RF-WRY-8).</summary>
+    /// inserted and says how it went is counted once.</summary>
     public bool ClaimRecord()
     {
         lock (_gate)
@@ -320,7 +320,7 @@ public sealed class TakeTrace
     }
 
     /// <summary>The moment of a stage so far, or no record of it. What the success detector
-    /// reads, so it does not take text as insertion before the window held it (RF-WRY-8).</summary>
+    /// reads, so it does not take text as insertion before the window held it.</summary>
     public TakeStage? Stage(string name)
     {
         // The TakeStage record is a class, so an unreached stage yields null.
@@ -331,7 +331,7 @@ public sealed class TakeTrace
     public TakeTiming Inserted(int chars) => Finish(TakeTiming.Inserted, $"chars={chars}");
 
     /// <summary>The outcome of a take that stopped at the named stage, with this trace's
-    /// stages and notes (RF-WRY-8.2). A stage that was never named still says how the take
+    /// stages and notes. A stage that was never named still says how the take
     /// ended, so the reason never reads as the outcome itself.</summary>
     public TakeTiming FailedAt(string stage, string reason) => Finish(TakeTiming.Failed, "stage=" + (string.IsNullOrWhiteSpace(stage) ? "start" : stage) + " reason=" + reason);
 
@@ -349,7 +349,7 @@ public sealed class TakeTrace
     }
 }
 
-/// <summary>The test-only push to talk key a driver may deliver (RF-OWNER-21.3a): one
+/// <summary>The test-only push to talk key a driver may deliver: one
 /// written for the whole process, named here rather than in either driver, so both
 /// drivers read the same key.</summary>
 public static class TestChord
@@ -360,7 +360,7 @@ public static class TestChord
     /// <summary>The key to listen for, or nothing when the process has none.</summary>
     public static Chord? Current => Resolve(Environment.GetEnvironmentVariable(Variable), InmostPaths.IsDefaultRoot);
 
-    /// <summary>The test-only key (RF-OWNER-21.3a): live only beside a process's own
+    /// <summary>The test-only key: live only beside a process's own
     /// root, never in the person's own, and only when the text parses to a usable key.</summary>
     public static Chord? Resolve(string? text, bool personsOwnRoot)
     {

@@ -3,19 +3,19 @@ using System;
 namespace Inmost.Core;
 
 /// <summary>How much a piece of text stands out from the surface under it
-/// (RF-VIS-23), in relative-luminance terms. Every figure is deterministic, so a
+/// in relative-luminance terms. Every figure is deterministic, so a
 /// contrast test reads exact numbers instead of judging the screen.</summary>
 public static class TextContrast
 {
-    /// <summary>The contrast a piece of readable text must clear (RF-VIS-23.1): 4.5:1
+    /// <summary>The contrast a piece of readable text must clear: 4.5:1
     /// is the figure AA-normal text is measured against.</summary>
     public const double Minimum = 4.5;
 
     /// <summary>How much of a control label's own ink is kept when it takes the
-    /// surface's secondary text (RF-VIS-23.2).</summary>
+    /// surface's secondary text.</summary>
     public const double LabelShare = 0.95;
 
-    /// <summary>How much pure white a group title keeps (RF-VIS-23.2).</summary>
+    /// <summary>How much pure white a group title keeps.</summary>
     public const double TitleShare = 0.78;
 
     private static readonly Rgb White = new(1f, 1f, 1f);
@@ -34,7 +34,7 @@ public static class TextContrast
         return 0.2126 * Channel(color.R8) + 0.7152 * Channel(color.G8) + 0.0722 * Channel(color.B8);
     }
 
-    /// <summary>The WCAG contrast ratio between two colours, 1 to 21 (RF-VIS-23.1).</summary>
+    /// <summary>The WCAG contrast ratio between two colours, 1 to 21.</summary>
     public static double Ratio(Rgb a, Rgb b)
     {
         var la = Luminance(a);
@@ -46,7 +46,7 @@ public static class TextContrast
         return (high + 0.05) / (low + 0.05);
     }
 
-    /// <summary>A colour laid over an opaque one at a given opacity (RF-VIS-9.2):
+    /// <summary>A colour laid over an opaque one at a given opacity:
     /// what a translucent layer actually puts on the page, which is what a contrast
     /// test must be measured against rather than the layer's own colour.</summary>
     public static Rgb Blend(Rgb color, Rgb onto, double opacity)
@@ -57,15 +57,15 @@ public static class TextContrast
         return Rgb.Lerp(onto, color, alpha);
     }
 
-    /// <summary>The colour a reading value is drawn in (RF-VIS-23.2): the palette's
+    /// <summary>The colour a reading value is drawn in: the palette's
     /// own dim tone.</summary>
     public static Rgb Value(Palette palette) => Palettes.Dim(palette);
 
-    /// <summary>The colour a data-bearing control's label is drawn in (RF-VIS-23.2):
+    /// <summary>The colour a data-bearing control's label is drawn in:
     /// mostly the palette's dim tone laid over the control's own ink.</summary>
     public static Rgb Label(Palette palette) => Blend(Palettes.Dim(palette), Palettes.Ink(palette), LabelShare);
 
-    /// <summary>The colour a group title is drawn in (RF-VIS-23.2): mostly pure
+    /// <summary>The colour a group title is drawn in: mostly pure
     /// white, laid over the secondary text.</summary>
     public static Rgb Title(Palette palette) => Blend(White, Palettes.Dim(palette), TitleShare);
 }
