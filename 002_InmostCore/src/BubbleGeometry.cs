@@ -62,7 +62,7 @@ public static class BubbleGeometry
         if (placement == BubblePlacement.Custom && dragged is { } spot)
             return Clamp(spot, area, pillWidth, pillHeight, scale);
 
-        int gap = BubbleGeometry.EdgeGap;
+        int gap = EdgeGap;
         int left = area.X + gap;
         int right = area.X + area.Width - pillWidth - gap;
         int top = area.Y + gap;

@@ -34,16 +34,16 @@ public static class Diagnostics
                            && path.EndsWith(".wav", StringComparison.OrdinalIgnoreCase))
             .ToArray();
         var models = Path.Combine(root, "models");
-        var model = files(models);
+        var modelFiles = files(models);
         var history = Path.Combine(root, "history.json");
-        var kept = new TakeHistory(history, 20).Load();
+        var kept = new TakeHistory(history, TakeHistory.Kept).Load();
         var log = Path.Combine(logs, "inmost.log");
         return new DiagnosticsNumbers(
             recordings.Length, recordings.Sum(Size),
             kept.Count, File.Exists(history) ? new FileInfo(history).Length : 0,
-            model.Count(path => path.EndsWith(".gguf", StringComparison.OrdinalIgnoreCase)
+            modelFiles.Count(path => path.EndsWith(".gguf", StringComparison.OrdinalIgnoreCase)
                                 || path.EndsWith(".bin", StringComparison.OrdinalIgnoreCase)),
-            model.Sum(Size),
+            modelFiles.Sum(Size),
             File.Exists(log) ? new FileInfo(log).Length : 0,
             version, build, lastTake);
     }

@@ -215,7 +215,7 @@ public static class EngineCatalog
     {
         // EngineModel is a struct, so FirstOrDefault yields a default value rather than null when
         // nothing matches. Its null Id is how no match is told apart from a match.
-        var found = System.Linq.Enumerable.FirstOrDefault(All, model => !model.EnglishOnly && IsInstalled(model.Id));
+        var found = Enumerable.FirstOrDefault(All, model => !model.EnglishOnly && IsInstalled(model.Id));
         return found.Id is null ? null : found;
     }
 }

@@ -170,7 +170,7 @@ public sealed class EngineClient : IDisposable
         // The host reads the token file itself, so it does not have to arrive by
         // argument and turn up in a process listing.
         var child = Process.Start(EngineLaunch.StartInfo(
-            executable, EngineCatalog.PathOf(model), 8020, InmostPaths.EngineDir));
+            executable, EngineCatalog.PathOf(model), EngineContract.Port, InmostPaths.EngineDir));
         // No process means no child to watch; the caller sees null and the start fails.
         if (child is null)
         {
@@ -235,7 +235,7 @@ public sealed class EngineClient : IDisposable
             if (!Owned)
             {
                 LastError = $"the engine is serving {Model}, not {model}";
-                Log.Write($"engine: port {8020} is serving {Model}, not {model}" +
+                Log.Write($"engine: port {EngineContract.Port} is serving {Model}, not {model}" +
                           "; leaving it alone");
                 // True even though the model differs: the engine answers, and transcription can
                 // still go to it.
@@ -292,10 +292,10 @@ public sealed class EngineClient : IDisposable
 
             // A fresh launch gets 45s by default, against 30s for waiting on a child that is
             // already running.
-            var ready2 = WaitAsync(timeout ?? TimeSpan.FromSeconds(45)).GetAwaiter().GetResult();
+            var started = WaitAsync(timeout ?? TimeSpan.FromSeconds(45)).GetAwaiter().GetResult();
             LastStart = new EngineStart(restarted, stopMs, load.ElapsedMilliseconds);
             LogStart();
-            return ready2;
+            return started;
         }
     }
 

@@ -44,7 +44,7 @@ public static class EngineSwitch
         string model, string current, string wanted, EngineModel? multilingual) =>
         EngineCatalog.CanDo(model, wanted)
             ? new SettingsEdit(model, wanted, false)
-            : multilingual is { } id
-                ? new SettingsEdit(id.Id, wanted, false)
+            : multilingual is { } target
+                ? new SettingsEdit(target.Id, wanted, false)
                 : new SettingsEdit(model, current, true);
 }

@@ -75,7 +75,7 @@ public static class HeardSpeech
         // The short ticks count only when the audio length is known and at most two seconds, e.g.
         // "Thank you." on 1.5 s is dropped but on 3 s is kept.
         if (Array.Exists(QuietTicks, tick => tick == normalized)
-            || (audioSeconds > 0 && audioSeconds <= 2 && Array.Exists(ShortQuietTicks, tick => tick == normalized)))
+            || (audioSeconds > 0 && audioSeconds <= TickSeconds && Array.Exists(ShortQuietTicks, tick => tick == normalized)))
         {
             inserted.Add(candidate);
             return (string.Empty, string.Join(" | ", inserted));

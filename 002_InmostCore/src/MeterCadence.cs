@@ -37,7 +37,7 @@ public sealed class MeterCadence
     {
         if (intervalSeconds <= 0)
         {
-            throw new System.ArgumentOutOfRangeException(nameof(intervalSeconds), "the interval has to be a positive number of seconds");
+            throw new ArgumentOutOfRangeException(nameof(intervalSeconds), "the interval has to be a positive number of seconds");
         }
 
         _intervalSeconds = intervalSeconds;
@@ -112,7 +112,7 @@ public sealed class MeterCadence
         // Overshoot past the interval is dropped rather than carried. With 30 ms batches and a 50
         // ms interval, the first batch waits and the second caps 60 to 50 and publishes, so the
         // gaps come out at 60 ms.
-        var accumulated = System.Math.Min(_sinceAnalysis + durationSeconds, _intervalSeconds);
+        var accumulated = Math.Min(_sinceAnalysis + durationSeconds, _intervalSeconds);
 
         if (accumulated < _intervalSeconds)
         {
@@ -147,7 +147,7 @@ public sealed class MeterCadence
             var gap = nowMs - _lastAnalysisMs;
 
             _gapsMs.Add(gap);
-            _minGapMs = System.Math.Min(_minGapMs, gap);
+            _minGapMs = Math.Min(_minGapMs, gap);
 
             if (_gapsMs.Count > GapHistory)
             {

@@ -64,7 +64,7 @@ public sealed class MeterDynamics
 
     public void Reset()
     {
-        System.Array.Clear(_bands);
+        Array.Clear(_bands);
         _loudness = 0;
 
         Current = MeterReading.Silent;

@@ -73,7 +73,7 @@ public sealed class MeterFeed
     {
         get
         {
-            return System.Threading.Volatile.Read(ref _published) is MeterReading reading
+            return Volatile.Read(ref _published) is MeterReading reading
                 ? reading
                 : MeterReading.Silent;
         }
@@ -153,7 +153,7 @@ public sealed class MeterFeed
             // A silent batch publishes silence rather than holding the last frame.
             if (silent)
             {
-                System.Threading.Volatile.Write(ref _published, MeterReading.Silent);
+                Volatile.Write(ref _published, MeterReading.Silent);
             }
 
             return;
@@ -163,7 +163,7 @@ public sealed class MeterFeed
         // threshold.
         var reading = _level.Apply(MeterBands.Analyze(_window, _sampleRate, _gate.Floor));
 
-        System.Threading.Volatile.Write(ref _published, reading);
+        Volatile.Write(ref _published, reading);
     }
 
     private void Append(float sample)

@@ -4,5 +4,5 @@ namespace Inmost.Core;
 public readonly record struct MeterFrame(float[] Bands, float Peak)
 {
     /// What the indicator draws after recording ends: one shared silent frame, since the indicator only reads it.
-    public static MeterFrame Silent { get; } = new(new float[28], 0f);
+    public static MeterFrame Silent { get; } = new(new float[MeterBands.Count], 0f);
 }

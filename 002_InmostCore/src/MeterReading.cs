@@ -4,5 +4,5 @@ namespace Inmost.Core;
 public readonly record struct MeterReading(float[] Bands, float Loudness)
 {
     /// What a freshly armed recording starts from and what an idle state reads: one shared array.
-    public static MeterReading Silent { get; } = new(new float[28], 0f);
+    public static MeterReading Silent { get; } = new(new float[MeterBands.Count], 0f);
 }

@@ -77,14 +77,14 @@ public static class ModelTable
 
         // Rows missing the chosen figure stay after the ranked ones, by name, whichever way the
         // chevron points.
-        var dated = rows.Where(row => QualityScore(row.Facts, order) is not null).ToList();
-        var undated = rows.Where(row => QualityScore(row.Facts, order) is null).OrderBy(row => row.Model.Name, StringComparer.OrdinalIgnoreCase).Select(row => row.Model);
-        var ordered = dated
+        var ranked = rows.Where(row => QualityScore(row.Facts, order) is not null).ToList();
+        var unranked = rows.Where(row => QualityScore(row.Facts, order) is null).OrderBy(row => row.Model.Name, StringComparer.OrdinalIgnoreCase).Select(row => row.Model);
+        var ordered = ranked
             .OrderBy(row => order.Descending ? -(QualityScore(row.Facts, order) ?? 0) : QualityScore(row.Facts, order))
             .ThenBy(row => row.Model.Name, StringComparer.OrdinalIgnoreCase)
             .Select(row => row.Model)
             .ToList();
-        ordered.AddRange(undated);
+        ordered.AddRange(unranked);
         return ordered;
     }
 

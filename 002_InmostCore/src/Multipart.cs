@@ -24,7 +24,7 @@ public static class Multipart
 
         // A raw body of 44 bytes or fewer is refused.
         if (!contentType.Contains("multipart/form-data", StringComparison.OrdinalIgnoreCase))
-            return body.Length > 44 ? body.ToArray() : null;
+            return body.Length > WavFile.HeaderBytes ? body.ToArray() : null;
 
         return TryPart(body, contentType, IsAudioPart, out var data) ? data.ToArray() : null;
     }

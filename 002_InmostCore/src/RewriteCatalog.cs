@@ -278,7 +278,7 @@ public static class RewriteCatalog
         double? value(RewriteModel row) => key switch
         {
             RewriteSortKey.Latency => row.MedianMs,
-            RewriteSortKey.Size => File.Exists(RewriteCatalog.PathOf(row.Id)) ? new FileInfo(RewriteCatalog.PathOf(row.Id)).Length : row.Bytes,
+            RewriteSortKey.Size => File.Exists(PathOf(row.Id)) ? new FileInfo(PathOf(row.Id)).Length : row.Bytes,
             _ => row.Measured ? (double)row.Passed / row.Rows : null,
         };
         // Rows with a figure sort first under either direction, so unrun rows stay at the bottom.

@@ -136,21 +136,21 @@ public static class RewriteClean
         // Longest phrases by word count are tried first, so a phrase wins over any shorter listed
         // phrase that is its prefix. The sort is stable, so phrases of equal length keep list
         // order.
-        foreach (var one in RewriteFillersGenerated.Phrases
-            .OrderByDescending(one => one.Count))
+        foreach (var candidate in RewriteFillersGenerated.Phrases
+            .OrderByDescending(candidate => candidate.Count))
         {
             // Words may be joined by spaces or commas. The match must end at punctuation,
             // whitespace or the end of text, so a filler never matches the start of a longer word
             // such as "um" in "umbrella".
-            var joined = "^" + string.Join(@"[\s,]+", one.Select(Regex.Escape))
+            var pattern = "^" + string.Join(@"[\s,]+", candidate.Select(Regex.Escape))
                 + @"(?:(?:[.,;:!?…]|\s)+|$)";
             var match = Regex.Match(
                 text,
-                joined,
+                pattern,
                 RegexOptions.IgnoreCase);
             if (match.Success)
             {
-                phrase = one;
+                phrase = candidate;
                 rest = text[match.Length..].Trim();
                 return true;
             }

@@ -61,13 +61,13 @@ public static class RewriteFacts
     private static IReadOnlyList<string> Names(string text, string? other = null)
     {
         // The inner call passes no other text, so it finds only that text's own names.
-        var taken = other == null ? [] : Names(other);
+        var otherNames = other == null ? [] : Names(other);
         // A capitalised opener counts as a name only when both texts open a sentence with it and
         // neither writes it in lower case inside a sentence.
-        var seen = other == null
+        var sharedOpeners = other == null
             ? new HashSet<string>(StringComparer.Ordinal)
             : new HashSet<string>(Openers(other).Intersect(Openers(text)), StringComparer.Ordinal);
-        var unseen = new HashSet<string>(StringComparer.Ordinal);
+        var capitalisedInside = new HashSet<string>(StringComparer.Ordinal);
         foreach (var sentence in SplitSentences(text))
         {
             var parts = RewriteTokensKeepingCase.Split(sentence);
@@ -79,7 +79,7 @@ public static class RewriteFacts
                 if (token.Length == 0 || !char.IsUpper(token[0]) || IsAcronym(token)) continue;
                 var word = NameForm(token);
                 // "I" and "Ok" take a capital without being names.
-                if (word is not ("i" or "ok") && !RewriteGuardVocabulary.Pronouns.Contains(word)) unseen.Add(word);
+                if (word is not ("i" or "ok") && !RewriteGuardVocabulary.Pronouns.Contains(word)) capitalisedInside.Add(word);
             }
         }
         var names = new List<string>();
@@ -89,11 +89,11 @@ public static class RewriteFacts
             var word = NameForm(token);
             // The other text's names are checked first, before any test of case, and are recorded
             // in the other text's spelling so that Kept compares them as equal.
-            var letters = taken.FirstOrDefault(candidate => candidate == word || Respelling(candidate, word));
-            if (letters != null) { names.Add(letters); continue; }
+            var otherName = otherNames.FirstOrDefault(candidate => candidate == word || Respelling(candidate, word));
+            if (otherName != null) { names.Add(otherName); continue; }
             if (!char.IsUpper(token[0]) || word is "i" or "ok") continue;
             if (IsAcronym(token) || RewriteGuardVocabulary.Pronouns.Contains(word)) continue;
-            if (unseen.Contains(word) || seen.Contains(word) || RewriteGuardVocabulary.GivenNames.Contains(word))
+            if (capitalisedInside.Contains(word) || sharedOpeners.Contains(word) || RewriteGuardVocabulary.GivenNames.Contains(word))
                 names.Add(word);
         }
         return names;
@@ -204,19 +204,19 @@ public static class RewriteFacts
         // Only one row is kept; "diagonal" holds the previous row's value one column to the left
         // before it is overwritten. Example: "kitten" to "sitting" gives 3.
         var previous = new int[hypothesis.Length + 1];
-        for (var count = 0; count <= hypothesis.Length; count++) previous[count] = count;
+        for (var column = 0; column <= hypothesis.Length; column++) previous[column] = column;
         for (var row = 1; row <= reference.Length; row++)
         {
             var diagonal = previous[0];
             previous[0] = row;
-            for (var count = 1; count <= hypothesis.Length; count++)
+            for (var column = 1; column <= hypothesis.Length; column++)
             {
                 // The old value is saved because it becomes the diagonal for the next column.
-                var above = previous[count];
-                // previous[count] is still the old row, which gives a deletion; previous[count -
+                var above = previous[column];
+                // previous[column] is still the old row, which gives a deletion; previous[column -
                 // 1] is already the new row, which gives an insertion.
-                previous[count] = Math.Min(Math.Min(previous[count] + 1, previous[count - 1] + 1),
-                    diagonal + (reference[row - 1] == hypothesis[count - 1] ? 0 : 1));
+                previous[column] = Math.Min(Math.Min(previous[column] + 1, previous[column - 1] + 1),
+                    diagonal + (reference[row - 1] == hypothesis[column - 1] ? 0 : 1));
                 diagonal = above;
             }
         }
@@ -238,13 +238,13 @@ public static class RewriteFacts
             // A run of spelled numbers is one number: "two hundred fifty" is 250, so its digit
             // form is built from its scales.
             long sum = 0, current = 0;
-            while (index < tokens.Count && RewriteGuardVocabulary.SpelledNumberValues.TryGetValue(tokens[index], out var scale) && long.TryParse(scale, out var division))
+            while (index < tokens.Count && RewriteGuardVocabulary.SpelledNumberValues.TryGetValue(tokens[index], out var scale) && long.TryParse(scale, out var value))
             {
                 // Hundred and larger scales multiply the running group, and Math.Max makes a bare
                 // "hundred" 100. Thousand and above close the group into the sum. Example: "two
                 // thousand three hundred five" is 2000 + 305 = 2305.
-                if (division >= 100) { current = Math.Max(current, 1) * division; if (division >= 1000) { sum += current; current = 0; } }
-                else current += division;
+                if (value >= 100) { current = Math.Max(current, 1) * value; if (value >= 1000) { sum += current; current = 0; } }
+                else current += value;
                 index++;
             }
             // The invariant culture keeps the digit form the same whatever the current culture is.
@@ -292,22 +292,22 @@ public static class RewriteFacts
         // looking up the cased token in kept.
         var sources = SourceIndices(words);
         // A promise word that the texts use as a name is no promise.
-        var fronts = new HashSet<string>(named, StringComparer.Ordinal);
-        fronts.UnionWith(ModalsUsedAsNames(kept, other));
-        var forecast = 0;
+        var usedAsNames = new HashSet<string>(named, StringComparer.Ordinal);
+        usedAsNames.UnionWith(ModalsUsedAsNames(kept, other));
+        var promiseWords = 0;
         for (var index = 0; index < folded.Count; index++)
-            if (RewriteGuardVocabulary.PromiseWords.Contains(folded[index]) && !fronts.Contains(folded[index]))
+            if (RewriteGuardVocabulary.PromiseWords.Contains(folded[index]) && !usedAsNames.Contains(folded[index]))
             {
                 // "May"/"March"/"Will" written with a capital is read as a name, not a promise.
                 var source = kept[sources[index]];
                 if (source.Length > 0 && char.IsUpper(source[0]) && NameForm(source) == folded[index]) continue;
-                forecast++;
+                promiseWords++;
             }
-        var consent = 0;
+        var goingTo = 0;
         for (var index = 0; index < folded.Count; index++)
             if (folded[index] == "going" && index + 1 < folded.Count && folded[index + 1] == "to" &&
-                (index + 2 >= folded.Count || !named.Contains(folded[index + 2]))) consent++;
-        return forecast + consent;
+                (index + 2 >= folded.Count || !named.Contains(folded[index + 2]))) goingTo++;
+        return promiseWords + goingTo;
     }
 
     /// <summary>

@@ -28,11 +28,11 @@ public static class RewriteReply
         catch (System.Text.Json.JsonException) { return null; }
 
         // A root that is an array or a bare value holds no reply.
-        if (root is not JsonObject obj)
+        if (root is not JsonObject reply)
             return null;
 
         // Only the first choice is read.
-        if (obj["choices"] is JsonArray choices && choices.Count > 0 && choices[0] is JsonObject choice)
+        if (reply["choices"] is JsonArray choices && choices.Count > 0 && choices[0] is JsonObject choice)
         {
             if (choice["message"] is JsonObject message)
             {
@@ -50,7 +50,7 @@ public static class RewriteReply
         }
 
         // A top-level content is read only when no choice gave text.
-        return Text(obj["content"]);
+        return Text(reply["content"]);
     }
 
     /// <summary>
@@ -66,16 +66,16 @@ public static class RewriteReply
 
         try
         {
-            if (JsonNode.Parse(body) is JsonObject obj)
+            if (JsonNode.Parse(body) is JsonObject reply)
             {
                 // An error given as text is read first, then an error object's message, then
                 // detail before message.
-                if (Text(obj["error"]) is { } own)
+                if (Text(reply["error"]) is { } own)
                     return own;
-                if (obj["error"] is JsonObject wrapped && Text(wrapped["message"]) is { } inner)
+                if (reply["error"] is JsonObject wrapped && Text(wrapped["message"]) is { } inner)
                     return inner;
                 foreach (var key in new[] { "detail", "message" })
-                    if (Text(obj[key]) is { } value)
+                    if (Text(reply[key]) is { } value)
                         return value;
             }
         }

@@ -66,7 +66,7 @@ public static class SetupRepeat
         // Readiness is checked first, so an answering engine counts as Ok even when the host file
         // is not found on disk.
         if (facts.EngineReady)
-            return new SetupStep("engine", "Engine", SetupStepState.Ok, "ANSWERING", $"The engine is serving {EngineCatalog.NameOf(facts.EngineModel)} on port {8020}.");
+            return new SetupStep("engine", "Engine", SetupStepState.Ok, "ANSWERING", $"The engine is serving {EngineCatalog.NameOf(facts.EngineModel)} on port {EngineContract.Port}.");
         if (!facts.EngineHostOnDisk)
             return new SetupStep("engine", "Engine", SetupStepState.Missing, "NOT INSTALLED", $"Inmost.Asr.exe is not beside Inmost or in {InmostPaths.EngineDir}, so no take can transcribe. Reinstalling Inmost puts it back.");
         // Installed but not yet answering is Ok, not Missing: the engine is launched on the first
@@ -84,13 +84,13 @@ public static class SetupRepeat
             return new SetupStep("model", "Model", SetupStepState.Unknown, "NOT CHECKED", $"{InmostPaths.ModelsDir} could not be read ({why}), so nothing was listed.");
         }
         var ids = facts.Models.Ids;
-        var on = ids.Count == 0 ? "No model file is in the models folder." : $"On disk: {string.Join(", ", ids.Select(EngineCatalog.NameOf))}.";
+        var onDisk = ids.Count == 0 ? "No model file is in the models folder." : $"On disk: {string.Join(", ", ids.Select(EngineCatalog.NameOf))}.";
         if (string.IsNullOrWhiteSpace(facts.ChosenModel))
-            return new SetupStep("model", "Model", SetupStepState.Ok, "CLOUD", $"This copy transcribes in the cloud, so no model file is needed here. {on}");
+            return new SetupStep("model", "Model", SetupStepState.Ok, "CLOUD", $"This copy transcribes in the cloud, so no model file is needed here. {onDisk}");
         // Model ids are matched ignoring case.
         if (!ids.Contains(facts.ChosenModel, StringComparer.OrdinalIgnoreCase))
-            return new SetupStep("model", "Model", SetupStepState.Missing, "NOT INSTALLED", $"{EngineCatalog.NameOf(facts.ChosenModel)} is the model this copy is set to use, and it is not on disk. {on}", TroubleshootingFix.ModelsPage);
-        return new SetupStep("model", "Model", SetupStepState.Ok, "INSTALLED", $"{EngineCatalog.NameOf(facts.ChosenModel)} is on disk and is the model in use. {on}");
+            return new SetupStep("model", "Model", SetupStepState.Missing, "NOT INSTALLED", $"{EngineCatalog.NameOf(facts.ChosenModel)} is the model this copy is set to use, and it is not on disk. {onDisk}", TroubleshootingFix.ModelsPage);
+        return new SetupStep("model", "Model", SetupStepState.Ok, "INSTALLED", $"{EngineCatalog.NameOf(facts.ChosenModel)} is on disk and is the model in use. {onDisk}");
     }
 
     /// <summary>

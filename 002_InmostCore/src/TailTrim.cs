@@ -19,22 +19,22 @@ public static class TailTrim
         var hopBytes = Math.Max(1, info.SampleRate * FrameMs / 1000) * frameBytes;
         var data = wav.AsSpan(info.DataOffset, info.DataBytes);
 
-        var lastVoiceStartByte = -1;
+        var lastVoiceEndByte = -1;
         for (var offset = 0; offset < info.DataBytes; offset += hopBytes)
         {
             var length = Math.Min(hopBytes, info.DataBytes - offset);
             // Holds the end byte of the last 20 ms frame at or above the threshold; the final
             // frame may be shorter.
             if (Rms(data.Slice(offset, length)) >= silenceRms)
-                lastVoiceStartByte = offset + length;
+                lastVoiceEndByte = offset + length;
         }
 
-        if (lastVoiceStartByte < 0)
+        if (lastVoiceEndByte < 0)
             return (wav, 0, info.Seconds);
 
         // At 16 kHz mono, 16000 * 200 / 1000 * 2 = 6400 bytes of silence are kept after the voice.
         var marginBytes = info.SampleRate * MarginMs / 1000 * frameBytes;
-        var cut = Math.Min(info.DataBytes, lastVoiceStartByte + marginBytes);
+        var cut = Math.Min(info.DataBytes, lastVoiceEndByte + marginBytes);
         var trimmedSeconds = (info.DataBytes - cut) / (double)frameBytes / info.SampleRate;
         // A cut under 100 ms returns the original recording untouched.
         if (trimmedSeconds * 1000.0 < FloorMs)

@@ -94,7 +94,7 @@ public static class Troubleshooting
     {
         // The same number appears in the pill and the help of every branch. The invariant culture
         // keeps its digits the same whatever the machine's locale.
-        const int port = 8020;
+        const int port = EngineContract.Port;
         var port_text = port.ToString(System.Globalization.CultureInfo.InvariantCulture);
         if (ready)
         {

@@ -79,18 +79,17 @@ public sealed class UpdateManifest
 	public static bool IsNewer(string? published, string? current) {
 		// A missing version on either side is never newer, so no offer follows.
 		if (string.IsNullOrWhiteSpace(published) || string.IsNullOrWhiteSpace(current)) return false;
-		List<int> pp = Parts(published), cc = Parts(current);
+		List<int> publishedParts = Parts(published), currentParts = Parts(current);
 		// Parts gives nothing for any malformed component, so "1.2-beta" against "1.1" offers
 		// nothing rather than comparing a prefix.
-		if (pp.Count == 0 || cc.Count == 0) return false;
+		if (publishedParts.Count == 0 || currentParts.Count == 0) return false;
 
 		// The shorter version is padded with zeros. "1.2" equals "1.2.0", so it is not newer,
 		// while "1.2.1" beats "1.2".
-		for (int i = 0; i < Math.Max(pp.Count, cc.Count); i++) {
-			// had comes from the published side and want from the current one; the first component
-			// that differs decides.
-			int had = i < pp.Count ? pp[i] : 0, want = i < cc.Count ? cc[i] : 0;
-			if (had != want) return had > want;
+		for (int i = 0; i < Math.Max(publishedParts.Count, currentParts.Count); i++) {
+			// The first component that differs decides.
+			int publishedPart = i < publishedParts.Count ? publishedParts[i] : 0, currentPart = i < currentParts.Count ? currentParts[i] : 0;
+			if (publishedPart != currentPart) return publishedPart > currentPart;
 		}
 		return false;
 	}

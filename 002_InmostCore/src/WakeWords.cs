@@ -62,9 +62,9 @@ public static class WakeWords
 		if (!Is(word)) return false;
 
 		// Lower-cased invariantly to agree with WordsIn, so an ordinal comparison suffices.
-		string security = Chosen(word).ToLowerInvariant();
+		string wanted = Chosen(word).ToLowerInvariant();
 		foreach (string spoken in WordsIn(transcript)) {
-			if (string.Equals(spoken, security, StringComparison.Ordinal)) return true;
+			if (string.Equals(spoken, wanted, StringComparison.Ordinal)) return true;
 		}
 		return false;
 	}

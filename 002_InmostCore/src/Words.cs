@@ -380,10 +380,10 @@ public sealed class WordsDocument
                         // The digits must be non-empty and below the match's group count. "${}" or
                         // "${x}" falls through and is copied character by character.
                         if (close > index + 2
-                            && int.TryParse(template.AsSpan(index + 2, close - index - 2), NumberStyles.None, CultureInfo.InvariantCulture, out int icu)
-                            && icu < count)
+                            && int.TryParse(template.AsSpan(index + 2, close - index - 2), NumberStyles.None, CultureInfo.InvariantCulture, out int group)
+                            && group < count)
                         {
-                            result.Append(match.Groups[Number(icu, map)].Value);
+                            result.Append(match.Groups[Number(group, map)].Value);
                             index = close;
                             continue;
                         }
@@ -421,7 +421,7 @@ public sealed class WordsDocument
         /// A template number below the map's length goes through the map. Any other number is used
         /// as it stands.
         /// </summary>
-        private static int Number(int icu, int[] map) => map != null && icu < map.Length ? map[icu] : icu;
+        private static int Number(int group, int[] map) => map != null && group < map.Length ? map[group] : group;
     }
 }
 

@@ -135,7 +135,7 @@ internal static class WordsPattern {
     private static int[] GroupMap(Regex expression, string pattern) {
         // One entry per capturing group, in opening order: null for an unnamed group, the name for
         // a named one.
-        List<string> indices = new();
+        List<string> groupNames = new();
         Spacing spaces = Scan(pattern);
         bool characterClass = false;
         for (int position = 0; position < pattern.Length; position++) {
@@ -165,7 +165,7 @@ internal static class WordsPattern {
             // A '(' not followed by '?' is an unnamed capturing group. Any (?...) form other than
             // a named group adds nothing.
             if (position + 1 >= pattern.Length || pattern[position + 1] != '?') {
-                indices.Add(null);
+                groupNames.Add(null);
                 continue;
             }
             if (position + 2 >= pattern.Length) {
@@ -181,23 +181,23 @@ internal static class WordsPattern {
                     char closing = marker == '<' ? '>' : '\'';
                     int close = pattern.IndexOf(closing, position + 3);
                     if (close >= 0) {
-                        indices.Add(pattern[(position + 3)..close]);
+                        groupNames.Add(pattern[(position + 3)..close]);
                     }
                 }
             }
         }
-        int unnamed = indices.Count(name => name == null);
-        if (indices.Count == 0 || unnamed == 0 || unnamed == indices.Count) {
+        int unnamed = groupNames.Count(name => name == null);
+        if (groupNames.Count == 0 || unnamed == 0 || unnamed == groupNames.Count) {
             // Either every group is named, so the list carries nothing the
             // expression does not already say, or none is and the list is it.
             return null;
         }
         // Unnamed groups are numbered first, from one, in the order they open; a
         // named group takes the number the expression gave it.
-        int[] map = new int[indices.Count + 1];
+        int[] map = new int[groupNames.Count + 1];
         int counter = 0;
-        for (int index = 0; index < indices.Count; index++) {
-            string name = indices[index];
+        for (int index = 0; index < groupNames.Count; index++) {
+            string name = groupNames[index];
             // Worked example: in (?<a>x)(y)\2 the groups open as a, then an unnamed one. The
             // expression numbers the unnamed group 1 and a as 2, so the map is [0, 2, 1] and \2 is
             // rewritten to \1.
@@ -335,8 +335,8 @@ internal static class WordsPattern {
         }
         // (?x) gives Free true and Scoped false, and (?-x:...) gives Free false and Scoped true.
         // When x is both set and cleared, as in (?x-x), clearing wins.
-        bool scoped = !disables && (ignorePatternWhitespace || free);
-        return new FlagGroup(index, pattern[index] == ':', scoped);
+        bool freeAfter = !disables && (ignorePatternWhitespace || free);
+        return new FlagGroup(index, pattern[index] == ':', freeAfter);
     }
 
     private static string Literal(string heard) {
@@ -513,11 +513,11 @@ internal static class WordsPattern {
 
             if (characterClass) {
                 if (current == '[' && position + 1 < pattern.Length && pattern[position + 1] == ':') {
-                    int named = pattern.IndexOf(":]", position + 2, StringComparison.Ordinal);
-                    if (named < 0) {
+                    int nameEnd = pattern.IndexOf(":]", position + 2, StringComparison.Ordinal);
+                    if (nameEnd < 0) {
                         throw Refused(index, "a POSIX class has no end", pattern.Length);
                     }
-                    ReadOnlySpan<char> name = pattern.AsSpan(position + 2, named - position - 2);
+                    ReadOnlySpan<char> name = pattern.AsSpan(position + 2, nameEnd - position - 2);
                     if (name.Length > 0 && name[0] == '^') {
                         throw Refused(index, "a negated POSIX class has no translation here", pattern.Length);
                     }
@@ -527,7 +527,7 @@ internal static class WordsPattern {
                     output.Append(translated);
                     // Worked example: [[:digit:]x] becomes [\p{Nd}x]. The position stops on the
                     // ']' of ":]", so the class's own ']' is still read later.
-                    position = named + 1;
+                    position = nameEnd + 1;
                     continue;
                 }
                 output.Append(current);

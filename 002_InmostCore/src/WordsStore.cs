@@ -16,15 +16,15 @@ public sealed class WordsStore
     static readonly UTF8Encoding Utf8 = new(false);
     WordsDocument _document = WordsDocument.Empty;
     bool _read;
-    long _stamp;          // the file's length at the last read
-    System.DateTime _written;
+    long _length;          // the file's length at the last read
+    DateTime _written;
 
     public WordsStore(string path)
     {
         Path = path;
         var info = File.Exists(path) ? new FileInfo(path) : null;
         // _read starts false, so the first Current() reads the file whatever this holds.
-        _written = info?.LastWriteTimeUtc ?? System.DateTime.MinValue;
+        _written = info?.LastWriteTimeUtc ?? DateTime.MinValue;
     }
 
     public string Path { get; }
@@ -42,14 +42,14 @@ public sealed class WordsStore
         }
         catch (Exception) { info = null; }
         // An absent or unmeasurable file stamps as MinValue with length 0.
-        System.DateTime written = info?.LastWriteTimeUtc ?? System.DateTime.MinValue;
+        DateTime written = info?.LastWriteTimeUtc ?? DateTime.MinValue;
         long length = info?.Length ?? 0L;
-        if (_read && written == _written && length == _stamp) return _document;
+        if (_read && written == _written && length == _length) return _document;
         // Stamps are stored before reading, so an unreadable or refused file is not tried again
         // until its time or length changes.
         _read = true;
         _written = written;
-        _stamp = length;
+        _length = length;
         Exists = info is not null;
         // An absent file is not an error: it simply holds no rules.
         if (info is null) { Error = null; _document = WordsDocument.Empty; return _document; }
