@@ -57,11 +57,11 @@ public partial class App : Application
     public static bool Apply(Settings settings, out string error)
     {
         error = string.Empty;
-        var see = Settings; // the copy the running build is working from
+        var current = Settings; // the copy the running build is working from
 
-        var chordChanged = !settings.Chord.Equals(see.Chord, StringComparison.OrdinalIgnoreCase);
-        var modelChanged = !settings.Model.Equals(see.Model, StringComparison.OrdinalIgnoreCase);
-        var themeChanged = settings.ParsedTheme() != see.ParsedTheme();
+        var chordChanged = !settings.Chord.Equals(current.Chord, StringComparison.OrdinalIgnoreCase);
+        var modelChanged = !settings.Model.Equals(current.Model, StringComparison.OrdinalIgnoreCase);
+        var themeChanged = settings.ParsedTheme() != current.ParsedTheme();
 
         Chord chord = default;
         if (chordChanged || !Chord.TryParse(settings.Chord, out chord))
@@ -72,10 +72,10 @@ public partial class App : Application
                 return false;
             }
         }
-        else chord = see.ParsedChord();
+        else chord = current.ParsedChord();
 
-        var feedbackChordChanged = !settings.FeedbackChord.Equals(see.FeedbackChord, StringComparison.OrdinalIgnoreCase);
-        var feedbackChord = see.ParsedFeedbackChord();
+        var feedbackChordChanged = !settings.FeedbackChord.Equals(current.FeedbackChord, StringComparison.OrdinalIgnoreCase);
+        var feedbackChord = current.ParsedFeedbackChord();
         if (feedbackChordChanged
             && (!Chord.TryParse(settings.FeedbackChord, out feedbackChord) || !feedbackChord.IsUsable))
         {
@@ -83,8 +83,8 @@ public partial class App : Application
             return false;
         }
 
-        var pasteLastChordChanged = !settings.PasteLastChord.Equals(see.PasteLastChord, StringComparison.OrdinalIgnoreCase);
-        var pasteLastChord = see.ParsedPasteLastChord();
+        var pasteLastChordChanged = !settings.PasteLastChord.Equals(current.PasteLastChord, StringComparison.OrdinalIgnoreCase);
+        var pasteLastChord = current.ParsedPasteLastChord();
         if (pasteLastChordChanged
             && (!Chord.TryParse(settings.PasteLastChord, out pasteLastChord) || !pasteLastChord.IsUsable))
         {
@@ -92,8 +92,8 @@ public partial class App : Application
             return false;
         }
 
-        var cancelKeyChanged = !settings.CancelKey.Equals(see.CancelKey, StringComparison.OrdinalIgnoreCase);
-        var cancelKey = see.ParsedCancelKey();
+        var cancelKeyChanged = !settings.CancelKey.Equals(current.CancelKey, StringComparison.OrdinalIgnoreCase);
+        var cancelKey = current.ParsedCancelKey();
         if (cancelKeyChanged
             && !Chord.TryParseCancel(settings.CancelKey, out cancelKey))
         {
@@ -369,7 +369,7 @@ public partial class App : Application
                 return text;
             }
 
-            return await TakeRewriteAsync(text, 8021);
+            return await TakeRewriteAsync(text, RewriteContract.Port);
         };
 
         Dictation.Notice = sentence => OnUi(() => _indicator?.ShowNote(sentence));
@@ -767,10 +767,10 @@ public partial class App : Application
             }
 
             var (answered, note) = await RewriteClient.ProbeAsync(
-                8021, EngineToken.Ensure(),
+                RewriteContract.Port, EngineToken.Ensure(),
                 RewriteContract.ReadinessDeadline);
             Log.Write(answered
-                ? $"rewrite: model ready {model.Id} port={8021} " +
+                ? $"rewrite: model ready {model.Id} port={RewriteContract.Port} " +
                    $"first sentence {note}"
                 : $"rewrite: model loaded but did not answer ({note})");
         });
@@ -1047,13 +1047,13 @@ public partial class App : Application
                 Log.Write($"rewrite-host-test: ready={(ready ? "yes" : "no")} " +
                           $"health={(health is { Ready: true } ? "ready" : "not-ready")} " +
                           $"idle={(int)RewriteContract.IdleTimeout.TotalMinutes}min " +
-                          $"port={8021} " +
+                          $"port={RewriteContract.Port} " +
                           $"error=\"{RewriteHost.LastError}\"");
 
                 // THE WIRE: one question through the same client a take uses.
                 var (answered, note) = ready
                     ? await RewriteClient.ProbeAsync(
-                        8021, EngineToken.Ensure(),
+                        RewriteContract.Port, EngineToken.Ensure(),
                         TimeSpan.FromSeconds(60))
                     : (false, "not asked: the host is not ready");
                 Log.Write($"rewrite-host-test: answered={(answered ? "yes" : "no")} note=\"{note}\"");
@@ -2046,7 +2046,7 @@ public partial class App : Application
         ShowWindow();
         OnUi(async () =>
         {
-            var feed = new MeterFeed(2, 48_000);
+            var feed = new MeterFeed(Host.MeterProbe.Channels, Host.MeterProbe.Rate);
             var probe = new Host.MeterProbe();
 
             var pill = new CaptureWindow(() => (0.5, feed.Target), () => probeSettings.Chord,
@@ -2054,20 +2054,20 @@ public partial class App : Application
             var stopwatch = Stopwatch.StartNew();
             pill.ShowListening();
 
-            var tone = await PushAsync(feed, probe.Tone, 100);
+            var tone = await PushAsync(feed, probe.Tone, Host.MeterProbe.ToneBatches);
             var toneGaps = ProbeText.List(feed.RecentGapsMs);
             var opening = ProbeText.List(feed.AnalysisTimesMs);
-            var settling = await PushAsync(feed, probe.Silence, 20);
-            var silence = await PushAsync(feed, probe.Silence, 40);
-            var resume = await PushAsync(feed, probe.Tone, 30);
-            var mixed = await PushAsync(feed, probe.ToneOfMixedSize, 80);
+            var settling = await PushAsync(feed, probe.Silence, Host.MeterProbe.SettleBatches);
+            var silence = await PushAsync(feed, probe.Silence, Host.MeterProbe.SilenceBatches);
+            var resume = await PushAsync(feed, probe.Tone, Host.MeterProbe.ResumeBatches);
+            var mixed = await PushAsync(feed, probe.ToneOfMixedSize, Host.MeterProbe.MixedBatches);
             var gaps = ProbeText.List(feed.RecentGapsMs);
-            Log.Write($"meter probe: cadence batches=190 batchMs=10 rate=48000 " +
+            Log.Write($"meter probe: cadence batches={Host.MeterProbe.Batches} batchMs=10 rate=48000 " +
                       $"toneAnalyses={tone} settleAnalyses={settling} silenceAnalyses={silence} " +
                       $"resumeAnalyses={resume} silentBatches={feed.SilentBatches} analyses={feed.Analyses} " +
                       $"firstAnalysisMs={ProbeText.One(feed.FirstAnalysisMs)} openingMs={opening} " +
                       $"toneGapsMs={toneGaps} elapsed={ProbeText.Two(stopwatch.Elapsed.TotalSeconds)} s");
-            Log.Write($"meter probe: mixed batches=80 " +
+            Log.Write($"meter probe: mixed batches={Host.MeterProbe.MixedBatches} " +
                       $"sizes={string.Join('/', Host.MeterProbe.MixedBatchMs)} " +
                       $"analyses={mixed} minGapMs={ProbeText.One(feed.MinGapMs)} gapsMs={gaps}");
 
@@ -2086,15 +2086,15 @@ public partial class App : Application
             Log.Write($"meter probe: bands={heights.Count} above30={bright} heights={string.Join(' ', heights)}");
 
             // Every one of the 28 slots has its own bar and its own height.
-            var slots = new List<string>(28);
-            for (var i = 0; i < 28; i++) slots.Add(ProbeText.One(meter.SlotLevel(i)));
+            var slots = new List<string>(Host.MeterProbe.Slots);
+            for (var i = 0; i < Host.MeterProbe.Slots; i++) slots.Add(ProbeText.One(meter.SlotLevel(i)));
             Log.Write($"meter probe: slots={slots.Count} heights={string.Join(' ', slots)}");
 
             // The colour ramp across the slots.
             var distinct = meter.DistinctBarColors;
-            var first = new List<string>(28);
-            for (var i = 0; i < 28; i++) first.Add(meter.BarColor(i));
-            Log.Write($"meter probe: ramp slots={28} distinct={distinct} first={meter.BarColor(0)} " +
+            var first = new List<string>(Host.MeterProbe.Slots);
+            for (var i = 0; i < Host.MeterProbe.Slots; i++) first.Add(meter.BarColor(i));
+            Log.Write($"meter probe: ramp slots={Host.MeterProbe.Slots} distinct={distinct} first={meter.BarColor(0)} " +
                       $"mid={meter.BarColor(14)} last={meter.BarColor(27)} " +
                       $"slotColors={ProbeText.Colors(first)}");
 
@@ -2105,8 +2105,8 @@ public partial class App : Application
             pill.Reink();
             RepaintChrome();
             await Task.Delay(250);
-            var second = new List<string>(28);
-            for (var i = 0; i < 28; i++) second.Add(meter.BarColor(i));
+            var second = new List<string>(Host.MeterProbe.Slots);
+            for (var i = 0; i < Host.MeterProbe.Slots; i++) second.Add(meter.BarColor(i));
             Log.Write($"meter probe: repaint from={before} to={meter.BarColor(0)} distinct={meter.DistinctBarColors} " +
                       $"slotColors={ProbeText.Colors(second)}");
 
@@ -2123,7 +2123,7 @@ public partial class App : Application
             Log.Write($"meter probe: strip x={stripLeftPx} y={stripTopPx} " +
                       $"w={stripWidthPx} h={stripHeightPx} scale={ProbeText.One(scale)}");
 
-            await PushAsync(feed, probe.Tone, 300);
+            await PushAsync(feed, probe.Tone, Host.MeterProbe.HoldBatches);
             Log.Write($"meter probe: hold frames={meter.Frames} " +
                       $"heights={string.Join(' ', meter.Levels.Select(ProbeText.One))}");
             Shutdown(0);
@@ -2312,15 +2312,15 @@ public partial class App : Application
                 case "--ramp-check" when args.Length >= 2:
                     {
                         var sample = MeterRampCheck.MeterSample.Read(File.ReadAllText(args[1]));
-                        var outcome = MeterRampCheck.Evaluate(sample, 40,
-                            24, 10, 0.6,
-                            48, true, 0.5, 0.3);
+                        var outcome = MeterRampCheck.Evaluate(sample, MeterRampCheck.Tolerance,
+                            MeterRampCheck.MinimumMatches, MeterRampCheck.MinimumColors, MeterRampCheck.TallHeight,
+                            MeterRampCheck.EdgeTolerance, true, MeterRampCheck.MinimumSpreadShare, MeterRampCheck.QuietHeight);
                         var verdict = outcome.Problems.Count == 0
                             ? $"ok matched={outcome.Matched}/{sample.Sampled.Count} tall={outcome.Tall} " +
                               $"spanned={outcome.Spanned} colors={outcome.Colors} spread={outcome.SpreadShare:0.00}"
                             : "failed " + string.Join("; ", outcome.Problems);
                         File.WriteAllText(Path.ChangeExtension(args[1], ".result.txt"), verdict,
-                            new System.Text.UTF8Encoding(false));
+                            new UTF8Encoding(false));
                         Log.Write($"ramp check: {verdict}");
                         status = outcome.Problems.Count == 0 ? 0 : 1;
                         break;

@@ -335,7 +335,7 @@ namespace Inmost_Windows
             _face = face;
             // The fifth element is the ShowMeter setting. It is read only for Listening; every
             // other face has the meter off.
-            var (tint, glyph, meter, ring, grab) = face switch
+            var (tint, glyph, meter, ring, showMeter) = face switch
             {
                 PillFace.Working => (_working, "\uE8BD", false, false, false),
                 PillFace.Paused => (Neon.Cyan, "\uE769", false, true, false),
@@ -350,12 +350,12 @@ namespace Inmost_Windows
             Glyph.Opacity = 1;
             Glyph.Glyph = glyph;
             Glyph.Foreground = new SolidColorBrush(tint);
-            Glyph.FontSize = 14;
+            Glyph.FontSize = Kit.GlyphSize;
             Root.BorderBrush = ring
                 ? new SolidColorBrush(WithAlpha(tint, 0.9))
                 : new SolidColorBrush(Microsoft.UI.Colors.Transparent);
             // The meter shows only while listening and only when the settings ask for it.
-            Meter.Visibility = meter && grab ? Visibility.Visible : Visibility.Collapsed;
+            Meter.Visibility = meter && showMeter ? Visibility.Visible : Visibility.Collapsed;
 
             if (!meter)
                 Meter.Clear();
@@ -389,7 +389,7 @@ namespace Inmost_Windows
             // The frame is set up again each time the pill is shown, and each
             // step is logged.
             IntPtr hwnd = new((long)AppWindow.Id.Value);
-            bool topmost = NativeMethods.RoundWindowCorners(hwnd);
+            bool rounded = NativeMethods.RoundWindowCorners(hwnd);
             bool dark = NativeMethods.DarkWindowFrame(hwnd);
 
             // The frame is stripped, with the client size read on both sides.
@@ -408,7 +408,7 @@ namespace Inmost_Windows
             // gets logged.
             bool clickThrough = (ex & 0x20) != 0;
             Log.Write(
-                $"indicator: frame round={topmost} dark-noborder={dark} stripped={stripped} " +
+                $"indicator: frame round={rounded} dark-noborder={dark} stripped={stripped} " +
                 $"nobackdrop={noBackdrop} shown={shown} clickThrough={clickThrough} " +
                 $"client {outer.Item1}x{outer.Item2} -> {inner.Item1}x{inner.Item2}");
 
@@ -553,8 +553,8 @@ namespace Inmost_Windows
             double width = Math.Clamp(contentWidth, 220, 520);
             // Example: text 20 high gives max(16, meter, 20) + 24 + 3 = 47. At scale 1.5 the
             // client becomes ceil(221×1.5) by ceil(47×1.5), that is 332 by 71 device pixels.
-            double height = Math.Max(Math.Max(16, meterHeight), text.Height)
-                + 24 + 1.5 * 2;
+            double height = Math.Max(Math.Max(GlyphSlotHeight, meterHeight), text.Height)
+                + 24 + RingWidth * 2;
 
             AppWindow.ResizeClient(new SizeInt32(
                 (int)Math.Ceiling(width * scale),
@@ -583,9 +583,9 @@ namespace Inmost_Windows
         private BubbleScreen ScreenAt(int x, int y)
         {
             RectInt32 area = WorkAreaAt(new BubbleSpot(x, y));
-            var reserved = new BubbleArea(area.X, area.Y, area.Width, area.Height);
-            double? at = NativeMethods.ScaleAt(x, y);
-            return new BubbleScreen(reserved, at ?? Scale);
+            var workArea = new BubbleArea(area.X, area.Y, area.Width, area.Height);
+            double? scale = NativeMethods.ScaleAt(x, y);
+            return new BubbleScreen(workArea, scale ?? Scale);
         }
 
         /// <summary>
@@ -818,8 +818,8 @@ namespace Inmost_Windows
         /// <summary>
         /// Example: an opacity of 0.9 gives Math.Round(229.5), which is 230.
         /// </summary>
-        private static Windows.UI.Color WithAlpha(Windows.UI.Color color, double opacity) =>
-            Windows.UI.Color.FromArgb(
+        private static Color WithAlpha(Color color, double opacity) =>
+            Color.FromArgb(
                 (byte)Math.Round(opacity * 255),
                 color.R,
                 color.G,
@@ -829,7 +829,7 @@ namespace Inmost_Windows
         /// The system accent colour, which the working state borrows. Blue
         /// stands in where the platform will not say.
         /// </summary>
-        private static Windows.UI.Color Accent()
+        private static Color Accent()
         {
             // Constructing UISettings or reading the accent colour may throw. Any failure falls
             // through to the fixed, fully opaque blue.
@@ -839,7 +839,7 @@ namespace Inmost_Windows
             }
             catch
             {
-                return Windows.UI.Color.FromArgb(255, 0x0A, 0x84, 0xFF);
+                return Color.FromArgb(255, 0x0A, 0x84, 0xFF);
             }
         }
     }

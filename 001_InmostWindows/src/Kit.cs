@@ -86,7 +86,7 @@ static class Kit
     {
         // The block is upper-cased and letter-spaced as Uppercase sets it, so the width is of the
         // printed form, not of the text passed in. The colour has no bearing on width.
-        var block = (UIElement)Uppercase(text, Colors.White, Rank.Label, bold);
+        var block = Uppercase(text, Colors.White, Rank.Label, bold);
         // It is measured with unbounded space and outside any tree, so this is the natural
         // single-line width in device-independent pixels. Scale is not applied.
         block.Measure(new Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));
@@ -100,7 +100,7 @@ static class Kit
     {
         // This uses Body size with no letter spacing, which is how Figure prints it; the colour
         // does not affect the width.
-        var block = (UIElement)Figure(text, Colors.White);
+        var block = Figure(text, Colors.White);
         block.Measure(new Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));
         return block.DesiredSize.Width;
     }
@@ -123,7 +123,7 @@ static class Kit
     {
         // This is not upper-cased, letter-spaced or bold, so the same word measures narrower here
         // than through LabelWidth.
-        var block = (UIElement)PressLabel(text);
+        var block = PressLabel(text);
         block.Measure(new Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));
         return block.DesiredSize.Width;
     }
@@ -655,14 +655,14 @@ static class Kit
             s_accessibility = new Windows.UI.ViewManagement.AccessibilitySettings();
             s_accessibility.HighContrastChanged += (_, _) =>
             {
-                Inmost.Core.Log.Write("kit: high contrast changed, repainting the platform chrome");
+                Log.Write("kit: high contrast changed, repainting the platform chrome");
                 repaint();
             };
             s_highContrastWatched = true;
         }
         catch (Exception error)
         {
-            Inmost.Core.Log.Write("kit: high contrast cannot be watched " + error.GetType().Name + ": " + error.Message);
+            Log.Write("kit: high contrast cannot be watched " + error.GetType().Name + ": " + error.Message);
         }
     }
 
@@ -681,7 +681,7 @@ static class Kit
         {
             // Under High contrast the OS brushes take over once the ones this app supplied are removed.
             foreach (var key in PaintedKeys()) resources.Remove(key);
-            Inmost.Core.Log.Write("kit: high contrast is on, so the platform keeps its own chrome");
+            Log.Write("kit: high contrast is on, so the platform keeps its own chrome");
             return;
         }
         var fill = Neon.Brush(Neon.Dim, Wash.Plate);
@@ -814,7 +814,7 @@ static class Kit
         try { return new Windows.UI.ViewManagement.AccessibilitySettings().HighContrast; }
         catch (Exception error)
         {
-            Inmost.Core.Log.Write("kit: high contrast could not be read " + error.GetType().Name + ": " + error.Message);
+            Log.Write("kit: high contrast could not be read " + error.GetType().Name + ": " + error.Message);
             // A failed read counts as off, so the app's colours are painted.
             return false;
         }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Inmost.Core;
 
 namespace Inmost_Windows;
 
@@ -17,20 +18,20 @@ public sealed partial class MainPage
     private void AdvancedPage()
     {
         // Read once and shared, so the log line and the panel show the same figures.
-        var version = Inmost.Core.Diagnostics.Read(Inmost.Core.InmostPaths.Root,
-            Inmost.Core.AppVersion.Of<App>(), App.BuildStamp,
-            Inmost.Core.TakeTiming.Read(Inmost.Core.InmostPaths.TakeTimingFile));
+        var numbers = Diagnostics.Read(InmostPaths.Root,
+            AppVersion.Of<App>(), App.BuildStamp,
+            TakeTiming.Read(InmostPaths.TakeTimingFile));
         // The same figures, on the same ids, that the page shows below.
-        Inmost.Core.Log.Write("diagnostics: " + string.Join(' ',
-            Inmost.Core.Diagnostics.Rows(version).Select(row => $"{row.Id}=\"{row.Value}\"")) +
-            $" summary=\"{Inmost.Core.Diagnostics.Summary(version)}\"");
+        Log.Write("diagnostics: " + string.Join(' ',
+            Diagnostics.Rows(numbers).Select(row => $"{row.Id}=\"{row.Value}\"")) +
+            $" summary=\"{Diagnostics.Summary(numbers)}\"");
         // ToDictionary throws on a duplicate id. Figure below throws on an id that Rows did not
         // return, so every id named in the panel must come back from Rows.
-        var figures = Inmost.Core.Diagnostics.Rows(version).ToDictionary(row => row.Id);
+        var figures = Diagnostics.Rows(numbers).ToDictionary(row => row.Id);
 
         UIElement Figure(string id, string label) => Kit.Row(label, figures[id].Value);
 
-        Add(Kit.Panel("Diagnostics", Inmost.Core.Diagnostics.Summary(version), new UIElement[]
+        Add(Kit.Panel("Diagnostics", Diagnostics.Summary(numbers), new UIElement[]
         {
             Figure("recordings", "Recordings"),
             Figure("kept", "Kept transcripts"),
@@ -42,13 +43,13 @@ public sealed partial class MainPage
         }));
         Add(Kit.Panel("The log", "One file", new UIElement[]
         {
-            Kit.Action("Write down what happens", "Show the log", ShowLog, Inmost.Core.Log.FilePath),
+            Kit.Action("Write down what happens", "Show the log", ShowLog, Log.FilePath),
             Kit.Note("One timestamped line per dictation, chord, refusal and engine answer."),
         }));
         Add(Kit.Panel("The app", "One folder", new UIElement[]
         {
             Kit.Action("Where it writes", "Open the folder", OpenFolder,
-                Inmost.Core.InmostPaths.Root),
+                InmostPaths.Root),
             Kit.Note("Settings, models, the engine and the log are in this folder. Nothing goes "
                 + "into Program Files, and there is no uninstaller."),
         }));
@@ -78,10 +79,10 @@ public sealed partial class MainPage
         var state = MicGrantState();
         // Null answers are logged as "none" so an absent answer stays visible in the log.
         var answer = Host.MicPermission.Answer();
-        Inmost.Core.Log.Write($"permission: state={Inmost.Core.MicGrant.Label(state)} " +
+        Log.Write($"permission: state={MicGrant.Label(state)} " +
             $"windows=\"{answer ?? "none"}\" machine=\"{Host.MicPermission.MachineAnswer() ?? "none"}\" " +
             $"listed={Host.MicPermission.IsRegistered()}");
-        Add(Kit.PanelAction("Microphone", Inmost.Core.MicGrant.Label(state), SmallButton("CHECK", Recheck),
+        Add(Kit.PanelAction("Microphone", MicGrant.Label(state), SmallButton("CHECK", Recheck),
             new UIElement[]
             {
                 Kit.Row("This app",
@@ -94,7 +95,7 @@ public sealed partial class MainPage
     private void Recheck()
     {
         var state = MicGrantState();
-        Inmost.Core.Log.Write($"permission: check state={Inmost.Core.MicGrant.Label(state)}");
+        Log.Write($"permission: check state={MicGrant.Label(state)}");
         // Rebuilding the page re-reads the grant, so the panel shows the state just logged.
         BuildPage();
     }
@@ -103,10 +104,10 @@ public sealed partial class MainPage
     /// What the microphone grant reads now: the injected reader when one is
     /// set, otherwise Windows' answer resolved against the last take's timing.
     /// </summary>
-    internal static Inmost.Core.GrantState MicGrantState() =>
-        GrantReader?.Invoke() ?? Inmost.Core.MicGrant.Resolve(
+    internal static GrantState MicGrantState() =>
+        GrantReader?.Invoke() ?? MicGrant.Resolve(
             Host.MicPermission.Answer(),
-            Inmost.Core.TakeTiming.Read(Inmost.Core.InmostPaths.TakeTimingFile));
+            TakeTiming.Read(InmostPaths.TakeTimingFile));
 
     /// <summary>
     /// The repeatable setup steps come first; then one panel per group, each
@@ -117,27 +118,27 @@ public sealed partial class MainPage
     private void TroubleshootingPage()
     {
         // The checks are read once per page build, so they go stale until the page is built again.
-        var checks = Inmost.Core.Troubleshooting.Rows(
-            new Inmost.Core.Troubleshooting.TroubleshootingInputs(
+        var checks = Troubleshooting.Rows(
+            new Troubleshooting.TroubleshootingInputs(
                 Grant(Host.MicPermission.Read()), App.Tray.HotkeyRegistered, App.Tray.Chord,
                 App.Tray.FeedbackHotkeyRegistered, App.Tray.FeedbackChord,
-                App.Engine.Ready, Inmost.Core.EngineCatalog.IdOf(App.Engine.Model), App.Engine.LastError,
-                Inmost.Core.EngineCatalog.Installed(), App.Settings.Model,
-                Inmost.Core.TakeTiming.Read(Inmost.Core.InmostPaths.TakeTimingFile)));
-        Inmost.Core.Log.Write($"troubleshooting: read rows={checks.Length} " +
+                App.Engine.Ready, EngineCatalog.IdOf(App.Engine.Model), App.Engine.LastError,
+                EngineCatalog.Installed(), App.Settings.Model,
+                TakeTiming.Read(InmostPaths.TakeTimingFile)));
+        Log.Write($"troubleshooting: read rows={checks.Length} " +
             string.Join(' ', checks.Select(check =>
                 $"{check.Id}={check.Outcome.Kind}:{check.Outcome.Detail}")));
 
-        var setupRepeat = Inmost.Core.SetupRepeat.Run(SetupRepeatFacts());
+        var setupRepeat = SetupRepeat.Run(SetupRepeatFacts());
         _setupRepeat = setupRepeat;
-        Inmost.Core.Log.Write($"setup: repeat steps={setupRepeat.Steps.Count} " +
+        Log.Write($"setup: repeat steps={setupRepeat.Steps.Count} " +
             string.Join(' ', setupRepeat.Steps.Select(step =>
                 $"{step.Id}={step.State}:{step.Value}")) + " wrote=nothing");
         Add(Kit.Panel("Set up again", setupRepeat.Headline,
             setupRepeat.Steps.Select(TroubleshootingSetupRow).Cast<UIElement>()
                 .Append(Kit.Note(setupRepeat.Sentence)).ToArray()));
 
-        foreach (var group in Inmost.Core.Troubleshooting.Groups)
+        foreach (var group in Troubleshooting.Groups)
         {
             var rows = checks.Where(check => check.Group == group).ToArray();
             // Skipping a group with no rows is what keeps the headline honest: All() over an empty
@@ -151,8 +152,8 @@ public sealed partial class MainPage
                 : rows.All(row => row.Outcome.IsPass) ? "ALL PASS" : "NOT CHECKED";
             var children = rows.Select(TroubleshootingRow).Cast<UIElement>().ToList();
             // The absent-grants row always comes after the permission checks in that panel.
-            if (group == Inmost.Core.TroubleshootingGroup.Grants) children.Add(AbsentGrantsRow());
-            Add(Kit.Panel(Inmost.Core.Troubleshooting.Title(group), headline, children.ToArray()));
+            if (group == TroubleshootingGroup.Grants) children.Add(AbsentGrantsRow());
+            Add(Kit.Panel(Troubleshooting.Title(group), headline, children.ToArray()));
         }
 
         Add(Kit.Panel("Microphone", string.Empty, new UIElement[]
@@ -167,7 +168,7 @@ public sealed partial class MainPage
     /// have no Windows analogue, so they carry neither an answer nor a button
     /// here.
     /// </summary>
-    private static Microsoft.UI.Xaml.FrameworkElement AbsentGrantsRow() =>
+    private static FrameworkElement AbsentGrantsRow() =>
         Kit.Row("The Mac's three grants",
             Kit.Uppercase("NOT ON WINDOWS", Neon.Value, Kit.Rank.Label),
             "Windows has no secure event input, accessibility or input monitoring grant, so "
@@ -177,10 +178,10 @@ public sealed partial class MainPage
     /// <summary>
     /// A null from Located() means no engine host was found.
     /// </summary>
-    private static Inmost.Core.SetupRepeat.Facts SetupRepeatFacts() => new(
-        Inmost.Core.EngineHost.Located() != null,
-        App.Engine.Ready, Inmost.Core.EngineCatalog.IdOf(App.Engine.Model),
-        Inmost.Core.ModelFolderReading.Read(Inmost.Core.InmostPaths.ModelsDir),
+    private static SetupRepeat.Facts SetupRepeatFacts() => new(
+        EngineHost.Located() != null,
+        App.Engine.Ready, EngineCatalog.IdOf(App.Engine.Model),
+        ModelFolderReading.Read(InmostPaths.ModelsDir),
         App.Settings.Model,
         Grant(Host.MicPermission.Read()),
         Host.LoginItem.Read());
@@ -189,13 +190,13 @@ public sealed partial class MainPage
     /// One repeatable setup step: its fix as a button, or its value in the
     /// colour of its state.
     /// </summary>
-    private Microsoft.UI.Xaml.FrameworkElement TroubleshootingSetupRow(Inmost.Core.SetupStep step)
+    private FrameworkElement TroubleshootingSetupRow(SetupStep step)
     {
         // Any state other than Ok or Missing draws in the neutral value colour.
         var ink = step.State switch
         {
-            Inmost.Core.SetupStepState.Ok => Neon.Cyan,
-            Inmost.Core.SetupStepState.Missing => Neon.Signal,
+            SetupStepState.Ok => Neon.Cyan,
+            SetupStepState.Missing => Neon.Signal,
             _ => Neon.Value,
         };
         // A step with a fix always shows the button, and its value and colour are then not drawn
@@ -210,13 +211,13 @@ public sealed partial class MainPage
     /// One repairable fact: its fix as a button, or its detail in the colour
     /// of its outcome.
     /// </summary>
-    private Microsoft.UI.Xaml.FrameworkElement TroubleshootingRow(Inmost.Core.TroubleshootingCheck check)
+    private FrameworkElement TroubleshootingRow(TroubleshootingCheck check)
     {
         // Any outcome other than Pass or Fail draws in the neutral value colour.
         var ink = check.Outcome.Kind switch
         {
-            Inmost.Core.TroubleshootingKind.Pass => Neon.Cyan,
-            Inmost.Core.TroubleshootingKind.Fail => Neon.Signal,
+            TroubleshootingKind.Pass => Neon.Cyan,
+            TroubleshootingKind.Fail => Neon.Signal,
             _ => Neon.Value,
         };
         // As with setup steps, an action hides the outcome detail and its colour.
@@ -230,29 +231,29 @@ public sealed partial class MainPage
     /// Any fix not named here falls to OPEN THE LOG. RunFix sends the same default to the advanced
     /// page, where the log panel sits, so keep both switches in step when adding a fix.
     /// </summary>
-    private static string FixTitle(Inmost.Core.TroubleshootingFix fix) => fix switch
+    private static string FixTitle(TroubleshootingFix fix) => fix switch
     {
-        Inmost.Core.TroubleshootingFix.MicrophoneSettings => "OPEN PRIVACY SETTINGS",
-        Inmost.Core.TroubleshootingFix.ModelsPage => "OPEN MODELS",
-        Inmost.Core.TroubleshootingFix.ShortcutsPage => "OPEN SHORTCUTS",
+        TroubleshootingFix.MicrophoneSettings => "OPEN PRIVACY SETTINGS",
+        TroubleshootingFix.ModelsPage => "OPEN MODELS",
+        TroubleshootingFix.ShortcutsPage => "OPEN SHORTCUTS",
         _ => "OPEN THE LOG",
     };
 
     /// <summary>
     /// Each fix opens the place where that fact is normally changed.
     /// </summary>
-    private void RunFix(Inmost.Core.TroubleshootingFix fix)
+    private void RunFix(TroubleshootingFix fix)
     {
-        Inmost.Core.Log.Write($"troubleshooting: press={fix}");
+        Log.Write($"troubleshooting: press={fix}");
         switch (fix)
         {
-            case Inmost.Core.TroubleshootingFix.MicrophoneSettings:
+            case TroubleshootingFix.MicrophoneSettings:
                 Host.MicPermission.OpenSettings();
                 break;
-            case Inmost.Core.TroubleshootingFix.ModelsPage:
+            case TroubleshootingFix.ModelsPage:
                 OpenPage("models");
                 break;
-            case Inmost.Core.TroubleshootingFix.ShortcutsPage:
+            case TroubleshootingFix.ShortcutsPage:
                 Select("shortcuts");
                 break;
             // The advanced page holds the log panel, so this is where the default label OPEN THE
@@ -266,12 +267,12 @@ public sealed partial class MainPage
     /// <summary>
     /// Any consent reading not listed here maps to Unknown.
     /// </summary>
-    private static Inmost.Core.GrantReading Grant(Host.MicConsent consent) => consent switch
+    private static GrantReading Grant(Host.MicConsent consent) => consent switch
     {
-        Host.MicConsent.Granted => Inmost.Core.GrantReading.Granted,
-        Host.MicConsent.Denied => Inmost.Core.GrantReading.Denied,
-        Host.MicConsent.NotAsked => Inmost.Core.GrantReading.NotAsked,
-        _ => Inmost.Core.GrantReading.Unknown,
+        Host.MicConsent.Granted => GrantReading.Granted,
+        Host.MicConsent.Denied => GrantReading.Denied,
+        Host.MicConsent.NotAsked => GrantReading.NotAsked,
+        _ => GrantReading.Unknown,
     };
 
     /// <summary>
@@ -422,7 +423,7 @@ public sealed partial class MainPage
                 action = Buttons(first.Children[1]).Select(button => button.Content as string ?? string.Empty)
                     .FirstOrDefault(text => !string.IsNullOrWhiteSpace(text)) ?? string.Empty;
             }
-            Inmost.Core.Log.Write($"window: panel section={section} title=\"{title}\" value=\"{value}\" " +
+            Log.Write($"window: panel section={section} title=\"{title}\" value=\"{value}\" " +
                 $"action=\"{action}\" rows={rows}");
         }
     }
@@ -440,6 +441,6 @@ public sealed partial class MainPage
     internal static double? ParseSpeed(string cell) =>
         cell.EndsWith("×", StringComparison.Ordinal)
             && double.TryParse(cell.TrimEnd('×'), System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out var pixels)
-                ? pixels : null;
+                System.Globalization.CultureInfo.InvariantCulture, out var speed)
+                ? speed : null;
 }

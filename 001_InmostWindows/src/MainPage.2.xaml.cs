@@ -21,14 +21,14 @@ public sealed partial class MainPage : Page
     // button leaves it.
     private List<Fit.Entry> RailEntries()
     {
-        ((UIElement)Shell).UpdateLayout();
+        Shell.UpdateLayout();
         // Each entry's natural width and the width its button gives it are both read from the
         // current layout. Widths read before the UpdateLayout call above could be stale.
         List<Fit.Entry> entries = new List<Fit.Entry>();
         Size infinite = new Size(double.PositiveInfinity, double.PositiveInfinity);
         // Group headings are TextBlocks, not Buttons, so they are skipped here and only section
         // entries are measured.
-        foreach (FrameworkElement child in ((Panel)Rail).Children.OfType<FrameworkElement>())
+        foreach (FrameworkElement child in Rail.Children.OfType<FrameworkElement>())
         {
             if (child is not Button button)
             {
@@ -84,7 +84,7 @@ public sealed partial class MainPage : Page
         Rectangle accent = new Rectangle
         {
             Width = active ? 2 : 1,
-            Fill = Neon.Brush(Neon.Cyan, active ? 1.0 : .25)
+            Fill = Neon.Brush(Neon.Cyan, active ? Kit.Wash.Full : Kit.Wash.Idle)
         };
         TextBlock label = Kit.Uppercase(text, active ? Neon.Cyan : Neon.Label,
             Kit.Rank.Label, bold: active);
@@ -93,8 +93,8 @@ public sealed partial class MainPage : Page
         {
             Text = glyphText,
             FontFamily = new FontFamily("Segoe MDL2 Assets"),
-            FontSize = 14,
-            Foreground = Neon.Brush(Neon.Cyan, active ? 1.0 : .70),
+            FontSize = Kit.GlyphSize,
+            Foreground = Neon.Brush(Neon.Cyan, active ? Kit.Wash.Full : Kit.Wash.IdleGlyph),
             Width = 16,
             VerticalAlignment = VerticalAlignment.Center,
             IsTextSelectionEnabled = false,
@@ -103,15 +103,15 @@ public sealed partial class MainPage : Page
         // The glyph is kept out of the accessibility tree. The button is named from its text
         // below, so a screen reader reads the label once and not the icon character.
         AutomationProperties.SetAccessibilityView(icon, AccessibilityView.Raw);
-        Grid active_bar = new Grid();
-        active_bar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        active_bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        active_bar.Children.Add(icon);
+        Grid labelRow = new Grid();
+        labelRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        labelRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        labelRow.Children.Add(icon);
         Grid.SetColumn(label, 1);
         label.VerticalAlignment = VerticalAlignment.Center;
-        active_bar.Children.Add(label);
+        labelRow.Children.Add(label);
         StackPanel content = new StackPanel { Spacing = 2 };
-        content.Children.Add(active_bar);
+        content.Children.Add(labelRow);
         Grid group = new Grid();
         group.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         group.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -154,7 +154,7 @@ public sealed partial class MainPage : Page
     private void BuildPage()
     {
         PaintSearchBox();
-        ((Panel)PageHost).Children.Clear();
+        PageHost.Children.Clear();
         // A query with any words takes over the whole page area. The section and sub-page are left
         // as they are and come back once the query is cleared.
         if (SettingsSearch.Words(_query).Length > 0)
@@ -162,8 +162,8 @@ public sealed partial class MainPage : Page
             BuildSearchResults();
             return;
         }
-        ((Panel)Shell).Background = Neon.Brush(Neon.Ink);
-        RailPane.BorderBrush = Neon.Brush(Neon.Dim, .18);
+        Shell.Background = Neon.Brush(Neon.Ink);
+        RailPane.BorderBrush = Neon.Brush(Neon.Dim, Kit.Wash.Divider);
         SettingsSection section = SettingsSection.Find(_section);
         StackPanel heading = new StackPanel { Spacing = 4 };
         heading.Margin = new Thickness(0, 0, 0, 4);
@@ -194,7 +194,7 @@ public sealed partial class MainPage : Page
             titleRow.Children.Add(back);
             heading.Children.Add(titleRow);
         }
-        ((Panel)PageHost).Children.Add(heading);
+        PageHost.Children.Add(heading);
         try
         {
             // On a sub-page, only "models" draws anything. Any other page name shows the title row
@@ -232,7 +232,7 @@ public sealed partial class MainPage : Page
             // The heading is already in PageHost, so a failing page still shows its title above
             // the error panel. The `,8` pads the name to eight characters.
             Log.Write($"window: page {(_page.Length == 0 ? _section : _page),8} failed {exception.GetType().Name}: {exception.Message}");
-            ((Panel)PageHost).Children.Add(Kit.Panel(
+            PageHost.Children.Add(Kit.Panel(
                 "This page could not be drawn",
                 exception.GetType().Name,
                 Kit.Note(exception.Message),
@@ -246,8 +246,8 @@ public sealed partial class MainPage : Page
         Log.Write($"window: search query=\"{_query}\" hits={hits.Count}");
         TextBlock heading = Kit.Heading("Search");
         heading.Margin = new Thickness(0, 0, 0, 4);
-        ((Panel)PageHost).Children.Add(heading);
-        ((Panel)PageHost).Children.Add(Kit.Body(
+        PageHost.Children.Add(heading);
+        PageHost.Children.Add(Kit.Body(
             hits.Count == 0 ? "Nothing matches \"" + _query + "\"."
             : hits.Count == 1 ? "1 result" : $"{hits.Count} results",
             null, Kit.Rank.Body));
@@ -262,7 +262,7 @@ public sealed partial class MainPage : Page
         {
             rows.Add(SearchResult(hit));
         }
-        ((Panel)PageHost).Children.Add(Kit.Panel("Results", string.Empty, rows.ToArray()));
+        PageHost.Children.Add(Kit.Panel("Results", string.Empty, rows.ToArray()));
     }
 
     private Button SearchResult(SettingsEntry hit)
@@ -293,7 +293,7 @@ public sealed partial class MainPage : Page
     private void HistoryWalk()
     {
         Select("history");
-        ((UIElement)PageScroll).UpdateLayout();
+        PageScroll.UpdateLayout();
         ToggleSwitch[] switches = Visuals(PageHost).OfType<ToggleSwitch>().ToArray();
         // The first switch drawn on the page is taken as the store switch, so this depends on the
         // page's drawing order.
@@ -308,7 +308,7 @@ public sealed partial class MainPage : Page
         bool clearPresent = Buttons(PageHost).Any(button => button.Content as string == "CLEAR HISTORY");
         string summary = Texts(PageHost)
             .Select(text => text.Text ?? string.Empty)
-            .FirstOrDefault(text => text == "FOREVER" || text.EndsWith(" DAYS", System.StringComparison.Ordinal));
+            .FirstOrDefault(text => text == "FOREVER" || text.EndsWith(" DAYS", StringComparison.Ordinal));
         Log.Write($"window: history store-on={storeOn?.IsOn.ToString() ?? "missing"} switches={switches.Length} " +
                   $"retention=\"{retentionText}\" choices={retentionChoices.Length} clear={clearPresent} summary=\"{summary ?? "missing"}\"");
         // Every walk ends on dictation so the next walk starts from the same section.
@@ -321,7 +321,7 @@ public sealed partial class MainPage : Page
     private void DiagnosticsWalk()
     {
         Select("advanced");
-        ((UIElement)PageScroll).UpdateLayout();
+        PageScroll.UpdateLayout();
         string[] texts = Texts(PageHost).Select(text => text.Text ?? string.Empty).ToArray();
         string Value(string label)
         {
@@ -337,7 +337,7 @@ public sealed partial class MainPage : Page
         }
         string? summary = texts.FirstOrDefault(text =>
             text == "NOTHING KEPT YET"
-            || (text.EndsWith(" KEPT", System.StringComparison.Ordinal) && text.Length > 5
+            || (text.EndsWith(" KEPT", StringComparison.Ordinal) && text.Length > 5
                 && text[..^" KEPT".Length].All(char.IsDigit)));
         Log.Write("window: diagnostics" +
                   $" recordings=\"{Value("Recordings")}\" kept=\"{Value("Kept transcripts")}\"" +
@@ -359,11 +359,11 @@ public sealed partial class MainPage : Page
                 BuildPage();
                 ConstrainPage();
             }
-            ((UIElement)PageScroll).UpdateLayout();
+            PageScroll.UpdateLayout();
             LogDrawnPanels(section.Id);
         }
         OpenFeedback();
-        ((UIElement)PageScroll).UpdateLayout();
+        PageScroll.UpdateLayout();
         LogDrawnPanels(FeedbackSection);
         // Back only acts if a sub-page is open. Without one, it returns without redrawing.
         Back();
@@ -384,7 +384,7 @@ public sealed partial class MainPage : Page
         {
             Select("permissions");
             BuildPage();
-            ((UIElement)PageScroll).UpdateLayout();
+            PageScroll.UpdateLayout();
             string before = ShownGrantLabel();
             // Reads made while drawing are left out, so press-reads counts only the reads the two
             // CHECK presses cause.
@@ -392,14 +392,14 @@ public sealed partial class MainPage : Page
             reading = GrantState.Blocked;
             Button? first = FindButton(PageHost, "CHECK");
             bool check = first is not null && Press(first);
-            ((UIElement)PageScroll).UpdateLayout();
+            PageScroll.UpdateLayout();
             string after = ShownGrantLabel();
             reading = GrantState.Blocked;
             // The button is looked up again because the first press can redraw the page and leave
             // the earlier button detached.
             Button? second = FindButton(PageHost, "CHECK");
             bool again = second is not null && Press(second);
-            ((UIElement)PageScroll).UpdateLayout();
+            PageScroll.UpdateLayout();
             string third = ShownGrantLabel();
             Log.Write($"window: permissions before=\"{before}\" check=\"{check}\" after=\"{after}\" " +
                 $"again=\"{again}\" third=\"{third}\" reads={reads} press-reads={reads - baseline}");
@@ -411,7 +411,7 @@ public sealed partial class MainPage : Page
             GrantReader = null;
             Select("permissions");
             BuildPage();
-            ((UIElement)PageScroll).UpdateLayout();
+            PageScroll.UpdateLayout();
         }
     }
 }

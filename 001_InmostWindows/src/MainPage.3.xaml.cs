@@ -32,10 +32,10 @@ namespace Inmost_Windows
             var cards = new List<Border>();
             void Collect(DependencyObject node)
             {
-                int children = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(node);
+                int children = VisualTreeHelper.GetChildrenCount(node);
                 for (int i = 0; i < children; i++)
                 {
-                    var child = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(node, i);
+                    var child = VisualTreeHelper.GetChild(node, i);
                     if (child is Button button) { buttons.Add(button); continue; }
                     if (child is ComboBox box) { boxes.Add(box); continue; }
                     if (child is TextBox field) { fields.Add(field); continue; }
@@ -83,14 +83,14 @@ namespace Inmost_Windows
         //   default = some box has a solid fill that is not it
         //   system  = high contrast, where the rule steps back
         //   none    = no box has a solid fill; nothing to conclude from
-        private static string ChromeReading(System.Collections.Generic.List<ComboBox> boxes, System.Collections.Generic.List<TextBox> fields)
+        private static string ChromeReading(List<ComboBox> boxes, List<TextBox> fields)
         {
             if (Kit.HighContrast) return "system";
             // ANY SOLID FILL THAT IS NOT THIS EXACT COLOR, ALPHA INCLUDED, MAKES THE READING
             // "DEFAULT"; THE SAME DIM AT ANOTHER OPACITY DOES NOT COUNT AS PAINTED.
-            var dim = Neon.Brush(Neon.Dim, 0.1).Color;
+            var dim = Neon.Brush(Neon.Dim, Kit.Wash.Plate).Color;
             int filled = 0, dimmed = 0;
-            foreach (var brush in boxes.Select(box => (Brush)box.Background).Concat(fields.Select(field => (Brush)field.Background)))
+            foreach (var brush in boxes.Select(box => box.Background).Concat(fields.Select(field => field.Background)))
             {
                 // GRADIENT OR UNSET BACKGROUNDS ARE SKIPPED HERE AND NOT COUNTED AS FILLED. THREE
                 // SOLID BOXES ALL DIM GIVE "PAINTED"; THREE SOLID WITH TWO DIM GIVE "DEFAULT".
@@ -133,10 +133,10 @@ namespace Inmost_Windows
 
         private static IEnumerable<TextBlock> Texts(DependencyObject root)
         {
-            int count = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(root);
+            int count = VisualTreeHelper.GetChildrenCount(root);
             for (int i = 0; i < count; i++)
             {
-                var child = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(root, i);
+                var child = VisualTreeHelper.GetChild(root, i);
                 if (child is TextBlock block) yield return block;
                 // DEPTH FIRST, PARENT BEFORE CHILDREN. A TEXTBLOCK IS ALSO ENTERED, SO ANY
                 // TEXTBLOCKS NESTED UNDER IT ARE YIELDED TOO.
@@ -170,7 +170,7 @@ namespace Inmost_Windows
                 SearchBox.ClearValue(Control.BackgroundProperty);
                 return;
             }
-            SearchBox.Background = Neon.Brush(Neon.Dim, 0.1);
+            SearchBox.Background = Neon.Brush(Neon.Dim, Kit.Wash.Plate);
         }
 
         private void Add(Border panel)
@@ -355,10 +355,10 @@ private void SetTheme(Palette palette)
 
         private static IEnumerable<Button> ResultButtons(DependencyObject root)
         {
-            int count = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(root);
+            int count = VisualTreeHelper.GetChildrenCount(root);
             for (int i = 0; i < count; i++)
             {
-                var child = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(root, i);
+                var child = VisualTreeHelper.GetChild(root, i);
                 // A RESULT IS A BUTTON WHOSE CONTENT IS A NON-EMPTY STACK PANEL. A BUTTON WITH
                 // PLAIN TEXT, LIKE THE SMALL BUTTONS, IS NEVER ONE.
                 if (child is Button { Content: StackPanel { Children.Count: > 0 } } button) yield return button;

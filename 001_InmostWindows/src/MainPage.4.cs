@@ -138,13 +138,13 @@ public sealed partial class MainPage : Page
                     FrameworkElement? cellControl = cell.Children.Skip(1).OfType<FrameworkElement>().FirstOrDefault();
                     if (cellControl is not null)
                     {
-                        controlX = Place(cellControl, PageHost).Item1;
+                        controlX = Place(cellControl, PageHost).X;
                         control = "control";
                     }
                 }
                 else
                 {
-                    controlX = Place(side, PageHost).Item1;
+                    controlX = Place(side, PageHost).X;
                     control = "control";
                 }
             }
@@ -182,12 +182,12 @@ public sealed partial class MainPage : Page
         string headline = result?.Headline ?? string.Empty;
         string note = setupPanel?.Note ?? string.Empty;
         IReadOnlyList<SetupStep> steps = result?.Steps ?? Array.Empty<SetupStep>();
-        IReadOnlyList<(string Label, string Value, bool Failed)> rows = setupPanel?.Rows ?? Array.Empty<(string, string, bool)>();
+        IReadOnlyList<(string Label, string Value, bool IsButton)> rows = setupPanel?.Rows ?? Array.Empty<(string, string, bool)>();
         bool rowsPresent = rows.Count == steps.Count && rows.Zip(steps).All(SameTitle);
         bool detailsPresent = rows.Count == steps.Count && rows.Zip(steps).All(SameAction);
         // Zip stops at the shorter list, so this holds no count check; the two checks above supply
         // it.
-        bool pressesPresent = rows.Zip(steps).All(it => it.First.Failed == (it.Second.Fix is not null));
+        bool pressesPresent = rows.Zip(steps).All(it => it.First.IsButton == (it.Second.Fix is not null));
         // -1 stands for no result, apart from a real zero.
         int missing = result?.Missing.Count ?? -1;
         int unknown = result is not null ? result.Steps.Count(it => it.State == SetupStepState.Unknown) : -1;

@@ -123,18 +123,18 @@ public sealed partial class MainPage : Page
         List<UIElement> noteRows = [];
         // At most six findings are shown. With 9 findings, six notes appear, followed by "and 3
         // more in the file."
-        foreach (string finding in findings.Take(6))
+        foreach (string finding in findings.Take(ListedRules))
         {
             noteRows.Add(Kit.Note(finding));
         }
-        if (findings.Count > 6)
+        if (findings.Count > ListedRules)
         {
-            noteRows.Add(Kit.Note($"and {findings.Count - 6} more in the file."));
+            noteRows.Add(Kit.Note($"and {findings.Count - ListedRules} more in the file."));
         }
         // This only matches a non-null, non-empty error. Its text is quoted in the note.
-        if (App.Words.Error is { Length: > 0 } watchWord)
+        if (App.Words.Error is { Length: > 0 } error)
         {
-            noteRows.Add(Kit.Note("The file was refused (" + watchWord +
+            noteRows.Add(Kit.Note("The file was refused (" + error +
                 "), so no rule is running, and nothing has been written over it."));
         }
 

@@ -63,7 +63,7 @@ public sealed partial class MainPage : Page
             {
                 // Each reading is paired with its voice, since the same word can measure
                 // differently in another voice.
-                System.Collections.Generic.IEnumerable<(string Word, CellVoice Voice)> readings =
+                IEnumerable<(string Word, CellVoice Voice)> readings =
                     ModelDownload.CellReadings().Select(word => (word, ModelDownload.VoiceOf(word)));
 
                 return ColumnWidth.Readings(
@@ -112,7 +112,7 @@ public sealed partial class MainPage : Page
         /// The dash is measured along with the catalog figures, so the column is never narrower
         /// than a dash, even with an empty catalog.
         /// </summary>
-        private static IEnumerable<string> Figures(System.Func<RewriteModel, string> figure) =>
+        private static IEnumerable<string> Figures(Func<RewriteModel, string> figure) =>
             RewriteCatalog.All.Select(figure).Append("—");
     }
 
@@ -142,5 +142,5 @@ public sealed partial class MainPage : Page
         string Title,
         string Summary,
         string Note,
-        IReadOnlyList<(string Label, string Value, bool Prominent)> Rows);
+        IReadOnlyList<(string Label, string Value, bool IsButton)> Rows);
 }

@@ -47,8 +47,8 @@ public sealed partial class MainPage
         // With no readings this is the default tuple, with a null word and width 0. The
         // words.Count check below then fails the fit.
         var widest = words.Count > 0 ? words[0] : default;
-        // Press padding is added only when the widest reading's Voice is zero.
-        double pressPadding = widest.Voice != 0 ? 0d : statusPress.Padding.Left + statusPress.Padding.Right;
+        // Press padding is added only when the widest reading's Voice is Press.
+        double pressPadding = widest.Voice != CellVoice.Press ? 0d : statusPress.Padding.Left + statusPress.Padding.Right;
         // The 0.5 allowance covers sub-pixel rounding. For example, a word 80.3 wide plus padding
         // 16 gives 96.3, which still fits a 96.0 cell.
         bool pressFits = statusWidth > 0d && words.Count > 0 && widest.Width + pressPadding <= statusWidth + 0.5;

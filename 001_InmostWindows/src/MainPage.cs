@@ -169,9 +169,9 @@ public sealed partial class MainPage : Page
             if (model.Id.Equals(_modelDetails, StringComparison.OrdinalIgnoreCase))
                 rows.Add(ModelDetails(model));
         }
-        int installedMany = EngineCatalog.Installed().Count;
+        int installedCount = EngineCatalog.Installed().Count;
         // For example, "3 of 12 on this PC", or "All on this PC" when every model is installed.
-        Add(Kit.Panel("Models", installedMany == EngineCatalog.All.Length ? "All on this PC" : $"{installedMany} of {EngineCatalog.All.Length} on this PC", [.. rows]));
+        Add(Kit.Panel("Models", installedCount == EngineCatalog.All.Length ? "All on this PC" : $"{installedCount} of {EngineCatalog.All.Length} on this PC", [.. rows]));
         Add(Kit.Panel("Language", string.Empty, [LanguageRow(App.Settings)]));
         Add(Kit.Panel("Sorting", _modelOrder.Caption, [Kit.Note("BEST MIX puts accuracy above speed. A model is scored on the figures it has.")]));
         Add(Kit.Panel("About these numbers", string.Empty, [
@@ -210,7 +210,7 @@ public sealed partial class MainPage : Page
     // The table's heads, and the way its order is changed.
     private Grid TableHeads()
     {
-        Grid heads = TableGrid(height: 24);
+        Grid heads = TableGrid(height: Kit.HeadRowHeight);
         Place(heads, HeadingButton("Model", ModelSortKey.BestMix, HorizontalAlignment.Left), 0, HorizontalAlignment.Left);
         Place(heads, HeadingButton("Accuracy", ModelSortKey.Accuracy), 1, HorizontalAlignment.Right);
         Place(heads, HeadingButton("Speed", ModelSortKey.Speed), 2, HorizontalAlignment.Right);
@@ -287,7 +287,7 @@ public sealed partial class MainPage : Page
         Grid dotSlot = new() { Width = 10, Height = 10, VerticalAlignment = VerticalAlignment.Center };
         // The ring is cyan for the model the engine serves now and dim violet for the rest. Only
         // the served model also gets the inner dot.
-        dotSlot.Children.Add(new Ellipse { Width = 10, Height = 10, StrokeThickness = 1, Stroke = model.Id.Equals(serving, StringComparison.OrdinalIgnoreCase) ? Neon.Brush(Neon.Cyan) : Neon.Brush(Neon.Violet, 0.45) });
+        dotSlot.Children.Add(new Ellipse { Width = 10, Height = 10, StrokeThickness = 1, Stroke = model.Id.Equals(serving, StringComparison.OrdinalIgnoreCase) ? Neon.Brush(Neon.Cyan) : Neon.Brush(Neon.Violet, Kit.Wash.Ring) });
         if (model.Id.Equals(serving, StringComparison.OrdinalIgnoreCase))
             dotSlot.Children.Add(new Ellipse { Width = 4.5, Height = 4.5, Fill = Neon.Brush(Neon.Cyan) });
         TextBlock nameLabel = new()
@@ -334,9 +334,9 @@ public sealed partial class MainPage : Page
         bool open = model.Id.Equals(_modelDetails, StringComparison.OrdinalIgnoreCase);
         // The open tint is captured when the row is built. Hover adds it, and leaving restores it.
         // Every tap rebuilds the page, so the captured value stays current.
-        grid.Background = Neon.Brush(Neon.Cyan, open ? 0.05 : 0);
-        grid.PointerEntered += (_, _) => grid.Background = Neon.Brush(Neon.Cyan, 0.05);
-        grid.PointerExited += (_, _) => grid.Background = Neon.Brush(Neon.Cyan, open ? 0.05 : 0);
+        grid.Background = Neon.Brush(Neon.Cyan, open ? Kit.Wash.RowHover : Kit.Wash.None);
+        grid.PointerEntered += (_, _) => grid.Background = Neon.Brush(Neon.Cyan, Kit.Wash.RowHover);
+        grid.PointerExited += (_, _) => grid.Background = Neon.Brush(Neon.Cyan, open ? Kit.Wash.RowHover : Kit.Wash.None);
         grid.Tapped += (_, _) =>
         {
             // Tapping the open row closes it. Tapping another row moves the details to that row.

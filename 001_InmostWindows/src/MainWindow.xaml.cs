@@ -197,10 +197,10 @@ private double _minimumScale;
             bar.ButtonBackgroundColor = Colors.Transparent;
             bar.ButtonInactiveBackgroundColor = Colors.Transparent;
             bar.ButtonForegroundColor = Neon.Dim;
-            bar.ButtonInactiveForegroundColor = Neon.Brush(Neon.Dim, 0.5).Color;
-            bar.ButtonHoverBackgroundColor = Neon.Brush(Neon.Dim, 0.18).Color;
+            bar.ButtonInactiveForegroundColor = Neon.Brush(Neon.Dim, Kit.Wash.DividerOff).Color;
+            bar.ButtonHoverBackgroundColor = Neon.Brush(Neon.Dim, Kit.Wash.Divider).Color;
             bar.ButtonHoverForegroundColor = Colors.White;
-            bar.ButtonPressedBackgroundColor = Neon.Brush(Neon.Dim, 0.28).Color;
+            bar.ButtonPressedBackgroundColor = Neon.Brush(Neon.Dim, Kit.Wash.DividerDown).Color;
             bar.ButtonPressedForegroundColor = Colors.White;
         }
         catch (Exception)

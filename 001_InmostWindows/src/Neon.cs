@@ -28,7 +28,7 @@ internal static class Neon
     public static SolidColorBrush Brush(Color color, double opacity)
     {
         return new(
-            Color.FromArgb((byte)System.Math.Round(System.Math.Clamp(opacity, 0.0, 1.0) * 255.0),
+            Color.FromArgb((byte)Math.Round(Math.Clamp(opacity, 0.0, 1.0) * 255.0),
             color.R, color.G, color.B)
         );
     }

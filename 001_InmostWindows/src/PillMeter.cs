@@ -96,7 +96,7 @@ public sealed class PillMeter : Canvas
     public IReadOnlyList<double> Levels => _levels;
 
     /// <summary>The first gradient stop of one bar's brush, as text.</summary>
-    public string BarColor(int slot) =>((LinearGradientBrush)_ramp[slot]).GradientStops[0].Color.ToString();
+    public string BarColor(int slot) =>_ramp[slot].GradientStops[0].Color.ToString();
 
     public int DistinctBarColors
     {
@@ -183,10 +183,10 @@ public sealed class PillMeter : Canvas
     {
         // Elapsed is read before Restart, so the step is the gap since the previous Show or Clear.
         // Before either has run the clock was never started, so the first step reads zero.
-        TimeSpan now = _clock.Elapsed;
+        TimeSpan elapsed = _clock.Elapsed;
         _clock.Restart();
         _drawing = true;
-        LastStep = now.TotalSeconds;
+        LastStep = elapsed.TotalSeconds;
         Frames++;
         if (LastStep < MinStep)
             MinStep = LastStep;
@@ -197,7 +197,7 @@ public sealed class PillMeter : Canvas
             _steps.Add(Math.Round(LastStep * 1000, 1));
         // The dynamics advance before the height check, so their state keeps time even while the
         // canvas has no height.
-        MeterReading transport = _dynamics.Advance(target, now.TotalSeconds);
+        MeterReading current = _dynamics.Advance(target, elapsed.TotalSeconds);
         double height = ActualHeight;
         if (height <= 0)
             return;
@@ -206,7 +206,7 @@ public sealed class PillMeter : Canvas
             int source = MeterBands.MirrorIndex(bar, _bars.Length);
             // Bands missing from the reading count as silence. Values are held to the range 0 to
             // 1.
-            float level = Math.Clamp(source < transport.Bands.Length ? transport.Bands[source] : 0f, 0f, 1f);
+            float level = Math.Clamp(source < current.Bands.Length ? current.Bands[source] : 0f, 0f, 1f);
             _levels[source] = level;
             // The floor keeps a silent bar visible. At level 0.4 on a 30 px canvas the bar is 12
             // px tall.
@@ -246,7 +246,7 @@ public sealed class PillMeter : Canvas
             Rgb second = Palettes.Sample(_palette, (slot + 0.75f) / _ramp.Length);
             LinearGradientBrush brush = new LinearGradientBrush
             {
-                StartPoint = new Windows.Foundation.Point(0, 0.5), EndPoint = new Windows.Foundation.Point(1, 0.5)
+                StartPoint = new Point(0, 0.5), EndPoint = new Point(1, 0.5)
             };
             brush.GradientStops.Add(new GradientStop {Color = Neon.ColorOf(sample), Offset = 0});
             brush.GradientStops.Add(new GradientStop {Color = Neon.ColorOf(second), Offset = 1});

@@ -156,9 +156,9 @@ internal static class RewriteHost
         return null;
     }
 
-    private static void WaitQuiet(TimeSpan how)
+    private static void WaitQuiet(TimeSpan timeout)
     {
-        var until = DateTime.UtcNow + how;
+        var until = DateTime.UtcNow + timeout;
         // Each round is a probe of up to 400 ms plus a 100 ms sleep. Three seconds allow at least
         // six rounds.
         while (DateTime.UtcNow < until && PortAnswers())
@@ -189,12 +189,12 @@ internal static class RewriteHost
             if (PortAnswers())
             {
                 // Something else already holds the port; leave it alone.
-                LastError = $"port {8021} is already answering; leaving it alone";
+                LastError = $"port {RewriteContract.Port} is already answering; leaving it alone";
                 Log.Write($"rewrite: {LastError}");
                 return;
             }
 
-            var info = EngineLaunch.StartInfo(exe, path, 8021, Path.GetDirectoryName(exe) ?? InmostPaths.EngineDir,
+            var info = EngineLaunch.StartInfo(exe, path, RewriteContract.Port, Path.GetDirectoryName(exe) ?? InmostPaths.EngineDir,
                 new[] { "--idle-minutes", ((int)RewriteContract.IdleTimeout.TotalMinutes).ToString() }
             );
             try
@@ -226,7 +226,7 @@ internal static class RewriteHost
             using var client = new System.Net.Sockets.TcpClient();
             // A connect still pending after 400 ms counts as no answer. A refused connection
             // throws and is caught as false.
-            return client.ConnectAsync("127.0.0.1", 8021).Wait(TimeSpan.FromMilliseconds(400))
+            return client.ConnectAsync("127.0.0.1", RewriteContract.Port).Wait(TimeSpan.FromMilliseconds(400))
                 && client.Connected;
         }
         catch (Exception)
@@ -241,7 +241,7 @@ internal static class RewriteHost
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Get,
-                new Uri(new Uri(RewriteContract.BaseUrl(8021)), "/health".TrimStart('/')));
+                new Uri(new Uri(RewriteContract.BaseUrl(RewriteContract.Port)), RewriteContract.Health.TrimStart('/')));
             if (token.Length > 0)
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
 
@@ -263,7 +263,7 @@ internal static class RewriteHost
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Post,
-                new Uri(new Uri(RewriteContract.BaseUrl(8021)), "quit"));
+                new Uri(new Uri(RewriteContract.BaseUrl(RewriteContract.Port)), "quit"));
             if (token.Length > 0)
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
 

@@ -79,7 +79,7 @@ internal sealed class AudioCapture
         public bool Closed;
         public Wire? Wire { get; set; }
         public CaptureRing? Ring { get; set; }
-        public NAudio.Wave.WaveFormat Format { get; set; } = WaveFormat.CreateIeeeFloatWaveFormat(TargetRate, 1);
+        public WaveFormat Format { get; set; } = WaveFormat.CreateIeeeFloatWaveFormat(TargetRate, 1);
         public string DeviceName { get; set; } = "the default input";
         public readonly ManualResetEventSlim Ready = new(false);
         public readonly AutoResetEvent Attached = new(false);
@@ -100,7 +100,7 @@ internal sealed class AudioCapture
         public AudioClient? Client { get; set; }
         public AudioCaptureClient? Capture { get; set; }
         public Thread? Reader { get; set; }
-        public NAudio.Wave.WaveFormat Format { get; set; } = WaveFormat.CreateIeeeFloatWaveFormat(TargetRate, 1);
+        public WaveFormat Format { get; set; } = WaveFormat.CreateIeeeFloatWaveFormat(TargetRate, 1);
         public AutoResetEvent Signal { get; set; } = new(false);
         public string DeviceName { get; set; } = "the default input";
     }
@@ -148,7 +148,7 @@ internal sealed class AudioCapture
         }
     }
 
-    private static float PeakOf(byte[] buffer, int count, NAudio.Wave.WaveFormat format)
+    private static float PeakOf(byte[] buffer, int count, WaveFormat format)
     {
         float peak = 0;
         if (format.Encoding == WaveFormatEncoding.IeeeFloat && format.BitsPerSample == 32)
@@ -691,7 +691,7 @@ internal sealed class AudioCapture
         _ = Task.Run(() => Finish(take, collected, prerollBytes, format, deviceFailure, meter, deviceEnded));
     }
 
-    private void Finish(Take take, byte[] collected, int prerollBytes, NAudio.Wave.WaveFormat format,
+    private void Finish(Take take, byte[] collected, int prerollBytes, WaveFormat format,
         string deviceFailure, MeterFeed? meter, bool deviceEnded)
     {
         try
@@ -927,7 +927,7 @@ internal sealed class AudioCapture
 
     // Converts captured bytes to a 16 kHz mono 16-bit WAV, with the number of
     // voiced tenths of a second, the peak and the sample count.
-    private static (byte[] Wav, (int Voiced, float Peak, int Frames) Stats) Convert(byte[] raw, NAudio.Wave.WaveFormat format)
+    private static (byte[] Wav, (int Voiced, float Peak, int Frames) Stats) Convert(byte[] raw, WaveFormat format)
     {
         if (raw.Length == 0)
             return (WavFile.ToPcm16(ReadOnlySpan<float>.Empty, TargetRate), (0, 0f, 0));
@@ -965,7 +965,7 @@ internal sealed class AudioCapture
         return (WavFile.ToPcm16(new ReadOnlySpan<float>(samples.ToArray()), TargetRate), (voiced, peak, samples.Count));
     }
 
-    private static string Describe(NAudio.Wave.WaveFormat format)
+    private static string Describe(WaveFormat format)
         => $"{format.SampleRate} Hz {format.Channels} ch {format.BitsPerSample}-bit {format.Encoding}";
 }
 

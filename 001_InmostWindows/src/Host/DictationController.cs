@@ -7,33 +7,33 @@ namespace Inmost_Windows.Host;
 
 internal sealed class DictationController
 {
-    public System.Func<TextRules> Rules { get; set; } = () => TextRules.Default;
-    public System.Func<string> Language { get; set; } = () => string.Empty;
-    public System.Func<string> Model { get; set; } = () => string.Empty;
+    public Func<TextRules> Rules { get; set; } = () => TextRules.Default;
+    public Func<string> Language { get; set; } = () => string.Empty;
+    public Func<string> Model { get; set; } = () => string.Empty;
     public System.Func<TrialState> Trial { get; set; } = () => TrialState.Unknown;
     public System.Func<bool> Licensed { get; set; } = () => false;
     public string LastRefusal { get; private set; } = string.Empty;
     public string LastProblem { get; private set; } = string.Empty;
-    public System.Func<int> AutoStopMinutes { get; set; } = () => 0;
+    public Func<int> AutoStopMinutes { get; set; } = () => 0;
     public string LastText { get; private set; } = string.Empty;
     double _lastEscapeMs = double.NegativeInfinity;
-    public System.Func<bool> WakeOn { get; set; } = () => false;
-    public System.Func<string> WakeWord { get; set; } = () => "Innie";
-    public System.Action WakeStart { get; set; } = () => { };
+    public Func<bool> WakeOn { get; set; } = () => false;
+    public Func<string> WakeWord { get; set; } = () => "Innie";
+    public Action WakeStart { get; set; } = () => { };
     readonly object _wakeGate = new();
 
     readonly TrayIconHost _tray;
-    readonly Inmost.Core.EngineClient _engine;
+    readonly EngineClient _engine;
     volatile bool _testTake;
     int _takes;
     volatile TakeTrace? _trace;
-    System.Threading.CancellationTokenSource? _autoStop;
-    System.Threading.Tasks.Task<CaptureResult>? _paused;
+    CancellationTokenSource? _autoStop;
+    Task<CaptureResult>? _paused;
 
     readonly AudioCapture _capture = new();
     readonly DictationFlow _flow = new();
 
-    public DictationController(TrayIconHost tray, Inmost.Core.EngineClient engine)
+    public DictationController(TrayIconHost tray, EngineClient engine)
     {
         _tray = tray;
         _engine = engine;
@@ -41,18 +41,18 @@ internal sealed class DictationController
         _capture.FirstBuffer += () => _trace?.Mark("firstBuffer");
     }
 
-    public event System.Action<DictationState> StateChanged
+    public event Action<DictationState> StateChanged
     {
         add => _flow.Changed += value;
         remove => _flow.Changed -= value;
     }
-    public System.Func<string, System.Threading.Tasks.Task<string>>? Rewrite { get; set; }
-    public System.Func<string, string>? Spell { get; set; }
-    public System.Action<string>? Notice { get; set; }
+    public Func<string, Task<string>>? Rewrite { get; set; }
+    public Func<string, string>? Spell { get; set; }
+    public Action<string>? Notice { get; set; }
     public string? PendingNote { get; set; }
-    public System.Action<string, string>? Kept { get; set; }
-    public System.Action? AskForAccount { get; set; }
-    public System.Action? FirstUse { get; set; }
+    public Action<string, string>? Kept { get; set; }
+    public Action? AskForAccount { get; set; }
+    public Action? FirstUse { get; set; }
 
     public DictationState State => _flow.Current;
     /// <summary>
@@ -63,7 +63,7 @@ internal sealed class DictationController
 
     // The moment the hotkey turns: open the microphone ahead of the take so a short one is not cut off
     // with the silence it spent opening.
-    public System.Threading.Tasks.Task<long> WarmCaptureAsync() => _capture.WarmAsync();
+    public Task<long> WarmCaptureAsync() => _capture.WarmAsync();
 
     public int Takes => _takes;
 
@@ -78,23 +78,23 @@ internal sealed class DictationController
         var minutes = AutoStopMinutes();
         // Never past the take cap: when no auto stop is chosen, or the chosen one is longer, the cap ends
         // the take.
-        var capAfter = System.TimeSpan.FromSeconds(TakeLimit.Seconds(Settings.AutoStopChoices));
-        var asked = minutes > 0 ? System.TimeSpan.FromMinutes(minutes) : System.TimeSpan.Zero;
+        var capAfter = TimeSpan.FromSeconds(TakeLimit.Seconds(Settings.AutoStopChoices));
+        var asked = minutes > 0 ? TimeSpan.FromMinutes(minutes) : TimeSpan.Zero;
         // Worked example: with a cap of 30 min, asking 0 or 45 gives 30 min and asking 20 gives 20
         // min.
-        var capped = asked == System.TimeSpan.Zero || capAfter < asked;
+        var capped = asked == TimeSpan.Zero || capAfter < asked;
         var delay = capped ? capAfter : asked;
         // Cancelling the old timer first keeps a resume that reschedules from leaving two timers
         // alive for one take.
         _autoStop?.Cancel();
-        var own = new System.Threading.CancellationTokenSource();
+        var own = new CancellationTokenSource();
         _autoStop = own;
         var token = own.Token;
         Log.Write(capped ? $"dictation: the take cap ends it in {delay.TotalMinutes:0} min" : $"dictation: auto stop in {minutes} min");
-        _ = System.Threading.Tasks.Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
-            try { await System.Threading.Tasks.Task.Delay(delay, token).ConfigureAwait(false); }
-            catch (System.OperationCanceledException) { return; }
+            try { await Task.Delay(delay, token).ConfigureAwait(false); }
+            catch (OperationCanceledException) { return; }
 
             Log.Write(capped ? $"dictation: the take cap ended the take after {delay.TotalMinutes:0} min" : $"dictation: auto stop after {minutes} min");
             // The take may already have ended by the chord, Escape or the device; then TryStop
@@ -194,7 +194,7 @@ internal sealed class DictationController
     // Starts a take when the words heard hold the wake word. Answers with what became of the words,
     // named for the log: "off" when the setting is off, "unheard" when no word of the wake set was among
     // them, and otherwise the state the new take reached.
-    public async System.Threading.Tasks.Task<string> WakeAnswerAsync(string transcript)
+    public async Task<string> WakeAnswerAsync(string transcript)
     {
         if (!WakeOn())
         {
@@ -211,7 +211,7 @@ internal sealed class DictationController
         // is the name of the idle state.
         for (var tries = 0; tries < 80 && _flow.Current == DictationState.Idle; tries++)
         {
-            await System.Threading.Tasks.Task.Delay(25).ConfigureAwait(true);
+            await Task.Delay(25).ConfigureAwait(true);
         }
 
         return _flow.Current.ToString();
@@ -222,7 +222,7 @@ internal sealed class DictationController
         // A failing start is logged and swallowed, so it never ends the wake loop or the wake
         // answer.
         try { WakeStart(); }
-        catch (System.Exception ex) { Log.Write("wake: the take the word asked for did not start (" + ex.Message + ")"); }
+        catch (Exception ex) { Log.Write("wake: the take the word asked for did not start (" + ex.Message + ")"); }
     }
 
     public void ApplyWake()
@@ -237,22 +237,22 @@ internal sealed class DictationController
         {
             // Only one wake loop runs at a time; a second call does nothing.
             if (_wake != null) { return; }
-            var own = new System.Threading.CancellationTokenSource();
+            var own = new CancellationTokenSource();
             _wake = own;
-            _ = System.Threading.Tasks.Task.Run(() => WakeLoopAsync(own));
+            _ = Task.Run(() => WakeLoopAsync(own));
         }
     }
 
     void StopWake()
     {
-        System.Threading.CancellationTokenSource? own;
+        CancellationTokenSource? own;
         // The source is taken out under the lock and cancelled outside it. The loop's own finally
         // then disposes it.
         lock (_wakeGate) { own = _wake; _wake = null; }
         own?.Cancel();
     }
 
-    async System.Threading.Tasks.Task WakeLoopAsync(System.Threading.CancellationTokenSource? own)
+    async Task WakeLoopAsync(CancellationTokenSource? own)
     {
         if (own == null)
         {
@@ -271,20 +271,20 @@ internal sealed class DictationController
                 {
                     // Delay with the token throws on cancellation, and that ends the loop through
                     // the catch below.
-                    await System.Threading.Tasks.Task.Delay(400, token).ConfigureAwait(false);
+                    await Task.Delay(400, token).ConfigureAwait(false);
                     continue;
                 }
 
                 if (_flow.Current != DictationState.Idle)
                 {
-                    await System.Threading.Tasks.Task.Delay(400, token).ConfigureAwait(false);
+                    await Task.Delay(400, token).ConfigureAwait(false);
                     continue;
                 }
 
                 if (!await _capture.StartAsync().ConfigureAwait(false))
                 {
                     Log.Write("wake: the microphone did not open, trying again in a moment");
-                    await System.Threading.Tasks.Task.Delay(3000, token).ConfigureAwait(false);
+                    await Task.Delay(3000, token).ConfigureAwait(false);
                     continue;
                 }
 
@@ -299,7 +299,7 @@ internal sealed class DictationController
                         // A 2.0 s window every 1.2 s means each window overlaps the one before by
                         // 0.8 s, so a word cut by one window's edge can still fall whole inside
                         // the next.
-                        await System.Threading.Tasks.Task.Delay(WakeStrideMs, token).ConfigureAwait(false);
+                        await Task.Delay(WakeStrideMs, token).ConfigureAwait(false);
                         var window = _capture.Tail(WakeWindowSeconds);
                         // A null tail is skipped, and the next stride asks again.
                         if (window == null)
@@ -307,10 +307,10 @@ internal sealed class DictationController
                             continue;
                         }
 
-                        Transcription started;
+                        Transcription transcription;
                         try
                         {
-                            started = await _engine.TranscribeAsync(window, Language(), Model()).ConfigureAwait(false);
+                            transcription = await _engine.TranscribeAsync(window, Language(), Model()).ConfigureAwait(false);
                         }
                         catch (Exception ex)
                         {
@@ -320,9 +320,9 @@ internal sealed class DictationController
                             break;
                         }
 
-                        if (WakeWords.Heard(started.Text, WakeWord()))
+                        if (WakeWords.Heard(transcription.Text, WakeWord()))
                         {
-                            Log.Write("wake: heard \"" + WakeWords.Chosen(WakeWord()) + "\" (" + started.Text.Trim().Length + " chars)");
+                            Log.Write("wake: heard \"" + WakeWords.Chosen(WakeWord()) + "\" (" + transcription.Text.Trim().Length + " chars)");
                             heard = true;
                             break;
                         }
@@ -358,12 +358,12 @@ internal sealed class DictationController
         }
     }
 
-    System.Threading.CancellationTokenSource? _wake;
+    CancellationTokenSource? _wake;
     bool _wakeOpen;
     const double WakeWindowSeconds = 2.0;
     const int WakeStrideMs = 1200;
 
-    async System.Threading.Tasks.Task StartListeningAsync(TakeTrace trace)
+    async Task StartListeningAsync(TakeTrace trace)
     {
         if (!await _capture.StartAsync().ConfigureAwait(true))
         {
@@ -392,7 +392,7 @@ internal sealed class DictationController
         // the UI turn, and dispatch time varies with whatever else that turn is carrying, so measuring
         // the gap here made the second press of a double land outside the window on a cheap handler
         // and inside it on an expensive one.
-        var now = heardAtMs ?? System.Environment.TickCount64;
+        var now = heardAtMs ?? Environment.TickCount64;
         // Before any Escape the gap counts as double.MaxValue, so the very first press can never
         // be read as the second half of a double press.
         var since = _lastEscapeMs == double.NegativeInfinity ? double.MaxValue : now - _lastEscapeMs;
@@ -457,7 +457,7 @@ internal sealed class DictationController
         _ = ResumeAfterPauseAsync();
     }
 
-    async System.Threading.Tasks.Task ResumeAfterPauseAsync()
+    async Task ResumeAfterPauseAsync()
     {
         // Snapshot of the held audio, since a resume that fails clears the field below.
         var held = _paused;
@@ -538,7 +538,7 @@ internal sealed class DictationController
     /// <summary>Record seconds of audio and return the words heard, without pasting them.
     /// This is the check that the microphone, the noise gate and the engine work together on
     /// this machine, and it is the same path a dictation takes.</summary>
-    public async System.Threading.Tasks.Task<(CaptureResult Capture, string Text, Transcription Started)> TakeForTestAsync(double seconds)
+    public async Task<(CaptureResult Capture, string Text, Transcription Transcription)> TakeForTestAsync(double seconds)
     {
         // The self test goes through the same start gate as the chord, so it is refused while a
         // take is running.
@@ -557,7 +557,7 @@ internal sealed class DictationController
                 return (CaptureResult.Failed("busy"), string.Empty, default);
             }
 
-            await System.Threading.Tasks.Task.Delay(System.TimeSpan.FromSeconds(seconds));
+            await Task.Delay(TimeSpan.FromSeconds(seconds));
             var capture = await _capture.StopAsync();
             return await UnderstandAsync(capture, _flow.Generation);
         }
@@ -571,7 +571,7 @@ internal sealed class DictationController
         }
     }
 
-    async System.Threading.Tasks.Task FinishAsync(bool insert)
+    async Task FinishAsync(bool insert)
     {
         // Every state this method owes to the pill is owed only while it still owns it: a take the
         // Escape discarded while the engine was finishing must not paste its text afterwards.
@@ -593,7 +593,7 @@ internal sealed class DictationController
             _paused = null;
             // When nothing was held, HoldAsync hands back this capture unchanged. Otherwise the
             // held front and this back are joined into one capture.
-            try { capture = await HoldAsync(held, System.Threading.Tasks.Task.FromResult(capture)).ConfigureAwait(false); }
+            try { capture = await HoldAsync(held, Task.FromResult(capture)).ConfigureAwait(false); }
             catch (Exception ex)
             {
                 // A held take the device then refused still has its own audio in front of it, so the
@@ -675,11 +675,11 @@ internal sealed class DictationController
 
         var foreground = Foreground.Current();
         Fail(foreground.IntegrityRid > Foreground.OurIntegrity
-            ? "That window is running as administrator, so Inmost cannot type into it."
+            ? Insertion.ElevatedSentence
             : "The text is on the clipboard. Paste it with Ctrl+V.", take);
     }
 
-    async System.Threading.Tasks.Task EndTakeAfterDeviceStoppedAsync(CaptureResult lost)
+    async Task EndTakeAfterDeviceStoppedAsync(CaptureResult lost)
     {
         // The stop runs first, so the device is released even when no take is recording, as during
         // wake listening.
@@ -697,7 +697,7 @@ internal sealed class DictationController
 
         const string sentence = "The microphone stopped. Check the input device, then try again.";
         Log.Write($"dictation: the device ended the take ({lost.Error}), sentence=\"{sentence}\"");
-        Fail("The microphone stopped. Check the input device, then try again.", _flow.Generation);
+        Fail(sentence, _flow.Generation);
     }
 
     /// <summary>Shows a note on the take, only while the take is still the current one. A note
@@ -714,7 +714,7 @@ internal sealed class DictationController
         Log.Write("dictation: note \"" + sentence + "\"");
         // Off the transcription task being awaited right here, so showing the notice does not hold up
         // the rest of the take.
-        _ = System.Threading.Tasks.Task.Run(() => Notice?.Invoke(sentence));
+        _ = Task.Run(() => Notice?.Invoke(sentence));
     }
 
     /// <summary>Shows why the take failed. New takes and pill activity clear it.</summary>
@@ -736,10 +736,10 @@ internal sealed class DictationController
 
         var trace = TraceFor(take);
         Record(trace, trace?.FailedAt(LastStage(trace), sentence));
-        _ = System.Threading.Tasks.Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             // After 5 s the problem for this take is cleared.
-            await System.Threading.Tasks.Task.Delay(System.TimeSpan.FromSeconds(5));
+            await Task.Delay(TimeSpan.FromSeconds(5));
             _flow.ClearProblem(take);
         });
     }
@@ -755,7 +755,7 @@ internal sealed class DictationController
     // Exposes the "the take heard nothing" branch to the check.
     internal void HeardNothingForTest() => HeardNothing(_flow.Generation);
 
-    async System.Threading.Tasks.Task<(CaptureResult Capture, string Text, Transcription Started)> UnderstandAsync(CaptureResult capture, int take)
+    async Task<(CaptureResult Capture, string Text, Transcription Transcription)> UnderstandAsync(CaptureResult capture, int take)
     {
         var trace = TraceFor(take);
         // "busy" never puts a sentence on the pill. Every other capture error maps to one of the
@@ -803,10 +803,10 @@ internal sealed class DictationController
         // Counts only takes that reach the engine.
         _takes++;
         trace?.Mark("asr");
-        var started = await _engine.TranscribeAsync(trimmed, Language(), Model()).ConfigureAwait(false);
+        var transcription = await _engine.TranscribeAsync(trimmed, Language(), Model()).ConfigureAwait(false);
         trace?.Note($"audio={keptSeconds:0.00}s");
-        trace?.Note("model=" + started.Model);
-        trace?.Note($"rtf={started.Rtf:0.00}");
+        trace?.Note("model=" + transcription.Model);
+        trace?.Note($"rtf={transcription.Rtf:0.00}");
         if (_engine.LastStart.Note is { Length: > 0 } engineNote)
         {
             trace?.Note("engine=" + engineNote);
@@ -816,11 +816,11 @@ internal sealed class DictationController
         // so the answer of a take nobody is listening to is dropped here rather than pushed on.
         if (take != _flow.Generation)
         {
-            Log.Write($"dictation: the take ended while the engine was decoding, dropping its answer ({started.Text.Length} chars)");
-            return (capture, string.Empty, started);
+            Log.Write($"dictation: the take ended while the engine was decoding, dropping its answer ({transcription.Text.Length} chars)");
+            return (capture, string.Empty, transcription);
         }
 
-        var text = TextPipeline.Spoken(started.Text, Rules());
+        var text = TextPipeline.Spoken(transcription.Text, Rules());
         trace?.Mark("text");
         // The default spellings map a clean word through, so the term controls do not have to change
         // how the rest of the words are written.
@@ -829,7 +829,7 @@ internal sealed class DictationController
             var respelled = spell(text);
             // Compared ordinally, so only a real change of characters is logged and replaces the
             // text.
-            if (!respelled.Equals(text, System.StringComparison.Ordinal))
+            if (!respelled.Equals(text, StringComparison.Ordinal))
             {
                 Log.Write($"dictation: rules respelled {text.Length} chars into {respelled.Length}");
                 text = respelled;
@@ -856,10 +856,10 @@ internal sealed class DictationController
             if (take != _flow.Generation)
             {
                 Log.Write($"dictation: the take ended while the rewrite was running, dropping its answer ({rewritten.Length} chars)");
-                return (capture, string.Empty, started);
+                return (capture, string.Empty, transcription);
             }
 
-            var rewroteIt = rewritten.Length > 0 && !rewritten.Equals(text, System.StringComparison.Ordinal);
+            var rewroteIt = rewritten.Length > 0 && !rewritten.Equals(text, StringComparison.Ordinal);
             // An empty rewrite answer keeps the rules wording. rewroteIt only decides which log
             // line is written.
             if (rewritten.Length > 0)
@@ -879,22 +879,22 @@ internal sealed class DictationController
         {
             // A transcription with no model behind it means the engine did not answer, so it is not
             // reported as silence.
-            if (started.Model.Length == 0)
+            if (transcription.Model.Length == 0)
             {
                 Log.Write("dictation: the engine did not answer (" + _engine.LastError + ")");
                 Fail("The engine did not answer. See the log.", take);
             }
             else
             {
-                Log.Write($"dictation: nothing to insert (recognized chars={started.Text.Length})");
+                Log.Write($"dictation: nothing to insert (recognized chars={transcription.Text.Length})");
                 HeardNothing(take);
             }
 
-            return (capture, string.Empty, started);
+            return (capture, string.Empty, transcription);
         }
 
         Log.Write($"dictation: ready chars={text.Length}");
-        return (capture, text, started);
+        return (capture, text, transcription);
     }
 
     static string LastStage(TakeTrace? trace)
@@ -942,7 +942,7 @@ internal sealed class DictationController
         timing.Save(InmostPaths.TakeTimingFile);
     }
 
-    static System.Threading.Tasks.Task<CaptureResult> HoldAsync(System.Threading.Tasks.Task<CaptureResult>? held, System.Threading.Tasks.Task<CaptureResult> stopped)
+    static Task<CaptureResult> HoldAsync(Task<CaptureResult>? held, Task<CaptureResult> stopped)
     {
         if (held == null)
         {
@@ -951,7 +951,7 @@ internal sealed class DictationController
 
         // The front is awaited before the back. A failure in either reaches whoever awaits the
         // joined task.
-        return System.Threading.Tasks.Task.Run(async () =>
+        return Task.Run(async () =>
         {
             var front = await held.ConfigureAwait(false);
             var back = await stopped.ConfigureAwait(false);

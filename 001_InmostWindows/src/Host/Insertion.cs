@@ -96,7 +96,7 @@ internal static class Insertion
     }
 
     private static bool IsDown(int key) =>
-        (NativeMethods.GetAsyncKeyState(key) & 0x8000) != 0;
+        (NativeMethods.GetAsyncKeyState(key) & NativeMethods.KeyStateDownBit) != 0;
 
     /// <summary>
     /// Sends the paste and waits for the target to read the clipboard.

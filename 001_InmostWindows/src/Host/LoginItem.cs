@@ -3,8 +3,8 @@ using Microsoft.Win32;
 
 namespace Inmost_Windows.Host;
 
-/// The per-user login item, the Windows form of MissingOpenAtLogin
-/// (paper/13.md). The Run key is the standard Windows mechanism for a
+/// The per-user login item, the Windows form of open at login.
+/// The Run key is the standard Windows mechanism for a
 /// per-user program launched at sign-in: no administrator, no scheduled task,
 /// no service, and it is removed by the same person who asked for it.
 /// Everything here is best-effort: the registry can refuse, and a denied

@@ -219,7 +219,7 @@ internal static class SelfTest
         {
             var window = new Window { Title = "Inmost selftest" };
             var box = new TextBox { AcceptsReturn = true, Width = 420, Height = 120, PlaceholderText = "this box is the paste target" };
-            window.Content = new StackPanel { Spacing = 8, Padding = new Microsoft.UI.Xaml.Thickness(16), Children =
+            window.Content = new StackPanel { Spacing = 8, Padding = new Thickness(16), Children =
             {
                 new TextBlock { Text = "Paste target for --selftest" },
                 box,
@@ -295,8 +295,8 @@ internal static class SelfTest
     {
         // Exit codes: 2 when the file is missing, 1 when the engine fails or returns no model, 0
         // otherwise.
-        if (!System.IO.File.Exists(path)) { Log.Write($"selftest: file missing \"{path}\""); return 2; }
-        byte[] wav = await System.IO.File.ReadAllBytesAsync(path).ConfigureAwait(false);
+        if (!File.Exists(path)) { Log.Write($"selftest: file missing \"{path}\""); return 2; }
+        byte[] wav = await File.ReadAllBytesAsync(path).ConfigureAwait(false);
         var info = WavFile.Parse(wav);
         Log.Write($"selftest: file bytes={wav.Length} {info.Describe()}");
         if (!await engine.EnsureAsync(settings.Model, TimeSpan.FromSeconds(90)).ConfigureAwait(false))
@@ -304,8 +304,8 @@ internal static class SelfTest
             Log.Write($"selftest: engine=failed reason=\"{engine.LastError}\"");
             return 1;
         }
-        var t = await engine.TranscribeAsync(wav, settings.Language, settings.Model, CancellationToken.None).ConfigureAwait(false);
-        Log.Write($"selftest: file transcribe file={System.IO.Path.GetFileName(path)} model={t.Model} seconds={t.Seconds:0.00} rtf={t.Rtf:0.00} chars={t.Text.Length} text=\"{t.Text}\"");
-        return t.Model.Length > 0 ? 0 : 1;
+        var transcription = await engine.TranscribeAsync(wav, settings.Language, settings.Model, CancellationToken.None).ConfigureAwait(false);
+        Log.Write($"selftest: file transcribe file={Path.GetFileName(path)} model={transcription.Model} seconds={transcription.Seconds:0.00} rtf={transcription.Rtf:0.00} chars={transcription.Text.Length} text=\"{transcription.Text}\"");
+        return transcription.Model.Length > 0 ? 0 : 1;
     }
 }

@@ -44,7 +44,7 @@ namespace Inmost_Windows.Host
                 var answer = "cached";
                 if (mayFetch && !UpdateCheck.IsFresh(cache, today))
                 {
-                    using var client = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+                    using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
                     // Blocking is confined to this background thread. A null result is logged as
                     // unreachable, and the cached manifest stays in use.
                     var fresh = UpdateCheck.FetchAsync(client, "https://updates.example/windows.json", default).GetAwaiter().GetResult();
