@@ -1452,35 +1452,35 @@ public partial class App : Application
 
             var after = pill.Rect;
             var dragged = pill.LastDrag;
-            var clamped = pill.LastDrop ?? new BubbleSpot(after.Item1, after.Item2);
+            var clamped = pill.LastDrop ?? new BubbleSpot(after.X, after.Y);
             var travelX = walk.End.Item1 - walk.Start.Item1;
             var travelY = walk.End.Item2 - walk.Start.Item2;
             Log.Write($"drag test: pointer start={walk.Start.Item1},{walk.Start.Item2} end={walk.End.Item1},{walk.End.Item2} " +
                       $"travel={travelX},{travelY} steps={walk.Steps} " +
                       $"pressed={walk.Pressed} released={walk.Released}");
-            Log.Write($"drag test: before={before.Item1},{before.Item2} size={before.Item3}x{before.Item4} dragged={dragged.X},{dragged.Y} " +
-                      $"after={after.Item1},{after.Item2} clamped={clamped.X},{clamped.Y} " +
-                      $"travel={after.Item1 - before.Item1},{after.Item2 - before.Item2} moves={pill.DragMoves}");
+            Log.Write($"drag test: before={before.X},{before.Y} size={before.Width}x{before.Height} dragged={dragged.X},{dragged.Y} " +
+                      $"after={after.X},{after.Y} clamped={clamped.X},{clamped.Y} " +
+                      $"travel={after.X - before.X},{after.Y - before.Y} moves={pill.DragMoves}");
 
             var stored = Settings.Load();
             Log.Write($"drag test: stored placement={stored.Placement} " +
                       $"origin={(stored.ParsedOrigin() is { } origin ? BubbleOrigins.Format(origin) : "none")} " +
                       $"file={InmostPaths.SettingsFile}");
 
-            var draggedOk = dragged.X == before.Item1 + travelX && dragged.Y == before.Item2 + travelY;
-            var clampedOk = after.Item1 == clamped.X && after.Item2 == clamped.Y;
+            var draggedOk = dragged.X == before.X + travelX && dragged.Y == before.Y + travelY;
+            var clampedOk = after.X == clamped.X && after.Y == clamped.Y;
             var storedOk = stored.ParsedPlacement() == BubblePlacement.Custom && stored.ParsedOrigin() == clamped;
             var followed = pill.DragMoves >= 2;
             var jitter = Math.Abs(travelX) + Math.Abs(travelY) < pill.ThresholdPixels;
             var click = travelX == 0 && travelY == 0;
             var clickKept = !pill.LastDropStored && after == before
-                && pill.LastDrop == new BubbleSpot(before.Item1, before.Item2);
+                && pill.LastDrop == new BubbleSpot(before.X, before.Y);
             var dragHeld = followed & draggedOk & clampedOk & storedOk;
             var ok = walk.Pressed && walk.Released && (click | jitter ? clickKept : dragHeld);
 
             Log.Write($"drag test: dragged={draggedOk} clamped={clampedOk} stored={storedOk} " +
                       $"followed={followed} " +
-                      $"pulledBack={travelX - (after.Item1 - before.Item1)},{travelY - (after.Item2 - before.Item2)}");
+                      $"pulledBack={travelX - (after.X - before.X)},{travelY - (after.Y - before.Y)}");
             Log.Write($"drag test: click={click} jitter={jitter} clickKept={clickKept} dragHeld={dragHeld} ok={ok}");
             pill.HideForNow();
             Shutdown(ok ? 0 : 1);
@@ -1527,7 +1527,7 @@ public partial class App : Application
         timer.Tick += (_, _) =>
         {
             var rect = pill.Rect;
-            Log.Write($"place test: placed={rect.Item1},{rect.Item2} size={rect.Item3}x{rect.Item4}");
+            Log.Write($"place test: placed={rect.X},{rect.Y} size={rect.Width}x{rect.Height}");
             pill.HideForNow();
             Shutdown(0);
         };
@@ -2062,7 +2062,7 @@ public partial class App : Application
             var resume = await PushAsync(feed, probe.Tone, Host.MeterProbe.ResumeBatches);
             var mixed = await PushAsync(feed, probe.ToneOfMixedSize, Host.MeterProbe.MixedBatches);
             var gaps = ProbeText.List(feed.RecentGapsMs);
-            Log.Write($"meter probe: cadence batches={Host.MeterProbe.Batches} batchMs=10 rate=48000 " +
+            Log.Write($"meter probe: cadence batches={Host.MeterProbe.Batches} batchMs={Host.MeterProbe.BatchMs} rate={Host.MeterProbe.Rate} " +
                       $"toneAnalyses={tone} settleAnalyses={settling} silenceAnalyses={silence} " +
                       $"resumeAnalyses={resume} silentBatches={feed.SilentBatches} analyses={feed.Analyses} " +
                       $"firstAnalysisMs={ProbeText.One(feed.FirstAnalysisMs)} openingMs={opening} " +

@@ -63,8 +63,8 @@ public sealed class PillMeter : Canvas
     /// The bars, the brushes in _ramp and the values in _levels have the same length and are
     /// indexed together.
     /// </summary>
-    private readonly Rectangle[] _bars = new Rectangle[28];
-    private readonly LinearGradientBrush[] _ramp = new LinearGradientBrush[28];
+    private readonly Rectangle[] _bars = new Rectangle[MeterBands.Count];
+    private readonly LinearGradientBrush[] _ramp = new LinearGradientBrush[MeterBands.Count];
     private readonly MeterDynamics _dynamics = new MeterDynamics();
     private readonly Stopwatch _clock = new Stopwatch();
     private readonly SolidColorBrush _resting = new SolidColorBrush(Colors.Transparent);
@@ -73,7 +73,7 @@ public sealed class PillMeter : Canvas
     /// <summary>
     /// Indexed by source band, not by bar position. Under mirroring, two bars write the same entry.
     /// </summary>
-    private readonly double[] _levels = new double[28];
+    private readonly double[] _levels = new double[MeterBands.Count];
     /// <summary>
     /// Frame gaps in milliseconds rounded to 0.1, so 16.67 ms and 16.71 ms count as two cadences.
     /// </summary>

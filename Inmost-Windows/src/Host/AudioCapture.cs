@@ -717,7 +717,7 @@ internal sealed class AudioCapture
             }
 
             Log.Write($"capture: stopped {seconds:0.00} s frames={stats.Frames} voiced={stats.Voiced} peak={stats.Peak:0.000} preroll={preroll}ms" +
-                $" gate={meter?.GateFloor ?? 0d:0.0000} room={meter?.GateRange.Item1 ?? 0d:0.0000} voice={meter?.GateRange.Item2 ?? 0d:0.0000} buffers={meter?.GateRange.Item3 ?? 0}");
+                $" gate={meter?.GateFloor ?? 0d:0.0000} room={meter?.GateRange.Room ?? 0d:0.0000} voice={meter?.GateRange.Voice ?? 0d:0.0000} buffers={meter?.GateRange.Buffers ?? 0}");
             take.Completion.TrySetResult(new CaptureResult(true, string.Empty, wav, seconds, stats.Voiced, stats.Peak));
         }
         catch (Exception exception)

@@ -66,10 +66,10 @@ internal static class EscapeProbe
                 if (NativeMethods.GetForegroundWindow() == hwnd) return true;
                 NativeMethods.TakeForeground(hwnd);
                 // Lets the switch settle before the result is read.
-                await Task.Delay(200);
+                await Task.Delay(ForegroundClaim.PauseMs);
                 return NativeMethods.GetForegroundWindow() == hwnd;
             },
-            10);
+            ForegroundClaim.MaxAttempts);
 
         await Task.Delay(200);
         // Focus is requested again after activation. With no dispatcher this step is skipped.
@@ -99,9 +99,8 @@ internal static class EscapeProbe
 
         if (!owner || box.FocusState == FocusState.Unfocused)
         {
-            // The 10 here must match the attempt limit passed to TryTakeAsync.
             Log.Write($"escape probe: FAIL the probe could not take the foreground after {attempts} of " +
-                      $"{10} attempts (owner={owner} focus={box.FocusState}), " +
+                      $"{ForegroundClaim.MaxAttempts} attempts (owner={owner} focus={box.FocusState}), " +
                       "so a control Escape would land in another app");
             window.Close();
             return 2;
